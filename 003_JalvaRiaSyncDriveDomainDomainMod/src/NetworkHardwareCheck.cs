@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ComponentModel;
+using System.Net.NetworkInformation;
+using System.Management;
+using System.Runtime.InteropServices;
+using JalvaRia.Common;
+
+namespace JalvaRia.SyncDrive.Domain.DomainModel
+{
+    /// <summary>
+    /// checks if network connection is available
+    /// </summary>
+    internal class NetworkHardwareCheck
+    {
+        private const int USBMODEM_ADAPTER = 243;
+        private Imports.OSVERSIONINFOEX _osInfoEx;
+
+        public bool UsingWireless { get; private set; }
+        public bool UsingEthernet { get; private set; }
+        public bool UsingUSBModem { get; private set; }
+
+        public NetworkHardwareCheck()
+        {
+            _osInfoEx = new Imports.OSVERSIONINFOEX();
+            _osInfoEx.dwOSVersionInfoSize = Marshal.SizeOf(typeof(Imports.OSVERSIONINFOEX));
+
+            Imports.GetVersionEx(ref _osInfoEx);
+        }
+
+        public bool CheckAdapterStatus()
+        {
+            Log.LogInformation(" ");
+
+            // Quick way to test if a network adapter is available on the system.
+            bool _getisnetworkavailable = NetworkInterface.GetIsNetworkAvailable();
+            string msg = string.Format("Network info: Is Network available: {0}", _getisnetworkavailable.ToString());
+            Log.LogInformation(msg);
+
+            // Testing code used to examine hardware in more depth.
+            Dictionary<string, NetworkInterface> ActiveInterfaces = new Dictionary<string, NetworkInterface>();
+            GetActiveNetworkInterfaces(ref ActiveInterfaces);
+            FilterVirtualEthernetInterfaces(ref ActiveInterfaces);
+
+            bool _lan_pppoe_vpn = false;
+            bool _wireless = false;
+            bool _modem_broadband = false;
+
+            foreach (KeyValuePair<string, NetworkInterface> kv in ActiveInterfaces)
+            {
+                switch (kv.Value.NetworkInterfaceType)
+                {
+                    case (NetworkInterfaceType.Ethernet):
+                        _lan_pppoe_vpn = true;
+                        break;
+                    case (NetworkInterfaceType.Wireless80211):
+                        _wireless = true;
+                        break;
+                    default:
+                        if ((int)(kv.Value.NetworkInterfaceType) == USBMODEM_ADAPTER)
+                            _modem_broadband = true;
+                        else
+                            UsingEthernet = true;
+                        break;
+                }
+            }
+
+            UsingEthernet = _lan_pppoe_vpn;
+            Log.LogInformation("UsingEthernet: " + UsingEthernet.ToString());
+
+            UsingWireless = _wireless;
+            Log.LogInformation("UsingWireless: " + UsingWireless.ToString());
+
+            if (_osInfoEx.dwMajorVersion >= 6)  //Windows Vista and higher
+            {
+                if (UsingEthernet || UsingWireless)
+                    UsingUSBModem = false;
+                else
+                    UsingUSBModem = _modem_broadband;
+            }
+            else //Windows XP
+            {
+                UsingUSBModem = true;
+            }
+            
+            Log.LogInformation("Behave as if USB Modem is in use: " + UsingUSBModem.ToString());
+
+            Log.LogInformation(" ");
+
+            return (UsingEthernet | UsingWireless | UsingUSBModem);
+        }
+
+        private void FilterVirtualEthernetInterfaces(ref Dictionary<string, NetworkInterface> ActiveInterfaces)
+        {
+            ManagementObjectSearcher searcher = null;
+
+            string strWin32QueryText = string.Format(@"SELECT * 
+                                  FROM   Win32_NetworkAdapter
+                                  WHERE Manufacturer != 'Microsoft'
+                                  AND NetConnectionStatus = 2
+                                  AND NOT PNPDeviceID LIKE 'ROOT\\%'");
+
+            searcher = new ManagementObjectSearcher(strWin32QueryText);
+
+            try
+            {
+                ManagementObjectCollection ManagementObjects = searcher.Get();
+                DumpMOSCollection(ref ManagementObjects);
+
+                if (_osInfoEx.dwMajorVersion >= 6)  //Windows Vista and higher
+                    FilterVirtualEthernetInterfacesOSMajorVersionSixOrMore(ref ManagementObjects, ref ActiveInterfaces);
+				else //Windows XP
+                    FilterVirtualEthernetInterfacesOSMajorVersionFive(ref ManagementObjects, ref ActiveInterfaces);
+
+            }
+            catch (Exception ex)
+            {
+                Log.LogError("Exception retrieving MOS collection. Virtual adapters not filtered.", ex);
+            }
+            searcher.Dispose();
+
+            Log.LogInformation("All active Adapter Interfaces (excluding virtual adapters):");
+            DumpAdapters(ref ActiveInterfaces);
+        }
+
+        private void FilterVirtualEthernetInterfacesOSMajorVersionSixOrMore(ref ManagementObjectCollection mosCollection, ref Dictionary<string, NetworkInterface> ActiveInterfaces)
+        {
+            IDictionary<string, ManagementObject> moDictionary = mosCollection.Cast<ManagementObject>().ToDictionary(mo => mo.Properties["GUID"].Value.ToString(), mo => mo);
+
+            List<string> RemoveKeys = new List<string>();
+            foreach (KeyValuePair<string, NetworkInterface> kv in ActiveInterfaces)
+            {
+                // ID == GUID
+                if (!moDictionary.ContainsKey(kv.Value.Id))
+                    RemoveKeys.Add(kv.Value.Id);
+            }
+
+            foreach (string k in RemoveKeys)
+            {
+                ActiveInterfaces.Remove(k);
+            }
+        }
+
+        private void FilterVirtualEthernetInterfacesOSMajorVersionFive(ref ManagementObjectCollection mosCollection, ref Dictionary<string, NetworkInterface> ActiveInterfaces)
+        {
+            // mosCollection Property NetConnectionID corresponds to 
+            // ActiveInterface property Name and ActiveInterface Key are the same as NetConnectionID
+            
+            IDictionary<string, ManagementObject> moDictionary = mosCollection.Cast<ManagementObject>().ToDictionary(mo => mo.Properties["NetConnectionID"].Value.ToString(), mo => mo);
+
+            List<string> RemoveKeys = new List<string>();
+            foreach (KeyValuePair<string, NetworkInterface> kv in ActiveInterfaces)
+            {
+                // Name == Key == NetConnectionID
+                if (!moDictionary.ContainsKey(kv.Value.Name))
+                    RemoveKeys.Add(kv.Value.Name);
+            }
+
+            foreach (string k in RemoveKeys)
+            {
+                ActiveInterfaces.Remove(k);
+            }
+        }
+
+        public void GetActiveNetworkInterfaces(ref Dictionary<string, NetworkInterface> ActiveInterfaces)
+        {
+            ActiveInterfaces.Clear();
+            // Get list of network interfaces.
+            NetworkInterface[] NetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+
+            if (NetworkInterfaces == null || NetworkInterfaces.Length < 1)
+            {
+                System.Console.WriteLine("  No network interfaces found.");
+                return;
+            }
+
+            foreach (NetworkInterface ni in NetworkInterfaces)
+            {
+                if (ni.NetworkInterfaceType != NetworkInterfaceType.Loopback && ni.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
+                {
+                    if (ni.OperationalStatus == OperationalStatus.Up)
+                    {
+                        // Can't just use NetworkInterface.Name as unique ID below 
+                        // as it's possible (on Windows 7) to have mulitple adapters with the same name (causing crash when using a dictionary)
+                        // however, Win 8 couldn't handle GUID - for Win Vista and Win 7:
+                        if (_osInfoEx.dwMajorVersion >= 6)  //Windows Vista and higher
+                            ActiveInterfaces.Add(ni.Id, ni);
+						else //Windows XP
+                            ActiveInterfaces.Add(ni.Name, ni);
+                    }
+                }
+            }
+
+            Log.LogInformation("All active Adapter Interfaces (excluding loopback and tunnel):");
+            DumpAdapters(ref ActiveInterfaces);
+        }
+
+        private void DumpAdapters(ref Dictionary<string, NetworkInterface> ActiveInterfaces)
+        {
+            if (ActiveInterfaces.Count > 0)
+            {
+                foreach (KeyValuePair<string, NetworkInterface> kv in ActiveInterfaces)
+                {
+                    string msg = string.Format("Network info:   {0} ({1}) is {2}", kv.Value.Name, kv.Value.Description, kv.Value.OperationalStatus);
+                    Log.LogInformation(msg);
+                }
+            }
+            else
+            {
+                Log.LogInformation("<None>");
+            }
+
+            Log.LogInformation(" ");
+        }
+
+        private void DumpMOSCollection(ref ManagementObjectCollection mosCollection)
+        {
+            IList<ManagementObject> moList = mosCollection.Cast<ManagementObject>().OrderBy(p => Convert.ToUInt32(p.Properties["Index"].Value)).ToList();
+
+            foreach (ManagementObject PersonalObject in moList)
+            {
+                Console.WriteLine("\n======================================================================");
+                foreach (PropertyData PersonalProperty in PersonalObject.Properties)
+                {
+                    Console.WriteLine(PersonalProperty.Name + ": " + (PersonalProperty.Value ?? "N/A"));
+                }
+                Console.WriteLine("======================================================================\n");
+            }
+        }
+    }
+}

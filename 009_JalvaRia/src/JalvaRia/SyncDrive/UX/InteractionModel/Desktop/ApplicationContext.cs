@@ -1,0 +1,3 @@
+namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop 
+{
+}
