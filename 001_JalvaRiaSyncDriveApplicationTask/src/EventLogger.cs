@@ -12,7 +12,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 			Log.LogDebug0("EventLogger: OnCompleted called");
 		}
 
-		public void OnError()
+		public void OnError(Exception error)
 		{
 			Log.LogDebug0("EventLogger: OnError called");
 		}

@@ -6,6 +6,7 @@ using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Domain.RESTModel;
 using JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
+using RegistryConfig = JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
 using JalvaRia.Common;
 using System.IO;
 using System.Reflection;

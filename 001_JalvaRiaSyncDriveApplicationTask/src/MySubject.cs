@@ -26,11 +26,11 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             subList.ForEach(u => u.Observer.OnCompleted());
         }
 
-        public void OnError()
+        public void OnError(Exception error)
         {
             if (!Initialized) return;
 
-            subList.ForEach(u => u.Observer.OnError());
+            subList.ForEach(u => u.Observer.OnError(error));
         }
 
         public void OnNext(IFeatureEvent t)

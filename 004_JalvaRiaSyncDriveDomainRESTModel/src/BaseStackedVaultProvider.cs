@@ -3,14 +3,14 @@ using JalvaRia.Common;
 
 namespace JalvaRia.SyncDrive.Domain.RESTModel
 {
-	public abstract class BaseStackedVaultProvider : Framework.Server.IVaultProvider
+	public abstract class BaseStackedVaultProvider : IVaultProvider
 	{
 		#region Underlying provider
 
-		public Framework.Server.IVaultProvider UnderlyingVaultProvider { get; private set; }
-		public event JalvaRia.Framework.Events.AuthChangeHandler OnAuthChange;
+		public IVaultProvider UnderlyingVaultProvider { get; private set; }
+		public event AuthChangeHandler OnAuthChange;
 
-		public BaseStackedVaultProvider(Framework.Server.IVaultProvider vaultProvider)
+		public BaseStackedVaultProvider(IVaultProvider vaultProvider)
 		{
 			UnderlyingVaultProvider = vaultProvider;
 			vaultProvider.OnAuthChange += LocalOnAuthChange;
@@ -22,7 +22,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 		}
 
 		#endregion
-		#region Framework.Server.IVaultProvider
+		#region IVaultProvider
 		#region Implement if you're a stacked provider
 
 		public virtual string Cookie 

@@ -2,8 +2,6 @@ using System;
 using System.Xml.Serialization;
 using System.Xml;
 using JalvaRia;
-using JalvaRia.Common.Utilities;
-using JalvaRia.SyncDrive.Axum;
 using JalvaRia.Common;
 
 namespace JalvaRia.SyncDrive.Domain.RESTModel

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using JalvaRia;
-using JalvaRia.SyncDrive.Axum;
 using JalvaRia.Common;
 
 namespace JalvaRia.SyncDrive.Domain.RESTModel

@@ -9,6 +9,7 @@ using System.ServiceModel.Web;
 using System.Runtime.Serialization.Json;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
+using CloudConfig = JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig;
 
 namespace JalvaRia.SyncDrive.Domain.RESTModel
 {

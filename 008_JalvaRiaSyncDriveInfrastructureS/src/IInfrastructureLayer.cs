@@ -4,7 +4,6 @@ using System.ServiceModel.Description;
 using System.Xml;
 using System.IO;
 using System.ServiceModel.Web;
-using JalvaRia.SyncDrive.Domain.DomainModel.Context;
 using System.Timers;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;

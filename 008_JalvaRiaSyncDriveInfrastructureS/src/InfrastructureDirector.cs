@@ -1,6 +1,5 @@
 using System;
 using JalvaRia.Common;
-using JalvaRia.SyncDrive.Wrapper;
 
 namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
 {

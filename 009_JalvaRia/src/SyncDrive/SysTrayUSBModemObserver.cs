@@ -10,10 +10,9 @@ using System;
 using JalvaRia.Common;
 
 using JalvaRia.SyncDrive.Application.TaskModel;
-using JalvaRia.SyncDrive.Application.TaskModel.USBModemManager;
+using static JalvaRia.SyncDrive.Application.TaskModel.USBModemManager;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
-using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Persistence;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem;
 using JalvaRia.SyncDrive.UX.InteractionModel.Desktop;
 using System.Globalization;
@@ -38,7 +37,7 @@ namespace SyncDrive
 
         public void OnCompleted() { }
 
-        public void OnError() { }
+        public void OnError(Exception error) { }
 
         /// <summary>
         /// Dispatches by runtime type; null and unrecognised events are ignored.

@@ -13,7 +13,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
     {
         public void OnCompleted() { }
 
-        public void OnError() { }
+        public void OnError(Exception error) { }
 
         public void OnNext(JalvaRia.Common.IFeatureEvent t)
         {

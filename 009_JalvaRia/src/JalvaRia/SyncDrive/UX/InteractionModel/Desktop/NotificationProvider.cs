@@ -16,7 +16,6 @@ using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Domain.RESTModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
-using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Persistence;
 
 namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 {

@@ -13,7 +13,6 @@ using System.Runtime.InteropServices;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
-using JalvaRia.SyncDrive.Domain.DomainModel.ReportModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using SyncDrive;
 

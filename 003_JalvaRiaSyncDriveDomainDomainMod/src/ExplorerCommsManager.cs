@@ -1,0 +1,6 @@
+namespace JalvaRia.SyncDrive.Domain.DomainModel
+{
+    public class ExplorerCommsManager
+    {
+    }
+}

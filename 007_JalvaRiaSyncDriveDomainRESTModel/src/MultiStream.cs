@@ -1,0 +1,6 @@
+namespace JalvaRia.SyncDrive.Domain.RESTModel
+{
+    public abstract class MultiStream : System.IO.Stream
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
+{
+    public class SettingsForm
+    {
+    }
+}
