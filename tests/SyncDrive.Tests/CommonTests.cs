@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using JalvaRia.Common;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
+using Xunit;
+
+namespace SyncDrive.Tests
+{
+    /// <summary>
+    /// The shared layer: the log facade and the layer directors.
+    /// </summary>
+    public class CommonTests
+    {
+        [Fact]
+        public void LogFacadeWritesThroughDefaultLoggingToTheLogFile()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log");
+            ILogging previous = Log.Logging;
+            Log.Logging = null;
+            Log.LogInformation("dropped while no sink is set");
+            using (DefaultLogging logging = new DefaultLogging(path))
+            {
+                Log.Logging = logging;
+                Log.LogInformation("reached the file");
+                Log.Logging = previous;
+            }
+            string text;
+            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                text = reader.ReadToEnd();
+            }
+            Assert.Contains("reached the file", text);
+            Assert.DoesNotContain("dropped", text);
+        }
+
+        [Fact]
+        public void LayerDirectorHandsEachCallToEveryFeatureManager()
+        {
+            List<string> calls = new List<string>();
+            Director director = new Director(calls, "a", "b");
+            StringWriter writer = new StringWriter();
+#pragma warning disable 612
+            director.Initialize(null, null);
+            director.StatusQuery(writer);
+            director.Dispose();
+#pragma warning restore 612
+            Assert.Equal(new[] { "init a", "init b", "status a", "status b", "dispose b", "dispose a" }, calls);
+            Assert.Contains("[Test/a]", writer.ToString());
+        }
+
+        private class Director : LayerDirectorBase
+        {
+            public Director(List<string> calls, params string[] names)
+            {
+                foreach (string name in names)
+                {
+                    FeatureManagers.Add(new Manager(calls, name));
+                }
+            }
+
+            public override string Title
+            {
+                get { return "Test"; }
+            }
+        }
+
+        private class Manager : IFeatureManager
+        {
+            private readonly List<string> _calls;
+
+            public Manager(List<string> calls, string title)
+            {
+                _calls = calls;
+                Title = title;
+            }
+
+            public string Title { get; private set; }
+
+            public void Initialize(IObservable<IFeatureEvent> observable, IObserver<IFeatureEvent> observer)
+            {
+                _calls.Add("init " + Title);
+            }
+
+            public void StatusQuery(TextWriter writer)
+            {
+                _calls.Add("status " + Title);
+            }
+
+            public void Dispose()
+            {
+                _calls.Add("dispose " + Title);
+            }
+        }
+    }
+}
