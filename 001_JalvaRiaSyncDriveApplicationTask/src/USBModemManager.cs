@@ -71,7 +71,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
             if (USBModemHandler.IsUSBModemDLLPresent() == true)
             {
-                String dllPath = USBModemHandler.ApplicationPath() + @"\Infrastructure.ExtensibilityModel.VFUSBModem.dll";
+                String dllPath = Path.Combine(USBModemHandler.ApplicationPath(), USBModemHandler.USBModemDLL);
                 try
                 {
                     Assembly pluginlibrary = Assembly.LoadFrom(dllPath);

@@ -49,6 +49,17 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 			FailedToConnect = 4,
 			ProxyAuthRequired = 5,
 			PartialContent = 6,
+
+			// Names the callers use, mapped onto the values above
+			E_CON_SERVERCONNECTION = ServerUnreachable,
+			UNREACHABLE = ServerUnreachable,
+			NotConnected = ServerUnreachable,
+			ConnectionFault = ServerUnreachable,
+			E_CON_BADREQUEST = BadRequest,
+			E_CON_BADGATEWAY = BadGateway,
+			E_CON_PROXYAUTHENTICATIONREQUIRED = ProxyAuthRequired,
+			ProxyAuthenticationRequired = ProxyAuthRequired,
+			TariffSelection = PartialContent,
 		}
 
 		private ErrorCode _code;

@@ -104,9 +104,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
         /// <summary>
         /// Creates the repository provided it doesnt exist
         /// </summary>
-        /// <param name="userUid">User's Uid</param>
-        /// <param name="repositoryname">Repository name (default = "main")</param> 
-        Repository CreateRepository(string userUid, string repositoryname);
+        /// <param name="lcid">User's Uid</param>
+        /// <param name="name">Repository name (default = "main")</param> 
+        Repository CreateRepository(string lcid, string name);
 
         /// <summary>
         /// Gets the Repository specified

@@ -139,7 +139,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 			if(string.IsNullOrEmpty(lcid)) throw new ArgumentNullException("lcid");
 
 			Usage result = UnderlyingVaultProvider.GetUsage(lcid, testAuth);
-			Log.LogDebug0("LoggingVaultProvider.GetUsage() returning Usage(allowed=" + result.allowed.ToString() + ", total=" + result.total.ToString() + ")");
+			Log.LogDebug0("LoggingVaultProvider.GetUsage() returning " + (result == null ? "<NULL>" : "Usage(allowed=" + result.allowed.ToString() + ", total=" + result.total.ToString() + ")"));
 
 			return result;
 		}
@@ -160,7 +160,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 			if (string.IsNullOrEmpty(folderName)) throw new ArgumentNullException("folderName");
 
 			VaultFolder result = UnderlyingVaultProvider.CreateFolder(userUid, repositoryname, folderPath, folderName);
-			Log.LogDebug0("LoggingVaultProvider.CreateFolder( ) returning " + result.ToString());
+			Log.LogDebug0("LoggingVaultProvider.CreateFolder( ) returning " + FolderToStr(result));
 			return result;
 		}
 
@@ -191,7 +191,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 
 			VaultFile result = UnderlyingVaultProvider.GetFileMetadata(userUid, repositoryname, filePath, fileName, showdeleted);
 			Log.LogDebug0("LoggingVaultProvider.GetFileMetadata(userUid=" + userUid + ", repositoryname=" + repositoryname + ", filePath=" + 
-				filePath + ") returning " + result.ToString());
+				filePath + ") returning " + FileToStr(result));
 
 			return result;
 		}
@@ -234,7 +234,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 				version, doCompressed);
 			Log.LogDebug0("LoggingVaultProvider.DownloadFile(userUid=" + userUid + ", repositoryname=" + repositoryname + 
 				", remoteFilePath=" + remoteFilePath + ", remoteFileName=" + remoteFileName + ", version=" +
-				(string.IsNullOrEmpty(version) ? "<NULL>" : version) + ", doCompressed=" + doCompressed + ") returning " + result.ToString());
+				(string.IsNullOrEmpty(version) ? "<NULL>" : version) + ", doCompressed=" + doCompressed + ") returning " + (result == null ? "<NULL>" : result.ToString()));
 
 			return result;
 		}
@@ -277,7 +277,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 				localFilePath, doCompress, content);
 			Log.LogDebug0("LoggingVaultProvider.CreateFile(userUid=" + userUid + ", repositoryname=" + repositoryname + ", remoteFilename=" 
 				+ remoteFilename + ", remoteFilepath=" + remoteFilepath + ", localFilePath=" + localFilePath + ", doCompress=" + doCompress +
-				", ...) returning " + result.ToString());
+				", ...) returning " + (result == null ? "<NULL>" : result.ToString()));
 			return result;
 		}
 
@@ -293,7 +293,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 
 			RepositoryCollection result = UnderlyingVaultProvider.GetRepositories(userUid);
 			string details = "";
-			if (result.repositories.Length == 0)
+			if (result == null || result.repositories == null || result.repositories.Length == 0)
 			{ details = "result.repositories.length=0"; }
 			else 
 			{
@@ -354,7 +354,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 			if (string.IsNullOrEmpty(accountName)) throw new System.ArgumentNullException("accountName"); 
 
 			VaultUser result = UnderlyingVaultProvider.TESTGetUserDetails(accountName);
-			Log.LogDebug0("LoggingVaultProvider.TESTGetUserDetails(accountName=" + accountName + ") returning " + result.ToString( ));
+			Log.LogDebug0("LoggingVaultProvider.TESTGetUserDetails(accountName=" + accountName + ") returning " + VaultUserToStr(result));
 
 			return result;
 		}
@@ -366,7 +366,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 
 			UserAuth result = UnderlyingVaultProvider.TESTAuthenticateUser(accountName, password);
 			Log.LogDebug0("LoggingVaultProvider.TESTAuthenticateUser(accountName=" + accountName + ", password=<hidden>) returning " +
-				result.ToString());
+				(result == null ? "<NULL>" : result.ToString()));
 
 			return result;
 		}

@@ -30,15 +30,15 @@ namespace JalvaRia.SyncDrive.Infrastructure.ExtensibilityModel.VFUSBModem
         {
             string clsid = null;
 
-            Microsoft.Win32.RegistryKey vmcAPIKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"\VMCAPI\CLSID", false);
+            Microsoft.Win32.RegistryKey vmcAPIKey = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"VMCAPI\CLSID", false);
             if (vmcAPIKey != null)
             {
                 clsid = (string)vmcAPIKey.GetValue("", "");
                 Log.LogDebug0("clsid: " + clsid);
             }
 
-            string subKey = System.IntPtr.Size == 4 ? string.Format(@"\CLSID\{0:B}\InProcServer32", clsid)
-                                                    : string.Format(@"\Wow6432Node\CLSID\{0:B}\InProcServer32", clsid);
+            string subKey = System.IntPtr.Size == 4 ? string.Format(@"CLSID\{0:B}\InProcServer32", clsid)
+                                                    : string.Format(@"Wow6432Node\CLSID\{0:B}\InProcServer32", clsid);
 
             Log.LogInformation("subKey Value: >" + subKey + "<");
 

@@ -75,8 +75,8 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     }
 
                     binding.MaxReceivedMessageSize = 104857600;
-                    binding.OpenTimeout = new TimeSpan(0, 0, _configuration.GetTimeout());
-                    binding.SendTimeout = new TimeSpan(0, 0, _configuration.GetTimeout());
+                    binding.OpenTimeout = TimeSpan.FromMilliseconds(_configuration.GetTimeout());
+                    binding.SendTimeout = TimeSpan.FromMilliseconds(_configuration.GetTimeout());
                     binding.ReceiveTimeout = new TimeSpan(0, 10, 0);
                     binding.AllowCookies = true;
 

@@ -29,6 +29,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
     {
         Undef=-1,
         Voluntary,
-        Mandatory,        
+        Mandatory,
+        Optional = Voluntary,
+        Unavailable = Undef,
     }
 }

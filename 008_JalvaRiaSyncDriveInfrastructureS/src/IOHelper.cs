@@ -134,11 +134,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
 					else
 					{
 						Log.LogError(message);
-		
-						if (ex != null)
-						{
-							throw new DVAuthenticationException(message + ex.Message, ex);
-						}
+						throw new DVAuthenticationException(message + (ex == null ? "" : ex.Message), ex);
 					}
 	
 					break;
@@ -146,12 +142,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
 	
 				case HttpStatusCode.Conflict:
 					Log.LogError(message);
-					if (ex != null)
-					{
-						throw new DVSuspendedAccountException(message + ex.Message, ex);
-					}
-
-					break;
+					throw new DVSuspendedAccountException(message + (ex == null ? "" : ex.Message), ex);
 	
 				case HttpStatusCode.NotFound:
 					throw new DVResourceNotFoundException("Web exception: resource not found");
@@ -174,7 +165,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
 						"Web Exception: proxy authentication required");
 
 				case HttpStatusCode.PartialContent:
-					if ((errorList != null) && (errorList.errors[0].code == 2022))
+					if ((errorList != null) && (errorList.errors != null) && (errorList.errors.Length > 0) && (errorList.errors[0].code == 2022))
 					{
 						// Tariff selection
 						Log.LogError("Web exception: tariff selection");
@@ -187,7 +178,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
 					}
 		
 				default:
-					throw new DVException(string.Format("Web error: {0}, {1}", code, ex.Message));
+					throw new DVException(string.Format("Web error: {0}, {1}", code, ex == null ? message : ex.Message));
 			}
 		}
     }

@@ -129,6 +129,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
                     // Migrate it to the new LCID/Refresh token key
                     string tokenvalue = "";
                     SetLcidAndRefreshToken(lcidvalue, tokenvalue);
+                    _rh.WriteCurrentUserBinary(TokensLcidAndRefreshKey, _tokensLcidAndRefresh);
                     
                     // Don't store the old key going forward.
                     _rh.DeleteLcidStringKey();

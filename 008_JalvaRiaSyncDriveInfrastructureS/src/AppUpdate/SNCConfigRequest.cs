@@ -39,9 +39,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
             }
             binding.MaxReceivedMessageSize = 100 * 1024 * 1024;
 
-            binding.OpenTimeout = new TimeSpan(0, 0, serverTimeout);
-            binding.SendTimeout = new TimeSpan(0, 0, serverTimeout);
-            binding.ReceiveTimeout = new TimeSpan(0, 0, serverTimeout);
+            binding.OpenTimeout = TimeSpan.FromMilliseconds(serverTimeout);
+            binding.SendTimeout = TimeSpan.FromMilliseconds(serverTimeout);
+            binding.ReceiveTimeout = TimeSpan.FromMilliseconds(serverTimeout);
 
             //set to true otherwise load balancing wont work
             binding.AllowCookies = true;

@@ -49,10 +49,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
         public bool Load()
         {
             string loc = (null == testlocation) ? Assembly.GetEntryAssembly().Location : testlocation;
-            int lastIndexOfBackslash = loc.LastIndexOf('\\');
-            _appLocation = loc.Substring(0, lastIndexOfBackslash);
+            _appLocation = Path.GetDirectoryName(loc);
 
-            string configName = _appLocation + "\\config.sideload";
+            string configName = Path.Combine(_appLocation, "config.sideload");
             if (File.Exists(configName))
             {
                 var lines = File.ReadAllLines(configName);
@@ -98,7 +97,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
         {
             XDocument res = null;
             //converts the full local path to a URL we can work with
-            Uri uri = new Uri(_appLocation + "\\" + path);
+            Uri uri = new Uri(Path.Combine(_appLocation, path));
 
             WebClient client = new WebClient();
             try

@@ -4,6 +4,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
     {
        string GetAuthUri();
        string GetVaultUri();
+       /// <summary>Server open/send timeout in milliseconds (Registry 'defaultServerTimeout').</summary>
        int GetTimeout();
        void SetTimeout(int timeout);
        string GetUserAgent();

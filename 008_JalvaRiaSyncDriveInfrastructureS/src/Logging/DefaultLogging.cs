@@ -284,7 +284,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
             {
                 try
                 {
-                    _File = File.Open(LogPath, FileMode.OpenOrCreate,
+                    _File = File.Open(LogPath, FileMode.Append,
                             FileAccess.Write, FileShare.Read);
 
                     _Stream = new StreamWriter(_File);

@@ -56,7 +56,16 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem
             WLAN = 9,
             HSCSD = 10,
             GSM = 11,
-            NoService = 12
+            NoService = 12,
+            CDMA = 13,
+            LTE = 14,
+
+            // Names the modem plug-in uses, mapped onto the values above
+            GSM_CSD = CSD,
+            UMTS = ThreeG,
+            WCDMA = ThreeG,
+            HSDPAandHSUPA = HSUPA,
+            HSPAPlus = HSPAPLUS
         }
 
         public enum ErrorCode
@@ -69,7 +78,23 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem
             NotConnected = 5,
             NoDevice = 6,
             NoSimCard = 7,
-            NoService = 8
+            NoService = 8,
+            ManagerNotRunning = 9,
+
+            // Names the modem plug-in and the tray observer use, mapped onto the values above
+            USBModemSearching = Searching,
+            USBModemDetected = Detected,
+            USBModemSearchingForNetwork = SearchingForNetwork,
+            USBModemStatusConnecting = Connecting,
+            USBModemStatusDisconnecting = Disconnecting,
+            USBModemNotAttached = NoDevice,
+            USBModemSearchingForService = NoService,
+            USB_NoSimCard = NoSimCard,
+            USBModemVMCNotRunning = ManagerNotRunning,
+            eNoModem = NoDevice,
+            eNoSIM = NoSimCard,
+            eDisconnecting = Disconnecting,
+            eNoReply = ManagerNotRunning
         }
         #endregion
 
@@ -122,10 +147,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem
         /// <returns>the application Path</returns>
         public static string ApplicationPath()
         {
-            string myPath = Assembly.GetEntryAssembly().Location;
-            int pos = myPath.LastIndexOf('\\');
-            string syncDrivePath = myPath.Substring(0, pos);
-            return syncDrivePath;
+            return Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
         }
 
         /// <summary>
@@ -134,7 +156,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem
         /// <returns>if the component file exists in the application path</returns>
         public static bool IsUSBModemDLLPresent()
         {
-            string myPath = ApplicationPath() + "\\" + USBModemHandler.USBModemDLL;
+            string myPath = Path.Combine(ApplicationPath(), USBModemHandler.USBModemDLL);
             return File.Exists(myPath);
         }
         #endregion
