@@ -263,6 +263,11 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
     public void StartManualUpdate()
     {
+        if (null == _updateData)
+        {
+            Log.LogDebug0("No update information received; no manual update to start.");
+            return;
+        }
         _updateData.InitialUpdate = _initialUpdate;
         Log.LogDebug0("Starting manual update...");
         _observer.OnNext(new ManualUpdateEvent(this, _updateData));
@@ -272,9 +277,6 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
     {
       try
       {
-        _updateTimer.Dispose();
-        _updateTimer = null;
-
         if (null != _configurationUpdate)
         {
           _configurationUpdate.DoUpdate();
@@ -344,6 +346,12 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
       {
         updateData.InitialUpdate = _initialUpdate;
         _updateData = updateData;
+        // No periodic checks while the update is offered; StartPeriodicUpdateChecks resumes them
+        if (null != _updateTimer)
+        {
+          _updateTimer.Dispose();
+          _updateTimer = null;
+        }
         Log.LogDebug0("Update available...");
         _observer.OnNext(new NewUpdateAvailableEvent(this, updateData));
       }
@@ -354,7 +362,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
     }
     private void OnupdateError(Exception ex)
     {
-      _observer.OnNext(new DownloadErrorEvent(this, _updateData.LocationOnDisk, _updateData.Version, ex));
+      _observer.OnNext(new DownloadErrorEvent(this, PathManager.GetFolderRootPath() + ApplicationConstants.TEMP_INSTALL_FILE, UpdateVersion, ex));
     }
 
     public void DownloadApplicationUpdate(DownloadProgressChangedEventHandler progressHandler)
@@ -377,7 +385,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
       if (!e.Cancelled && (null == e.Error))
       {
         Log.LogDebug0("Download of update complete...");
-        _observer.OnNext(new UpdateDownloadedEvent(this, pathToInstaller, _updateData.Version));
+        _observer.OnNext(new UpdateDownloadedEvent(this, pathToInstaller, UpdateVersion));
       }
       else
       {
@@ -388,7 +396,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         else if (e.Error != null)
         {
           Log.LogError("Error during application update download.", e.Error);
-          _observer.OnNext(new DownloadErrorEvent(this, pathToInstaller, _updateData.Version, e.Error));
+          _observer.OnNext(new DownloadErrorEvent(this, pathToInstaller, UpdateVersion, e.Error));
         }
       }
       _applicationUpdate.deregisterDownloadCompleteEvent(_progressHandler, OnupdateDownloaded);
@@ -422,7 +430,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
     private void InstallerDownloadTimeout(object stateInfo)
     {
       Log.LogDebug0("Downloading of application update timed out.");
-      _observer.OnNext(new UpdateDownTimeoutEvent(this, _updateData));
+      _observer.OnNext(new UpdateDownTimeoutEvent(this, _updateData ?? _applicationUpdate.Data));
 
       KillTimeoutCheck();
 

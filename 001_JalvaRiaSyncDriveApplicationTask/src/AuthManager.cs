@@ -74,13 +74,13 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             catch (DVConnectionException ex)
             {
                 Log.LogError("Unable to connect to Authentication server", ex);
-                throw new ExecException(ErrorCode.AuthConnectionProblem);
+                throw new ExecException(ExecException.UnableConnectAuthServer);
             }
             catch (Exception ex)
             {
                 Log.LogError("Error connecting to Authentication server", ex);
                 Log.LogFatal("Application terminated abnormally");
-                throw new ExecException(ErrorCode.FatalError);
+                throw new ExecException(ExecException.ErrorConnectAuthServer);
             }
         }
 

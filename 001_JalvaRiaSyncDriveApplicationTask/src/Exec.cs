@@ -107,7 +107,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
             if (!HasInstallationCompleted())
             {
-                throw new ExecException(EexecInitializeException.VDRIVE_INSTALL_INCOMPLETE);
+                throw new ExecException(ExecException.RebootToComplete);
             }
 
             RegistryConfig.RegistryProvider.SyncDriveRootKey = PathManager.GetRegistryPath();
@@ -132,12 +132,13 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                 
                 _mySubject.Subscribe(_eventLogger);
                 
+                // Parsed before the layers initialise: ApplicationUpdateManager.Initialize reads /opco
+                ApplicationDirector.CommandLineManager.ParseCommandLine(Args);
+
                 // Bootstrap the Layer Managers
 #pragma warning disable 612
                 Current.LayerDirectors.ForEach(u => u.Initialize(_mySubject, _mySubject));
 #pragma warning restore 612
-
-                ApplicationDirector.CommandLineManager.ParseCommandLine(Args);
 
                 Log.LogInformation("Development mode is " + (ApplicationDirector.CommandLineManager.DevelopmentMode?"On":"Off"));
 
@@ -149,7 +150,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                 if (!DomainDirector.NetworkAccessManager.IsConnected)
                 {
                     Log.LogDebug0("No network connections available...");
-                    throw new ExecException(EexecInitializeException.NO_NET_CONN);
+                    throw new ExecException(ExecException.ErrorNoNetworkConnection);
                 }
             }
 
@@ -261,13 +262,13 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 				{
 					Log.LogError("Unable to connect to Vault server", dVException);
 					Log.LogFatal("Application terminated abnormally");
-					throw new ExecException(EexecInitializeException.NO_VAULT_CONN);
+					throw new ExecException(ExecException.UnableConnectVaultServer);
 				}
 				catch (System.Exception exception)
 				{
 					Log.LogError("Error connecting to Vault server", exception);
 					Log.LogFatal("Application terminated abnormally");
-					throw new ExecException(EexecInitializeException.FAIL_VAULT_CONN);
+					throw new ExecException(ExecException.ErrorConnectVaultServer);
 				}
 				return;
 		  }
@@ -294,7 +295,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                 {
                     Log.LogError("Error attaching Repository", ex);
                     Log.LogFatal("Application terminated abnormally");
-                    throw new ExecException(EexecInitializeException.FAIL_ATTACHING_REP);
+                    throw new ExecException(ExecException.ErrorAttachingRepository);
                 }
             }
 
@@ -335,7 +336,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 			{
 				Log.LogError("Failed to map virtual drive");
                 Log.LogFatal("Application terminated abnormally");
-                throw new ExecException(EexecInitializeException.FAIL_MAP_VDRIVE);
+                throw new ExecException(ExecException.CouldNotConnectToVDrive);
             }
 		}
 
@@ -348,7 +349,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
               ApplicationDirector.AuthManager.OnUserReauthenticated += AuthManager_OnUserReauthenticated;
 			  DomainDirector.SyncDriveEngine.OnUsageChanged += new SyncDriveEngine.UsageChanged(OnUsageChanged);
 
-			  if (LoginStates.Cancelled == DomainDirector.NetworkAccessManager.Login(credentialsProvider, false))
+			  if (LoginStates.Authenticated != ApplicationDirector.AuthManager.UserLogin(credentialsProvider, false))
 				  return false;
 
 			Log.LogInformation("Connecting to Vault server");
@@ -358,6 +359,12 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 			DomainDirector.ProviderManager.UserAuth = ApplicationDirector.AuthManager.UserAuth;                  
                                                         
 			DBAccess db = new DBAccess(DomainDirector.ProviderManager.DBName);
+			if (!db.Create())
+			{
+				Log.LogError("Error opening persistence database");
+				Log.LogFatal("Application terminated abnormally");
+				throw new ExecException(ExecException.ErrorOpeningPersistenceDatabase);
+			}
                                                         
 			DomainDirector.MappedDriveManager.Activate(InfrastructureDirector.DiskManager.DriveFolderUnderAppData);
 			DomainDirector.ProviderManager.Activate
@@ -375,13 +382,6 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
 			db.OnRootStatus += new DBAccess.RootStatusHandler(DomainDirector.MappedDriveManager._db_OnRootStatus);
 			DomainDirector.BackupManager.OnWatcherRemoved += new BackupManager.WatcherRemoved(BackupManager_OnWatcherRemoved);
-
-			if (!DomainDirector.NetworkAccessManager.IsInitialized)
-			{
-				Log.LogError("Error opening persistence database");
-				Log.LogFatal("Application terminated abnormally");
-				throw new ExecException(EexecInitializeException.FAIL_PERSIST_DB);
-			}
 
 			// The call to get user profile populates localised messages
 			var vaultUser = ApplicationDirector.AuthManager.UserAuth;
@@ -466,15 +466,17 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
 		private static void AuthManager_OnUserLoggedOut()
         {
-			DomainDirector.SyncDriveEngine.StartProcessing();
-			DomainDirector.SyncDriveEngine.StartPollingTheVault();
+            // re-authentication required, our token has expired.
+            // On a worker thread (the engine's own threads call the vault) stopping would abort the thread doing the re-authentication.
+            if (System.Threading.Thread.CurrentThread.IsBackground) return;
+			DomainDirector.SyncDriveEngine.StopProcessing();
+			DomainDirector.SyncDriveEngine.StopPollingTheVault();
         }
 
         private static void AuthManager_OnUserReauthenticated()
         {
-            // re-authentication required, our token has expired
-			DomainDirector.SyncDriveEngine.StopProcessing();
-			DomainDirector.SyncDriveEngine.StopPollingTheVault();
+			DomainDirector.SyncDriveEngine.StartProcessing();
+			DomainDirector.SyncDriveEngine.StartPollingTheVault();
         }
 
         private static void OnUsageChanged(Usage usage)

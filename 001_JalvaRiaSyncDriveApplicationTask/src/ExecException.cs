@@ -16,12 +16,29 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         public const int CouldNotConnectToVDrive        = 8;
         public const int RebootToComplete               = 9;
 
+        /// <summary>
+        /// The names the UI layer uses for some of the ids above, each mapped onto its id.
+        /// </summary>
+        public enum ExecExceptionId
+        {
+            ERROR_NO_NETWORK         = ErrorNoNetworkConnection,
+            ERROR_CONFIGURATION      = ErrorLoadingConfiguration,
+            INSTALLATION_IN_PROGRESS = RebootToComplete
+        }
+
         public int Id { get; private set; }
         #endregion
 
         public ExecException(int id)
         {
             Id = id;
+        }
+
+        /// <summary>
+        /// Creates the exception from the UI layer's name for its id.
+        /// </summary>
+        public ExecException(ExecExceptionId id) : this((int)id)
+        {
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
+using System.ComponentModel.Composition.Primitives;
 using System.IO;
 using System.Reflection;
 
@@ -56,9 +57,9 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                     catalogs.Add(new DirectoryCatalog(strInstallPath + "ExtensionParts"));
 
                 // Compose all catalogs
-                CompositeCatalog catalog = new CompositeCatalog(catalogs.ToArray());
+                AggregateCatalog catalog = new AggregateCatalog(catalogs);
                 CompositionContainer container = new CompositionContainer(catalog);
-                container.ComposeParts(CompositionBatch);
+                container.Compose(CompositionBatch);
             }
         }
 

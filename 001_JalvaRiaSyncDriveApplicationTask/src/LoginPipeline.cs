@@ -19,7 +19,21 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         ServerError,
         ProxyAuthRequired,
         MismatchedLCIDs,
-        PartialContent
+        PartialContent,
+
+        // Names the login dialog and the credentials provider use, each mapped onto the state it stands for
+        Success = Authenticated,
+        LOGIN_SUCCEEDED = Authenticated,
+        Aborted = Cancelled,
+        LOGIN_CANCELLED = Cancelled,
+        LoginExit = Cancelled,
+        InvalidCredentials = BadCredentials,
+        AccountSuspended = Suspended,
+        RequestTimeout = ConnectionProblem,
+        ServiceUnAvailable = ServerError,
+        ProxyAuthFailure = ProxyAuthRequired,
+        LOGIN_DISPLAY_LOCALE_MISSING = MismatchedLCIDs,
+        Unknown = Unauthenticated
     };
 
 

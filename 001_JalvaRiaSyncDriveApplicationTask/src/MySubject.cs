@@ -54,9 +54,8 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         //Called by encapsulated object because they need to unsubscribe
         internal void Unsubscribe(MySubscription sub)
         {
-            if (!Deactivated) return;
-
-            subList.Remove(sub);
+            // Copy on write, so an OnNext running on another thread keeps walking the old list
+            subList = subList.FindAll(u => u != sub);
         }
     }
 }

@@ -79,7 +79,9 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                     if (InfrastructureDirector.PersistenceManager.Configuration != null)
                     {
                         int heartBeat = InfrastructureDirector.PersistenceManager.Configuration.GetModemPollPeriod();
-                        _theUSBModem = (USBModemHandler)tarray[0].InvokeMember("GetHandler", BindingFlags.CreateInstance, Type.DefaultBinder, "", new object[] { heartBeat });
+                        // GetHandler is a static factory method of one of the plug-in's types
+                        Type factory = Array.Find(tarray, t => t.GetMethod("GetHandler", BindingFlags.Public | BindingFlags.Static) != null);
+                        _theUSBModem = (USBModemHandler)factory.InvokeMember("GetHandler", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Static, Type.DefaultBinder, null, new object[] { heartBeat });
                         if (_theUSBModem != null)
                         {
                             _theUSBModem.registerEventHandlers(new USBModemHandler.Update(this.USBModemStateOnUpdate), new USBModemHandler.Error(this.USBModemStateOnError));
