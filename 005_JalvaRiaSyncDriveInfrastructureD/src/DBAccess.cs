@@ -251,7 +251,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 {
                     ConnectionString = "Data Source="
                                        + _pathToSQLDatabaseFile
-                                       + ";UseUTF16Encoding=True"
+                                       + (OSDetails.IsWindows ? ";UseUTF16Encoding=True" : "")
                 };
 
                 _connection.Open();
@@ -1636,7 +1636,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             lock (DBQueueProvider._bufferLock) { };
             Files.Clear();
             var command = new StringBuilder();
-            command.Append("SELECT * FROM ");
+            command.Append("SELECT rowid,* FROM ");
             command.Append("file");
             command.Append(" WHERE ");
             command.Append("operation");
@@ -1663,7 +1663,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         {
             lock (DBQueueProvider._bufferLock) { };
             var command = new StringBuilder();
-            command.Append("SELECT * FROM ");
+            command.Append("SELECT rowid,* FROM ");
             command.Append("file");
             command.Append(" WHERE ");
             command.Append("additional1");
@@ -2414,6 +2414,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             command.Append("operation");
             command.Append(",");
             command.Append("error");
+            command.Append(",additional1");
             command.Append(" FROM ");
             command.Append("folder");
             command.Append(" WHERE ");
@@ -2788,7 +2789,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             if (reader.HasRows)
             {
                 pendingFolder = true;
-                if (pendingFolder)
+                while (reader.Read())
                 {
                     var folder = new DBFolder(reader);
 
@@ -2817,7 +2818,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             var sql = newSQLiteCommand(command.ToString());
             sql.Prepare();
             SQLiteDataReader reader = sql.ExecuteReader();
-            if (reader.HasRows)
+            if (reader.Read())
             {
                 result = new DBFile(reader);
                 long p = result.ToLong("parent");
@@ -2854,7 +2855,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             var sql = newSQLiteCommand(command.ToString());
             sql.Prepare();
             SQLiteDataReader reader = sql.ExecuteReader();
-            if (reader.HasRows)
+            if (reader.Read())
             {
                 result = new SqlitePendingUpload(reader);
                 reader.Close();
@@ -2911,13 +2912,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             lock (DBQueueProvider._bufferLock) { };
             string result = null;
 
-            FileEntity file = GetNextFile(2, -1, 1);
+            FileEntity file = GetNextFile(2, 2, 1);
             if (file != null)
             {
                 var parent = GetFolderByRow((file.Parent as DBFolder).RowId);
                 if (parent != null)
                 {
-                    result = parent.LocalPath + @"\" + file.Local;
+                    result = Path.Combine(parent.LocalPath, file.Local);
                     if (!string.IsNullOrEmpty(result))
                     {
                         if (File.Exists(result))

@@ -114,9 +114,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
                 if (o is string)
                 {
-                    sql.Append("\"");
-                    sql.Append(((string)o).Replace("\"", "\"\""));
-                    sql.Append("\"");
+                    sql.Append("'");
+                    sql.Append(((string)o).Replace("'", "''"));
+                    sql.Append("'");
                 }
                 else if (o is long)
                     sql.Append((long)o);
@@ -167,9 +167,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 if (enumerator.Current.Value is string)
                 {
-                    sql.Append("\"");
-                    sql.Append(((string)enumerator.Current.Value).Replace("\"", "\"\""));
-                    sql.Append("\"");
+                    sql.Append("'");
+                    sql.Append(((string)enumerator.Current.Value).Replace("'", "''"));
+                    sql.Append("'");
                 }
                 else if (enumerator.Current.Value is long)
                     sql.Append((long)enumerator.Current.Value);
