@@ -57,7 +57,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             ": A non-zero operation detected without status set to pending");
                         dirInDb.Operation = 0;
                         dirInDb.Status = 3;
-                        _db.Update(dirInDb, "status", "operation");
+                        _db.Update(dirInDb, new[] { "status", "operation" });
                         Log.LogError(
                             "BackupDriveWalker : " + dirInDb.LocalPath +
                             ": Operation reset to 0 and status reset to synced");

@@ -123,6 +123,41 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             _backupEvent.Set();
         }
 
+        /// <summary>
+        /// True when the folder fits in the space left in the vault. Otherwise raises
+        /// BackupOfTooLargeFolderDisallowedFeatureEvent through the observer and returns false.
+        /// </summary>
+        public bool FitsInVault(string path)
+        {
+            if (DomainDirector.MinifilterCommsManager.Usage == null)
+            {
+                return true;
+            }
+            long free = DomainDirector.WatchedFoldersCollection.GetFreeCapacity();
+            long size = 0;
+            try
+            {
+                foreach (FileInfo file in new DirectoryInfo(path).EnumerateFiles("*", SearchOption.AllDirectories))
+                {
+                    size += file.Length;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.LogError("Cannot size the whole of " + path, ex);
+            }
+            if (size <= free)
+            {
+                return true;
+            }
+            Log.LogInformation("Backup of " + path + " disallowed: " + size + " bytes, " + free + " free");
+            if (Observer != null)
+            {
+                Observer.OnNext(new BackupOfTooLargeFolderDisallowedFeatureEvent(this, path, free, size));
+            }
+            return false;
+        }
+
         internal void ConsumeTodoAction(object args)
         {
             BackupHelper bh = new BackupHelper(_db, OnWatcherAdded, OnWatcherRemoved, OnWatcherListChanged);

@@ -1507,6 +1507,20 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
         }
 
+        /// <summary>
+        /// Moves the vault watermark back to <paramref name="since"/>, so that the next poll walks the
+        /// changes made since then; polls now when <paramref name="pollNow"/> is set.
+        /// </summary>
+        internal void PollTheVaultSince(DateTime since, bool pollNow)
+        {
+            StopPollingTheVault();
+            lastModified = since.ToUniversalTime();
+            if (pollNow)
+            {
+                StartPollingTheVault();
+            }
+        }
+
         private void TriggerVaultPoll(object sender, ElapsedEventArgs e)
         {
             StopPollingTheVault();
@@ -1599,7 +1613,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             catch (DVConnectionException dvc)
             {
                 Log.LogError("Sync failed, DV Connection Exception: ", dvc);
-                if (dvc.Code == DVConnectionException.ErrorCode.UNREACHABLE)
+                if (dvc.Code == DVConnectionException.ErrorCode.ServerUnreachable)
                 {
                     _connectionlost = true;
                     if (OnConnectionLost != null)

@@ -133,15 +133,15 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             if (_vDriveRepository == null)
             {
                 Log.LogDebug0("_vDriveRepository is null, creating...");
-        		_vDriveRepository = DomainDirector.ProviderManager.Vault.CreateRepository(lcid: DomainDirector.ProviderManager.UserAuth.lcid,
-        				name: DomainConstants.VDRIVE_REPO_NAME);
+        		_vDriveRepository = DomainDirector.ProviderManager.Vault.CreateRepository(DomainDirector.ProviderManager.UserAuth.lcid,
+        				DomainConstants.VDRIVE_REPO_NAME);
                 Log.LogDebug0("_vDriveRepository created, name :" + _vDriveRepository.name);
             }
             if (_backupRepository == null)
             {
                 Log.LogDebug0("_backupRepository is null, creating...");
-        		_backupRepository = DomainDirector.ProviderManager.Vault.CreateRepository(lcid: DomainDirector.ProviderManager.UserAuth.lcid,
-        				name: System.Environment.MachineName);
+        		_backupRepository = DomainDirector.ProviderManager.Vault.CreateRepository(DomainDirector.ProviderManager.UserAuth.lcid,
+        				System.Environment.MachineName);
                 Log.LogDebug0("_backupRepository created, name :" + _backupRepository.name);
             }
 		}
