@@ -359,12 +359,6 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 			DomainDirector.ProviderManager.UserAuth = ApplicationDirector.AuthManager.UserAuth;                  
                                                         
 			DBAccess db = new DBAccess(DomainDirector.ProviderManager.DBName);
-			if (!db.Create())
-			{
-				Log.LogError("Error opening persistence database");
-				Log.LogFatal("Application terminated abnormally");
-				throw new ExecException(ExecException.ErrorOpeningPersistenceDatabase);
-			}
                                                         
 			DomainDirector.MappedDriveManager.Activate(InfrastructureDirector.DiskManager.DriveFolderUnderAppData);
 			DomainDirector.ProviderManager.Activate
@@ -382,6 +376,13 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
 			db.OnRootStatus += new DBAccess.RootStatusHandler(DomainDirector.MappedDriveManager._db_OnRootStatus);
 			DomainDirector.BackupManager.OnWatcherRemoved += new BackupManager.WatcherRemoved(BackupManager_OnWatcherRemoved);
+
+			if (!DomainDirector.NetworkAccessManager.IsInitialized)
+			{
+				Log.LogError("Error opening persistence database");
+				Log.LogFatal("Application terminated abnormally");
+				throw new ExecException(ExecException.ErrorOpeningPersistenceDatabase);
+			}
 
 			// The call to get user profile populates localised messages
 			var vaultUser = ApplicationDirector.AuthManager.UserAuth;
