@@ -86,7 +86,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 
                     _factory = new WebChannelFactory<IAuth>(binding, _uri);
 
-                    _authChannel = _factory.CreateChannel();
+                    _authChannel = Type.GetType("Mono.Runtime") != null ? Stubs.WebChannel.MonoWebChannel.CreateChannel<IAuth>(binding, _uri) : _factory.CreateChannel();
 
                     if (_authChannel != null)
                     {

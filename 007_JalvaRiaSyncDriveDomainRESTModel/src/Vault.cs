@@ -136,7 +136,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 
                     _uri = new Uri(_configuration.GetVaultUri());
                     _factory = new WebChannelFactory<IVault>(_vaultBinding, _uri);
-                    _vaultChannel = _factory.CreateChannel();
+                    _vaultChannel = Type.GetType("Mono.Runtime") != null ? Stubs.WebChannel.MonoWebChannel.CreateChannel<IVault>(_vaultBinding, _uri) : _factory.CreateChannel();
                     if (_vaultChannel != null)
                     {
                         _baseUrl = _configuration.GetVaultUri();
@@ -737,9 +737,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
             {
                 string file = remoteFilename;
 
-                if (!localFilePath.EndsWith(@"\"))
+                if (!localFilePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
                 {
-                    localFilePath += @"\";
+                    localFilePath += Path.DirectorySeparatorChar;
                 }
                 string multipartBoundary = System.Guid.NewGuid().ToString();
                 string checkSum = this.CalculateChecksum(localFilePath + file);
@@ -805,9 +805,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
             Stream localstream = null;
             long totalUploaded = 0;
             string file = remoteFilename;
-            if (!localFilePath.EndsWith(@"\"))
+            if (!localFilePath.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                localFilePath += @"\";
+                localFilePath += Path.DirectorySeparatorChar;
             }
 
             try

@@ -52,7 +52,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
             //the username and password
             IOHelper.ConfigureProxy(ref binding);
             _uri = new Uri(server);
-            _sncconfigChannel = (new WebChannelFactory<ISNCConfigRequest>(binding, _uri)).CreateChannel();
+            _sncconfigChannel = Type.GetType("Mono.Runtime") != null ? Stubs.WebChannel.MonoWebChannel.CreateChannel<ISNCConfigRequest>(binding, _uri) : (new WebChannelFactory<ISNCConfigRequest>(binding, _uri)).CreateChannel();
         }
 
         private void SetSncRequestHeaders(WebOperationContext context)
@@ -60,7 +60,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
             //set headers in line with requirements to improve connection quality
             string OSIdentifier = "Windows/" + OSDetails.GetOSPlatformIdentifier();
 
-            string httpAgent = string.Format("{0}/{1} ({2}_{3}; Desktop) {4}", _client, (null == versionTest) ? Assembly.GetEntryAssembly().GetName().Version.ToString() : versionTest, _opco.ToLower(), _opco.ToUpper(), OSIdentifier);
+            string httpAgent = string.Format("{0}/{1} ({2}_{3}; Desktop) {4}", _client, (null == versionTest) ? (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version.ToString() : versionTest, _opco.ToLower(), _opco.ToUpper(), OSIdentifier);
             context.OutgoingRequest.UserAgent = httpAgent.ToString();
             context.OutgoingRequest.Headers.Add("X-Client-Platform", "DESKTOP");
             context.OutgoingRequest.Headers.Add("X-Client-Identifier", OSIdentifier);

@@ -33,7 +33,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
             {
                 //This runs as a thread procedure so that the main thread is not held up
                 //while the update details are being evaluated.
-                string oldVersion = (null == _applicationVersion) ? Assembly.GetEntryAssembly().GetName().Version.ToString() : _applicationVersion;
+                string oldVersion = (null == _applicationVersion) ? (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version.ToString() : _applicationVersion;
 
                 string newVersion = _data.Version;
 

@@ -48,7 +48,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
 
         public bool Load()
         {
-            string loc = (null == testlocation) ? Assembly.GetEntryAssembly().Location : testlocation;
+            string loc = (null == testlocation) ? (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location : testlocation;
             _appLocation = Path.GetDirectoryName(loc);
 
             string configName = Path.Combine(_appLocation, "config.sideload");

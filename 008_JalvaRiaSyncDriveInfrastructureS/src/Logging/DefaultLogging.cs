@@ -384,6 +384,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
                     _pipeLogger.Dispose();
                 if (_timer != null)
                     _timer.Dispose();
+                if (_Stream != null)
+                    _Stream.Close();
                 if (_periodicFlushThread != null)
                 {
                     // per se do nothing 
