@@ -93,7 +93,7 @@ namespace UX.InteractionModel.Desktop
                 item.Dock = DockStyle.Top;
             }
             item.Status = file.Status;
-            if (item.Status == FileEntity.Statuses.Transfer)
+            if (item.Status == DBConstants.SQLDB_STATUS_PROGRESS)
             {
                 // Update the progress
                 int progress = item.progressBar1.Value = CalculatePercentage(file.Progress, file.Length);

@@ -18,6 +18,7 @@ using SyncDrive;
 
 namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop 
 {
+    using Application = System.Windows.Forms.Application;
     // This is a class to implement creation of hidden context
     // for the application
 
@@ -532,7 +533,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
             // This new object needs to be created before the ProviderManager is initiated so that
             // it's CallBackRealm delegate is set before we log in for the first time.
-            CredentialsProvider provider = new UICredentialsProvider();
+            ICredentialsProvider provider = new UICredentialsProvider();
 
             // Login/Autologin
             if (!Exec.Activate((ICredentialsProvider)provider))
