@@ -4,6 +4,8 @@ using System.Threading;
 using JalvaRia.Common;
 using System.IO;
 using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
 
 namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
 {
@@ -65,12 +67,34 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
         private Mutex _appRunningMutex = null;
 
         /// <summary>
+        /// Loopback port held by the running instance where named mutexes are per process (Mono)
+        /// </summary>
+        private const int AppRunningPort = 47631;
+
+        private TcpListener _appRunningPort = null;
+
+        /// <summary>
         /// Method to check whether the Sync Drive application is running already
         /// </summary>
         /// <returns>if app is already running</returns>
         public bool ProcessAlreadyRunning()
         {
             bool mutexCreated = false;
+
+            if (!OSDetails.IsWindows)
+            {
+                // Named mutexes and process names do not reach across processes under Mono: a loopback port held
+                // for the life of the process stands in for the mutex, and only a live process can hold it.
+                try
+                {
+                    _appRunningPort = new TcpListener(IPAddress.Loopback, AppRunningPort);
+                    _appRunningPort.Start();
+                }
+                catch (SocketException)
+                {
+                    return true;
+                }
+            }
 
             // first check if the mutex exists
             _appRunningMutex = new Mutex(true, "Jalvaria.SyncDrive.AppRunningMutex", out mutexCreated);
