@@ -130,6 +130,8 @@ namespace StatusWindow
 
         private static Icon GetIcon(string fileName, uint flags)
         {
+            // Off Windows there is no shell to ask; the framework gives the file's associated icon.
+            if (!JalvaRia.Common.OSDetails.IsWindows) return Icon.ExtractAssociatedIcon(fileName);
             SHFILEINFO shfi = new SHFILEINFO();
             // The shell returns an icon handle owned by the caller. The icon is therefore cloned
             // into a managed copy before DestroyIcon frees the handle, and the clone stays usable

@@ -187,7 +187,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 // in place.
                 status.Text = "";
             }
-            else if (LoginResult == LoginStates.Authenticated)
+            else if (LoginResult == LoginStates.MismatchedLCIDs)
             {
                 // Try to proceed with login
                 _username = username.Text;

@@ -534,6 +534,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             // This new object needs to be created before the ProviderManager is initiated so that
             // it's CallBackRealm delegate is set before we log in for the first time.
             ICredentialsProvider provider = new UICredentialsProvider();
+            ApplicationDirector.AuthManager.OnUserCancelledReauthentication += AuthManager_OnUserCancelledReauthentication;
 
             // Login/Autologin
             if (!Exec.Activate((ICredentialsProvider)provider))
