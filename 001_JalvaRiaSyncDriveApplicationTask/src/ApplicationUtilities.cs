@@ -56,16 +56,18 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                     RegistryProvider _rh = new RegistryProvider();
 
                     string drive = _rh.AssignedVDrive;
+                    // Off Windows no drive letter is mapped: the drive folder itself is the sync root
+                    string root = OSDetails.IsWindows ? drive + ":\\" : ApplicationDirector.PathManager.GetDrivePath() + Path.DirectorySeparatorChar;
 
-                    if (drive != "-")
+                    if (drive != "-" || !OSDetails.IsWindows)
                     {
-                        DirectoryInfo di = new DirectoryInfo(drive + ":\\");
+                        DirectoryInfo di = new DirectoryInfo(root);
 
                         if (di.Exists)
                         {
                             try
                             {
-                                CopyFiles(drive + ":\\", Args);
+                                CopyFiles(root, Args);
                             }
                             catch (Exception)
                             {
@@ -86,6 +88,21 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
         private static void CopyFiles(string syncDrive, string[] Args)
         {
+            if (!OSDetails.IsWindows)
+            {
+                // No shell copy off Windows: files, and folders with their files, are copied here; switches are no paths
+                foreach (string path in Args.Select(a => a.TrimEnd(Path.DirectorySeparatorChar)))
+                {
+                    string[] files = Directory.Exists(path) ? Directory.GetFiles(path, "*", SearchOption.AllDirectories) : File.Exists(path) ? new[] { path } : new string[0];
+                    foreach (string file in files)
+                    {
+                        string target = syncDrive + new FileInfo(path).Name + file.Substring(path.Length);
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        File.Copy(file, target, true);
+                    }
+                }
+                return;
+            }
             if (Args.Length > 0)
             {
                 StringBuilder from1 = new StringBuilder();
@@ -167,7 +184,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         public static string AssemblyPublisherRoot()
         {
             string publisherRoot = "";
-            object[] attributes = Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyPublisherRootAttribute), false);
+            object[] attributes = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetCustomAttributes(typeof(AssemblyPublisherRootAttribute), false);
             if (attributes.Length == 1 && attributes[0] is AssemblyPublisherRootAttribute)
             {
                 AssemblyPublisherRootAttribute publisherRootAttribute = (AssemblyPublisherRootAttribute)attributes[0];

@@ -130,10 +130,10 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         {
             sw.WriteLine("===================================================================");
             sw.WriteLine("SUMMARY");
-            object[] productAttributes = Assembly.GetEntryAssembly().GetCustomAttributes(typeof(AssemblyProductAttribute), false);
+            object[] productAttributes = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetCustomAttributes(typeof(AssemblyProductAttribute), false);
             sw.WriteLine("Product Name:              " + (productAttributes.Length == 0 ? "" : ((AssemblyProductAttribute)productAttributes[0]).Product));
-            sw.WriteLine("Product Version:           " + Assembly.GetEntryAssembly().GetName().Version.ToString());
-            sw.WriteLine("Assembly Name:             " + Assembly.GetEntryAssembly().GetName());
+            sw.WriteLine("Product Version:           " + (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version.ToString());
+            sw.WriteLine("Assembly Name:             " + (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName());
             sw.WriteLine("Date & Time Now:           " + DateTime.Now.ToShortDateString() + " - " + DateTime.Now.ToShortTimeString());
             sw.WriteLine("Thread Name:               " + (Thread.CurrentThread.Name != null ? Thread.CurrentThread.Name : "<null>"));
             sw.WriteLine("===================================================================");

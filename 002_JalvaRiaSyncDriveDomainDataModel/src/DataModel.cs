@@ -352,10 +352,25 @@ namespace JalvaRia.SyncDrive.Domain.DataModel
     #region Utilities
     public class DataModelUtilities
     {
+        /// <summary>
+        /// Root of the sync folder where no drive letter is mapped to it (off Windows: the drive folder
+        /// itself, without a trailing separator); null where the "X:\" drive convention applies.
+        /// </summary>
+        public static string SyncRoot { get; set; }
+
         public static string FormatSize(long size)
         {
             string sizeString = "";
             StringBuilder buffer = new StringBuilder(50);
+            if (!OSDetails.IsWindows)
+            {
+                // No Shlwapi here: the same "1.5 MB" style, in managed code.
+                string[] units = { "bytes", "KB", "MB", "GB", "TB", "PB" };
+                double value = size;
+                int unit = 0;
+                for (; value >= 1024 && unit < units.Length - 1; unit++) value /= 1024;
+                return unit == 0 ? size + " bytes" : value.ToString("0.##") + " " + units[unit];
+            }
 
             if (StrFormatByteSize(size, buffer, 50) > 0)
             {
@@ -377,6 +392,12 @@ namespace JalvaRia.SyncDrive.Domain.DataModel
 
         public static string GenerateRemotePathOptionallyWithRoot(string localPath, bool withRoot)
         {
+            char sep = Path.DirectorySeparatorChar;
+            if (!withRoot && SyncRoot != null && (localPath + sep).StartsWith(SyncRoot + sep))
+            {
+                // Under a sync root that is a folder: the root maps to "/", as "X:\" does.
+                return "/" + localPath.Substring(SyncRoot.Length).TrimStart(sep).Replace(sep, '/');
+            }
             if (localPath.Length < 3)
                 throw new ArgumentException("localPath");
 

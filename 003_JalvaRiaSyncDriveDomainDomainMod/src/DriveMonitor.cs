@@ -229,7 +229,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         private bool IsChangeForThisFolder(string fullPath)
         {
             bool bRet = false;
-            if (fullPath.StartsWith(Path))
+            if (fullPath == Path || fullPath.StartsWith(Path.TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar))
                 bRet = true;
 
             return bRet;
@@ -311,6 +311,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             case (int)FolderOrigin.Local:
                                 if (_db.AddFolderLocal(eventArgs.FullPath) != null)
                                     result = true;
+                                // Files written into a new folder before its watch is set (inotify) raise no event: walk it.
+                                new SyncDriveWalker(eventArgs.FullPath, int.MaxValue, null, _db).Go();
                                 break;
                             case (int)FolderOrigin.Backup:
                                 if (_db.AddFolderForBackup(eventArgs.FullPath) != null)
@@ -403,10 +405,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 string remotedest = folder.RemotePath.Replace(oldParentPath, newParentPath);
 
-                var sb_newlocaldrivename = new StringBuilder();
-                sb_newlocaldrivename.Append(DomainDirector.MappedDriveManager.DriveLetter);
-                sb_newlocaldrivename.Append(":");
-                sb_newlocaldrivename.Append(remotedest.Replace("/", "\\"));
+                var sb_newlocaldrivename = new StringBuilder(System.IO.Path.Combine(DomainDirector.MappedDriveManager.SyncRoot,
+                    remotedest.TrimStart('/').Replace('/', System.IO.Path.DirectorySeparatorChar)));
 
                 // need to send an APPLY
                 _db.ChangeLocalAndRemoteFolder(folder, sb_newlocaldrivename.ToString(), _folder.DBOrigin);

@@ -26,7 +26,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             _osInfoEx = new Imports.OSVERSIONINFOEX();
             _osInfoEx.dwOSVersionInfoSize = Marshal.SizeOf(typeof(Imports.OSVERSIONINFOEX));
 
-            Imports.GetVersionEx(ref _osInfoEx);
+            if (!Imports.GetVersionEx(ref _osInfoEx))
+            {
+                _osInfoEx.dwMajorVersion = 6; // off Windows: as on Vista and later, not the XP modem rule
+            }
         }
 
         public bool CheckAdapterStatus()

@@ -341,7 +341,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     file.Status = Converters.SQLDB_STATUS_PROGRESS;
                     _db.Update(file, new string[] { SQLDBEntityFactory.ENTITY_FILE_STATUS });
-                    UpdateFileExplorer(file.Parent.LocalPath + "\\" + file.Local);
+                    UpdateFileExplorer(Path.Combine(file.Parent.LocalPath, file.Local));
                     Log.LogInformation("Renaming " + file.Parent.RemotePath + "/" + file.Additional1 + " to " + file.Remote);
                     renameResp = _vault.RenameFile(_auth.lcid, _workingRepository.name, file.Parent.RemotePath, file.Additional1, file.Remote);
                     file.Status = Converters.SQLDB_STATUS_SYNCED;
@@ -353,10 +353,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     Log.LogError("Failed to rename " + file.Parent.RemotePath + "/" + file.Additional1 + " to " + file.Remote, e);
                     file.Status = 4;
                     _db.Update(file, new string[] { SQLDBEntityFactory.ENTITY_FILE_STATUS });
-                    UpdateFileExplorer(file.Parent.LocalPath + "\\" + file.Local);
+                    UpdateFileExplorer(Path.Combine(file.Parent.LocalPath, file.Local));
                 }
                 _db.Update(file, new string[] { SQLDBEntityFactory.ENTITY_FILE_STATUS, SQLDBEntityFactory.ENTITY_FILE_REMOTEUPDATE });
-                string file_fullname = file.Parent.LocalPath + "\\" + file.Local;
+                string file_fullname = Path.Combine(file.Parent.LocalPath, file.Local);
                 Log.LogDebug0("Rename(DBFile): About to call UpdateFileExplorer(" + file_fullname + ")");
                 UpdateFileExplorer(file_fullname);
             }
@@ -509,7 +509,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             FileEntity file = _db.GetNextFile(Converters.SQLITEDB_FALSE, Converters.SQLDB_STATUS_UPLOAD, _origin);
             while (file != null && !IsExiting && !DomainDirector.MinifilterCommsManager.IsVaultStorageLimitReached)
             {
-                string filename = file.Parent.LocalPath + "\\" + file.Local;
+                string filename = Path.Combine(file.Parent.LocalPath, file.Local);
                 if (new FileInfo(filename).Exists)
                 {
                     Upload(file);
@@ -619,7 +619,16 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     {
                         foreach (PendingUploadEntity dbPendingUpload in dbPendingUploads)
                         {
-                            CheckAssembledFile(dbPendingUpload);
+                            if (CheckAssembledFile(dbPendingUpload))
+                            {
+                                // the job failed: forget it and upload the file again
+                                _db.RemoveJob(dbPendingUpload.Parent);
+                                FileEntity failed = _db.GetFile(dbPendingUpload.Parent);
+                                if (failed != null)
+                                {
+                                    _db.UpdateStatus(failed, Converters.SQLDB_STATUS_UPLOAD);
+                                }
+                            }
                         }
                     }
                 }
@@ -668,7 +677,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                                 dbParent.Status = (long)Converters.SQLDB_STATUS_SYNCED;
                                 dbParent.Operation = (long)Converters.SQLDB_OPERATION_NONE;
                                 _db.Update(dbParent, new string[] { SQLDBEntityFactory.ENTITY_FILE_OPERATION, SQLDBEntityFactory.ENTITY_FILE_STATUS, SQLDBEntityFactory.ENTITY_FILE_HASH, SQLDBEntityFactory.ENTITY_FILE_REMOTEUPDATE });
-                                UpdateFileExplorer(dbParent.Parent.LocalPath + "\\" + dbParent.Local);
+                                UpdateFileExplorer(Path.Combine(dbParent.Parent.LocalPath, dbParent.Local));
                             }
                         }
                         else if (job.status == "error" || job.status == "cancelled")
@@ -717,7 +726,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     return;
                 }
 
-                filename = file.Parent.LocalPath + (file.Parent.LocalPath.EndsWith("\\") ? "" : "\\") + file.Local;
+                filename = Path.Combine(file.Parent.LocalPath, file.Local);
 
                 _db.UpdateStatus(file, Converters.SQLDB_STATUS_PROGRESS);
                 UpdateFileExplorer(filename);
@@ -778,7 +787,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     }
                     long deltaOfFilesOnDiskFromTheVault = 0;
                     DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(file.Local, GetDelta(file, ref deltaOfFilesOnDiskFromTheVault)? -deltaOfFilesOnDiskFromTheVault: -file.Length);
-                    _db.UpdateStatus(file, Converters.SQLDB_STATUS_SYNCED);
+                    if (file.Status != Converters.SQLDB_STATUS_ASSEMBLE)
+                    {
+                        _db.UpdateStatus(file, Converters.SQLDB_STATUS_SYNCED);
+                    }
                     if (filename != null)
                     {
                         UpdateFileExplorer(filename);
@@ -839,12 +851,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     }
 
                     VaultFile rv = _vault.GetFileMetadata(_auth.lcid, _workingRepository.name, file.Parent.RemotePath, file.Remote, false);
-                    string path = file.Parent.LocalPath;
-                    if (!path.EndsWith("\\"))
-                    {
-                        path += "\\";
-                    }
-                    path += file.Local;
+                    string path = Path.Combine(file.Parent.LocalPath, file.Local);
                     return rv.checksum != _vault.CalculateChecksum(path);
                 }
                 catch (Exception)
@@ -940,7 +947,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         private void DeleteLocal(FileEntity file)
         {
-            string fullname = file.Parent.LocalPath + "\\" + file.Local;
+            string fullname = Path.Combine(file.Parent.LocalPath, file.Local);
             FileInfo f = new FileInfo(fullname);
             if (f.Exists)
             {
@@ -958,31 +965,21 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             string vaultFullPath = null;
             
-            string fullname = file.Parent.LocalPath + "\\" + file.Local;
+            string fullname = Path.Combine(file.Parent.LocalPath, file.Local);
             Log.LogDebug2("Deleting remote: " + fullname);
             
             _db.UpdateStatus(file, Converters.SQLDB_STATUS_PROGRESS);
             UpdateFileExplorer(fullname);
             try
             {
-                vaultFullPath = file.Parent.LocalPath;
-
-                int sep = vaultFullPath.IndexOf(':');
-                if (sep > 0)
-                {
-                    vaultFullPath = vaultFullPath.Substring(sep + 1) + "/";
-                }
-
-                vaultFullPath = vaultFullPath.Replace("\\", "/");                
+                vaultFullPath = file.Parent.RemotePath;
                 Log.LogDebug2("Calling vault.DeleteFile (" + _auth.lcid + ", " + _workingRepository.name + ", " + vaultFullPath + ", " + file.Remote + ", true)");
 
                 bool hard = file.Additional1.Contains(Converters.DB_ADDITIONAL_HARD);
                 _vault.DeleteFile(_auth.lcid, _workingRepository.name, vaultFullPath, file.Remote, hard);
                 Log.LogInformation("Deleted " + fullname);
 
-                string fullpathToCompare = file.Parent.LocalPath.EndsWith("\\") ? 
-                    file.Parent.LocalPath + file.Local :
-                    file.Parent.LocalPath + "\\" + file.Local;
+                string fullpathToCompare = fullname;
                 FileEntity temp = _db.FindTempFile(fullpathToCompare);
                 if (temp == null)
                 {
@@ -1059,7 +1056,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             string localFilePath = null;
             try
             {
-                PathResolver resolver = new PathResolver(_db, DomainDirector.MappedDriveManager.DriveLetter + ":");
+                PathResolver resolver = new PathResolver(_db, DomainDirector.MappedDriveManager.SyncRoot);
                 resolver.ResolveRemoteToLocal(file.Parent.RemotePath, file.Remote, out localFilePath, Converters.SQLDB_ORIGIN_SYNC);
                 string str = file.Parent.RemotePath + (file.Parent.RemotePath.Length > 1 ? "/" : "") + file.Remote;
                 Log.LogInformation("Downloading: " + str + " to " + localFilePath);
@@ -1093,7 +1090,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     Log.LogError("Download( " + str + " ) called while there is an existing SQLDB_STATUS_PROGRESS file");
                 }
 
-                Stream source = _vault.DownloadFile(_auth.lcid, _workingRepository.name, file.Parent.RemotePath, file.Remote, "", false);
+                Stream source = _vault.DownloadFile(_auth.lcid, SyncRespository.name, file.Parent.RemotePath, file.Remote, "", false);
 
                 file.Status = Converters.SQLDB_STATUS_PROGRESS;
                 file.Local = pathinf.Name;
@@ -1117,7 +1114,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 }
                 _db.UpdateFileProgress(file, totalBytesRead, file.Length);
                 CloseDownloadFileStream();
-                if (bytesRead != 0 && !IsExiting) // given that IsExiting marks the end of the program execution, it may or may not gets written into the stream
+                if (bytesRead != 0) // given that IsExiting marks the end of the program execution, it may or may not gets written into the stream
                 {
                     OnDownloadError(file, localFilePath, null);
                 }
@@ -1212,7 +1209,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         internal void DeleteLocalFile(FileEntity file)
         {
             Log.LogInformation("Deleting file: " + file.Local);
-            string localfilename = file.Parent.LocalPath + "\\" + file.Local;
+            string localfilename = Path.Combine(file.Parent.LocalPath, file.Local);
             FileInfo f = new FileInfo(localfilename);
             if (!f.Exists)
             {
@@ -1309,7 +1306,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     while (file != null && cnt < Converters.SQLDB_PROGRESS_LIMIT)
                     {
                         cnt++;
-                        string localfilename = file.Parent.LocalPath + "\\" + file.Local;
+                        string localfilename = Path.Combine(file.Parent.LocalPath, file.Local);
                         if (file.Operation == Converters.SQLDB_OPERATION_DOWNLOAD)
                         {
                             try
@@ -1582,7 +1579,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                                           this.SyncRespository.name,
                                           _auth.lcid,
                                           _registryHandler.LastVaultModified.ToUniversalTime(),
-                                          DomainDirector.MappedDriveManager.DriveLetter + ":");
+                                          DomainDirector.MappedDriveManager.SyncRoot);
                 _delta.LastModified = lastModified;
 
                 do

@@ -171,7 +171,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                     foreach(string s in cloudFolders.Keys)
                     {
-                        if ((SyncStatus.inProgress != cloudFolders[s].Status) && (SyncStatus.added != cloudFolders[s].Status))
+                        // A folder uploaded after the repository snapshot is missing from this listing, not deleted.
+                        if ((SyncStatus.inProgress != cloudFolders[s].Status) && (SyncStatus.added != cloudFolders[s].Status)
+                            && cloudFolders[s].RemoteUpdate <= _currentRepo.lastModified.ToUniversalTime())
                         {
                             _db.MarkFolderForDeleteFromRemotePath(s, SyncDirection.Down);
                         }

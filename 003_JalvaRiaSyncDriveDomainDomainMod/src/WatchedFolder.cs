@@ -175,7 +175,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     {
 						if(folder.DBOrigin == 1)
 						{
-							folder.Path = DomainDirector.MappedDriveManager.DriveLetter + ":\\";
+							folder.Path = DomainDirector.MappedDriveManager.SyncRoot;
 						}
                         if (!exceptSync || exceptSync && folder.DBOrigin == 2)
                         {
@@ -280,7 +280,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             lock (_folderListLockObj)
             {
-                ConsumeWatcher(watcher, true);
+                // At start-up (no sync folder nor repositories yet) the watchers are consumed from the DB later.
+                if (_folderList.Count > 0)
+                {
+                    ConsumeWatcher(watcher, true);
+                }
             }
         }
 
@@ -351,7 +355,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 _folderList.Add(new WatchedFolder(DomainDirector.MappedDriveManager.DriveFolderUnderAppData,
                     1,
                     DomainDirector.ProviderManager.DB, DomainDirector.ProviderManager.RegistryHandler, DomainDirector.ProviderManager.Vault, this._vDriveRepository, DomainDirector.ProviderManager.Queue));
-				_folderList[SYNC_FOLDER].Path = DomainDirector.MappedDriveManager.DriveLetter + ":\\";
+				_folderList[SYNC_FOLDER].Path = DomainDirector.MappedDriveManager.SyncRoot;
             }
         }
 
@@ -372,6 +376,15 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         public char DriveLetter { get; set; }
 
         public string DriveFolderUnderAppData { get; set; }
+
+        /// <summary>
+        /// Root of the sync folder: the mapped drive ("X:\"), or where no drive letter is mapped
+        /// (off Windows) the drive folder itself.
+        /// </summary>
+        public string SyncRoot
+        {
+            get { return DataModelUtilities.SyncRoot ?? DriveLetter + ":\\"; }
+        }
 
         public delegate void RootStatusHandler(Int64 status);
 
@@ -551,6 +564,14 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 return false;
             }
             bool ddded;
+            if (!OSDetails.IsWindows)
+            {
+                // No drive letters here: the drive folder itself is the sync root.
+                DriveFolderUnderAppData = Directory.CreateDirectory(driveFolderUnderAppData).FullName.TrimEnd(Path.DirectorySeparatorChar);
+                DataModelUtilities.SyncRoot = DriveFolderUnderAppData;
+                _db_OnRootStatus(RootStatus);
+                return true;
+            }
 
             Log.LogInformation("Requested map to drive " + initialDrive);
             for (char targetDrive = initialDrive; targetDrive != 'G'; targetDrive--)
@@ -674,7 +695,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 if (DomainDirector.ProviderManager.DB != null)
                 {
-                    return DomainDirector.ProviderManager.DB.GetRootStatus(DomainDirector.MappedDriveManager.DriveLetter + ":\\");
+                    return DomainDirector.ProviderManager.DB.GetRootStatus(SyncRoot);
                 }
                 return 0;
             }
@@ -720,7 +741,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 FolderEntity rootFolder = DomainDirector.ProviderManager.DB.GetFolderByRemotePath("/", 1);
                 if (rootFolder != null)
                 {
-                    if (!rootFolder.LocalPath.StartsWith(DriveLetter.ToString()))
+                    if (!rootFolder.LocalPath.StartsWith(SyncRoot))
                     {
 						UpdateFolderForCurrentDriveLetter(rootFolder);
                     }

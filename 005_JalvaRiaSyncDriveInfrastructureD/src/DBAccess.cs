@@ -1840,7 +1840,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     while (d != null)
                     {
                         runner.Insert(0, d);
-                        d = d.Parent;
+                        d = d.FullName == DataModelUtilities.SyncRoot ? null : d.Parent;
                     }
 
                     long parentId = 0;
@@ -1854,7 +1854,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                             parent.Origin = 1;
 
                             parent.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(parent.LocalPath, false);
-                            if (parent.LocalPath.Length == 3)
+                            if (parent.LocalPath.Length == 3 || parent.LocalPath == DataModelUtilities.SyncRoot)
                                 parent.Status = 3;
                             else
                             {

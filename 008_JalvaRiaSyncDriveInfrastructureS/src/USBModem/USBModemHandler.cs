@@ -147,7 +147,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem
         /// <returns>the application Path</returns>
         public static string ApplicationPath()
         {
-            return Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+            return Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location);
         }
 
         /// <summary>
