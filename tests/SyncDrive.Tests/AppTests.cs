@@ -1,0 +1,274 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using JalvaRia.Common;
+using JalvaRia.SyncDrive.Application.TaskModel;
+using JalvaRia.SyncDrive.Domain.DomainModel;
+using JalvaRia.SyncDrive.Domain.RESTModel;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
+using Microsoft.Win32;
+using Xunit;
+
+namespace SyncDrive.Tests
+{
+    /// <summary>
+    /// The application task layer: <see cref="Exec"/> from start to shutdown (<see cref="ExecRun"/>) and the command line.
+    /// </summary>
+    [Collection(ServerFixture.Collection)]
+    public class AppTests
+    {
+        #region Tests
+
+        [Fact]
+        public void ExecStartsLogsInSyncsAFileReportsACrashAndOffersAnUpdate()
+        {
+            // Exec's directors are static singletons, which other tests use too: Exec runs in a domain of its own
+            AppDomain domain = AppDomain.CreateDomain("Exec", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                ExecRun run = (ExecRun)domain.CreateInstanceAndUnwrap(typeof(ExecRun).Assembly.FullName, typeof(ExecRun).FullName);
+                Assert.Null(run.Run());
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        [Fact]
+        public void TheCommandLineSetsDevelopmentModeAndTheOperatorAndPassesOverFilePaths()
+        {
+            CommandLineManager manager = new CommandLineManager();
+            manager.ParseCommandLine(new[] { "/tmp/a.txt", "/development", "/opco", "IT", "/tmp/b.txt" });
+            Assert.True(manager.DevelopmentMode);
+            Assert.Equal("it", manager.OpCo);
+            Assert.Null(manager.Config);
+
+            manager = new CommandLineManager();
+            manager.ParseCommandLine(new[] { "/tmp/a.txt" });
+            Assert.False(manager.DevelopmentMode);
+            Assert.Null(manager.OpCo);
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// <see cref="Exec"/> started, logged in and syncing against a replacement server of its own, as Program does it, in
+    /// the domain this is created in: the command line, the login dialog's answers, a file synced, the update offer and
+    /// the crash report. The local data folder is a temporary XDG_DATA_HOME, Mono's user registry a temporary folder.
+    /// </summary>
+    public sealed class ExecRun : MarshalByRefObject
+    {
+        #region Methods
+
+        /// <summary>
+        /// Runs the steps; returns null, or what failed.
+        /// </summary>
+        public string Run()
+        {
+            try
+            {
+                Steps();
+                return null;
+            }
+            catch (Exception e)
+            {
+                return e.ToString();
+            }
+        }
+
+        private static void Steps()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "SyncDrive.Tests-app-" + Guid.NewGuid().ToString("N"));
+            string dropped = Path.Combine(data, "hello.txt");
+            string folder = Path.Combine(data, "album");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(dropped, "hello");
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
+            string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            UseUserRegistryStore(Path.Combine(data, "registry"));
+            Observer observer = new Observer();
+            bool active = false;
+            using (ServerFixture server = ServerFixture.Start("--opco", "it"))
+            {
+                try
+                {
+                    System.Version current = typeof(Exec).Assembly.GetName().Version;
+                    string offered = new System.Version(current.Major + 1, 0, 0, 0).ToString();
+                    server.WriteUpdate(offered, 0);
+                    RegistryProvider.SyncDriveRootKey = PathManager.GetRegistryPath();
+                    server.UseAsConfigHost();
+                    Exec.Subscribe(observer);
+
+                    // Start: the command line parsed, the operator's configuration fetched, the sync folder made
+                    string[] args = { "/development", "/opco", "IT", dropped, folder };
+                    Assert.False(Exec.Initialize(args, new DefaultLogging(PathManager.GetLogPath()), "SyncDrive", current.ToString()));
+                    Assert.True(ApplicationDirector.CommandLineManager.DevelopmentMode);
+                    Assert.Equal("it", ApplicationDirector.CommandLineManager.OpCo);
+                    Assert.Equal(server.BaseUri + "auth/", InfrastructureDirector.PersistenceManager.Configuration.GetAuthUri());
+                    Assert.Same(args, ApplicationDirector.CommandLineManager.Args);
+                    string drive = InfrastructureDirector.DiskManager.DriveFolderUnderAppData;
+                    Assert.True(Directory.Exists(drive));
+
+                    // Log in: a wrong password first (the dialog stays), then the right one
+                    Exec.LockEventStream();
+                    DialogCredentials dialog = new DialogCredentials(server.User, "wrong", server.Password);
+                    Assert.True(active = Exec.Activate(dialog));
+                    Assert.Equal(new[] { LoginStates.BadCredentials, LoginStates.Authenticated }, dialog.Results.ToArray());
+                    Assert.True(ApplicationDirector.LoginStatusManager.IsloggedIn());
+                    Assert.Contains("V-Drive", Exec.Repositories.repositories.Select(r => r.name));
+                    Assert.True(DomainDirector.SyncDriveEngine.Activated);
+
+                    // Sync up: the paths given on the command line are copied into the sync folder and reach the vault
+                    Assert.Equal("hello", File.ReadAllText(Path.Combine(drive, "hello.txt")));
+                    Assert.Equal("a", File.ReadAllText(Path.Combine(drive, "album", "a.txt")));
+                    IVaultProvider vault = DomainDirector.ProviderManager.Vault;
+                    string lcid = ApplicationDirector.AuthManager.UserAuth.lcid;
+                    Assert.True(WaitFor(() => vault.GetFolder(lcid, "V-Drive", "/", null, null).files?.Any(f => f.name == "hello.txt") == true, 60));
+
+                    // Application update: the offered version raises the update event
+                    ApplicationDirector.AppUpdateManager.PerformInitialUpdate();
+                    Assert.True(WaitFor(() => observer.Find<ApplicationUpdateManager.NewUpdateAvailableEvent>() != null, 30));
+                    Assert.Equal(offered, observer.Find<ApplicationUpdateManager.NewUpdateAvailableEvent>().UpdateData.Version);
+                    Assert.Equal(UpdateType.Voluntary, ApplicationDirector.AppUpdateManager.Type);
+
+                    // Crash report: the exception and every layer's status
+                    ApplicationDirector.CrashReportManager.CreateCrashReport(Thrown());
+                    string report = File.ReadAllText(PathManager.GetCrashReportPath());
+                    Assert.Contains("InvalidOperationException: crash test", report);
+                    foreach (string layer in new[] { "ApplicationDirector", "DomainDirector", "InfrastructureDirector" })
+                    {
+                        Assert.Contains("[" + layer + "/", report);
+                    }
+                    Assert.Contains("DevelopmentMode = True", report);
+                    Assert.Contains("IsConnected = TRUE", report);
+                }
+                finally
+                {
+                    if (active)
+                    {
+                        Exec.Shutdown();
+                    }
+                    Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+                }
+            }
+            Directory.Delete(data, true);
+        }
+
+        #endregion
+
+        #region Helpers
+
+        private static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            for (int i = 0; i < seconds * 4; i++)
+            {
+                if (condition())
+                {
+                    return true;
+                }
+                Thread.Sleep(250);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Points Mono's HKEY_CURRENT_USER store of this domain at <paramref name="folder"/>. Exec selects the program's
+        /// own registry key, whose user part holds the stored login and settings of whoever runs the program here; Mono
+        /// keeps the home folder for the process's life, so HOME cannot be changed instead.
+        /// </summary>
+        private static void UseUserRegistryStore(string folder)
+        {
+            typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler").GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
+        }
+
+        private static Exception Thrown()
+        {
+            try
+            {
+                throw new InvalidOperationException("crash test");
+            }
+            catch (InvalidOperationException e)
+            {
+                return e;
+            }
+        }
+
+        /// <summary>
+        /// Answers as the login dialog would: each password is typed in turn and tried with
+        /// <see cref="AuthManager.Authenticate"/>; the dialog closes on success and is cancelled when none is left.
+        /// </summary>
+        private sealed class DialogCredentials : ICredentialsProvider
+        {
+            private readonly string _user;
+            private readonly Queue<string> _passwords;
+
+            public DialogCredentials(string user, params string[] passwords)
+            {
+                _user = user;
+                _passwords = new Queue<string>(passwords);
+                Results = new List<LoginStates>();
+            }
+
+            public List<LoginStates> Results { get; private set; }
+            public bool Cancelled { get; private set; }
+            public bool IsLoggedIn { get; private set; }
+            public string Username { get; private set; }
+
+            public void GetCredentials(string userName)
+            {
+                Username = _user;
+                while (!IsLoggedIn && !Cancelled)
+                {
+                    Cancelled = _passwords.Count == 0;
+                    if (!Cancelled)
+                    {
+                        Results.Add(ApplicationDirector.AuthManager.Authenticate(_user, _passwords.Dequeue()));
+                        IsLoggedIn = Results.Last() == LoginStates.Authenticated;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Collects the events Exec raises.
+        /// </summary>
+        private sealed class Observer : IObserver<IFeatureEvent>
+        {
+            private readonly List<IFeatureEvent> _events = new List<IFeatureEvent>();
+
+            public void OnNext(IFeatureEvent value)
+            {
+                lock (_events)
+                {
+                    _events.Add(value);
+                }
+            }
+
+            public T Find<T>() where T : class, IFeatureEvent
+            {
+                lock (_events)
+                {
+                    return _events.OfType<T>().FirstOrDefault();
+                }
+            }
+
+            public void OnError(Exception error)
+            {
+            }
+
+            public void OnCompleted()
+            {
+            }
+        }
+
+        #endregion
+    }
+}
