@@ -320,21 +320,30 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
             return val;
         }
         /// <summary>
+        /// Serialises the registry writes.
+        /// </summary>
+        private static readonly object _writeLock = new object();
+
+        /// <summary>
         /// Opens the key for writing, or creates it along with any missing parent keys. It then
         /// stores a string value and flushes the key so the change is committed before Close.
         /// </summary>
         internal void setstring(RegistryKey rootKey, string keyName, string name, string value)
         {
-            RegistryKey key = rootKey.OpenSubKey(keyName, true);
-            if (key == null)
+            // Mono's registry throws when two threads write the same key at once (the engine and poll threads)
+            lock (_writeLock)
             {
-                key = rootKey.CreateSubKey(keyName);
-            }
-            if (key != null)
-            {
-                key.SetValue(name, value, RegistryValueKind.String);
-                key.Flush();
-                key.Close();
+                RegistryKey key = rootKey.OpenSubKey(keyName, true);
+                if (key == null)
+                {
+                    key = rootKey.CreateSubKey(keyName);
+                }
+                if (key != null)
+                {
+                    key.SetValue(name, value, RegistryValueKind.String);
+                    key.Flush();
+                    key.Close();
+                }
             }
         }
         /// <summary>
@@ -360,16 +369,20 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         /// </summary>
         internal void setBool(RegistryKey rootKey, string keyName, string name, bool value)
         {
-            RegistryKey key = rootKey.OpenSubKey(keyName, true);
-            if (key == null)
+            // Mono's registry throws when two threads write the same key at once (the engine and poll threads)
+            lock (_writeLock)
             {
-                key = rootKey.CreateSubKey(keyName);
-            }
-            if (key != null)
-            {
-                key.SetValue(name, value, RegistryValueKind.DWord);
-                key.Flush();
-                key.Close();
+                RegistryKey key = rootKey.OpenSubKey(keyName, true);
+                if (key == null)
+                {
+                    key = rootKey.CreateSubKey(keyName);
+                }
+                if (key != null)
+                {
+                    key.SetValue(name, value, RegistryValueKind.DWord);
+                    key.Flush();
+                    key.Close();
+                }
             }
         }
         /// <summary>
@@ -391,16 +404,20 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         /// </summary>
         internal void setInt(RegistryKey rootKey, string keyName, string name, int value)
         {
-            RegistryKey key = rootKey.OpenSubKey(keyName, true);
-            if (key == null)
+            // Mono's registry throws when two threads write the same key at once (the engine and poll threads)
+            lock (_writeLock)
             {
-                key = rootKey.CreateSubKey(keyName);
-            }
-            if (key != null)
-            {
-                key.SetValue(name, value, RegistryValueKind.DWord);
-                key.Flush();
-                key.Close();
+                RegistryKey key = rootKey.OpenSubKey(keyName, true);
+                if (key == null)
+                {
+                    key = rootKey.CreateSubKey(keyName);
+                }
+                if (key != null)
+                {
+                    key.SetValue(name, value, RegistryValueKind.DWord);
+                    key.Flush();
+                    key.Close();
+                }
             }
         }
 
