@@ -253,6 +253,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 UnsubscribeFromExec();
                 Log.LogDebug0("Application.Run() complete");
                 Exec.Shutdown();
+                // The tray icon goes with its form; left to the finalizer it outlives the UI under Mono
+                if (SettingsFormInstance != null) SettingsFormInstance.Dispose();
 			}
 			catch (ExecException Ex)
 			{
