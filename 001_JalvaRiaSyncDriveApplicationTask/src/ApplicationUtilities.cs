@@ -31,14 +31,16 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                 RegistryProvider _rh = new RegistryProvider();
 
                 string drive = _rh.AssignedVDrive;
+                // Off Windows no drive letter is mapped: the drive folder is opened with the desktop's opener
+                string root = OSDetails.IsWindows ? drive + ":\\" : ApplicationDirector.PathManager.GetDrivePath();
 
-                if (drive != "-")
+                if (drive != "-" || !OSDetails.IsWindows)
                 {
-                    DirectoryInfo di = new DirectoryInfo(drive + ":\\");
+                    DirectoryInfo di = new DirectoryInfo(root);
 
                     if (di.Exists)
                     {
-                        Process.Start("explorer.exe", drive + ":\\");
+                        Process.Start(OSDetails.IsWindows ? "explorer.exe" : "xdg-open", root);
                     }
                 }
             }

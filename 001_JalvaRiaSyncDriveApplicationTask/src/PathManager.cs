@@ -27,7 +27,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                 ApplicationUtilities.AssemblyPublisherRoot() +
                 Path.DirectorySeparatorChar +
                 ApplicationUtilities.AssemblyProduct +
-                "\\";
+                Path.DirectorySeparatorChar;
         }
 
         public string GetDrivePath()

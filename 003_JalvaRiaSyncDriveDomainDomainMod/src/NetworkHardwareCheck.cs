@@ -52,7 +52,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             foreach (KeyValuePair<string, NetworkInterface> kv in ActiveInterfaces)
             {
-                switch (kv.Value.NetworkInterfaceType)
+                // Mono has no mobile-broadband type: off Windows a modem is known by its kernel name (wwan0, ...)
+                bool wwan = !OSDetails.IsWindows && kv.Value.Name.StartsWith("wwan");
+                switch (wwan ? (NetworkInterfaceType)USBMODEM_ADAPTER : kv.Value.NetworkInterfaceType)
                 {
                     case (NetworkInterfaceType.Ethernet):
                         _lan_pppoe_vpn = true;
@@ -61,7 +63,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         _wireless = true;
                         break;
                     default:
-                        if ((int)(kv.Value.NetworkInterfaceType) == USBMODEM_ADAPTER)
+                        if ((int)(kv.Value.NetworkInterfaceType) == USBMODEM_ADAPTER || wwan)
                             _modem_broadband = true;
                         else
                             UsingEthernet = true;

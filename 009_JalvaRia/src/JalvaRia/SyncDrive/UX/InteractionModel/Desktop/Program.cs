@@ -253,8 +253,12 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 UnsubscribeFromExec();
                 Log.LogDebug0("Application.Run() complete");
                 Exec.Shutdown();
-                // The tray icon goes with its form; left to the finalizer it outlives the UI under Mono
-                if (SettingsFormInstance != null) SettingsFormInstance.Dispose();
+                if (SettingsFormInstance != null)
+                {
+                    // Mono's NotifyIcon does not join the designer's container: disposed alone, it leaves the tray before the UI goes
+                    SettingsFormInstance.SystemTray.Dispose();
+                    SettingsFormInstance.Dispose();
+                }
 			}
 			catch (ExecException Ex)
 			{
