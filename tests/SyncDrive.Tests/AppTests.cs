@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
@@ -11,6 +15,7 @@ using JalvaRia.SyncDrive.Domain.RESTModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
+using JalvaRia.SyncDrive.UX.InteractionModel.Desktop;
 using Microsoft.Win32;
 using Xunit;
 
@@ -25,14 +30,32 @@ namespace SyncDrive.Tests
         #region Tests
 
         [Fact]
-        public void ExecStartsLogsInSyncsAFileReportsACrashAndOffersAnUpdate()
+        public void ExecStartsLogsInSyncsAnswersASecondStartOffersAnUpdateReportsACrashAndExits()
         {
             // Exec's directors are static singletons, which other tests use too: Exec runs in a domain of its own
             AppDomain domain = AppDomain.CreateDomain("Exec", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 ExecRun run = (ExecRun)domain.CreateInstanceAndUnwrap(typeof(ExecRun).Assembly.FullName, typeof(ExecRun).FullName);
-                Assert.Null(run.Run());
+                string failure = run.Run();
+                Assert.True(failure == null, failure);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        [Fact]
+        public void AConfigurationFailureShowsTheMessageThenTheProxyTabAndCancelQuits()
+        {
+            // Program.Main starts Exec, whose directors are static singletons: it runs in a domain of its own
+            AppDomain domain = AppDomain.CreateDomain("Main", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                MainRun run = (MainRun)domain.CreateInstanceAndUnwrap(typeof(MainRun).Assembly.FullName, typeof(MainRun).FullName);
+                string failure = run.Run();
+                Assert.True(failure == null, failure);
             }
             finally
             {
@@ -60,8 +83,9 @@ namespace SyncDrive.Tests
 
     /// <summary>
     /// <see cref="Exec"/> started, logged in and syncing against a replacement server of its own, as Program does it, in
-    /// the domain this is created in: the command line, the login dialog's answers, a file synced, the update offer and
-    /// the crash report. The local data folder is a temporary XDG_DATA_HOME, Mono's user registry a temporary folder.
+    /// the domain this is created in: the command line, the login dialog's answers, a file synced, a second start of the
+    /// program, the update offer, the crash report and the exit. The local data folder is a temporary XDG_DATA_HOME,
+    /// Mono's user registry a temporary folder.
     /// </summary>
     public sealed class ExecRun : MarshalByRefObject
     {
@@ -133,6 +157,19 @@ namespace SyncDrive.Tests
                     string lcid = ApplicationDirector.AuthManager.UserAuth.lcid;
                     Assert.True(WaitFor(() => vault.GetFolder(lcid, "V-Drive", "/", null, null).files?.Any(f => f.name == "hello.txt") == true, 60));
 
+                    // Second start with no arguments: the program sees this one running and opens its sync folder
+                    string opened = Path.Combine(data, "opened.txt");
+                    string opener = Path.Combine(data, "xdg-open");
+                    File.WriteAllText(opener, "#!/bin/sh\nprintf '%s' \"$1\" > '" + opened + "'\n");
+                    Process.Start("chmod", "+x " + opener).WaitForExit();
+                    ProcessStartInfo second = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SyncDrive.exe")) { UseShellExecute = false };
+                    second.EnvironmentVariables["PATH"] = data + ":" + second.EnvironmentVariables["PATH"];
+                    using (Process process = Process.Start(second))
+                    {
+                        Assert.True(process.WaitForExit(60000));
+                    }
+                    Assert.Equal(drive, File.ReadAllText(opened));
+
                     // Application update: the offered version raises the update event
                     ApplicationDirector.AppUpdateManager.PerformInitialUpdate();
                     Assert.True(WaitFor(() => observer.Find<ApplicationUpdateManager.NewUpdateAvailableEvent>() != null, 30));
@@ -149,6 +186,15 @@ namespace SyncDrive.Tests
                     }
                     Assert.Contains("DevelopmentMode = True", report);
                     Assert.Contains("IsConnected = TRUE", report);
+
+                    // Exit: the credentials are stored (a user name set just before shows they are written then)
+                    InfrastructureDirector.PersistenceManager.SetUserName("exit@example.com");
+                    active = false;
+                    Exec.Shutdown();
+                    string stored = "";
+                    Assert.True(InfrastructureDirector.PersistenceManager.RetrieveCredentials());
+                    Assert.True(InfrastructureDirector.PersistenceManager.GetUserName(ref stored));
+                    Assert.Equal("exit@example.com", stored);
                 }
                 finally
                 {
@@ -184,7 +230,7 @@ namespace SyncDrive.Tests
         /// own registry key, whose user part holds the stored login and settings of whoever runs the program here; Mono
         /// keeps the home folder for the process's life, so HOME cannot be changed instead.
         /// </summary>
-        private static void UseUserRegistryStore(string folder)
+        internal static void UseUserRegistryStore(string folder)
         {
             typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler").GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
         }
@@ -267,6 +313,93 @@ namespace SyncDrive.Tests
             public void OnCompleted()
             {
             }
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// <see cref="Program"/>'s Main started with a config host where nothing listens, in the domain this is created in,
+    /// answered as a user would: OK on the connection message, then Cancel on the settings dialog.
+    /// </summary>
+    public sealed class MainRun : MarshalByRefObject
+    {
+        #region Methods
+
+        /// <summary>
+        /// Runs the steps; returns null, or what failed.
+        /// </summary>
+        public string Run()
+        {
+            try
+            {
+                Steps();
+                return null;
+            }
+            catch (Exception e)
+            {
+                return e.ToString();
+            }
+        }
+
+        private static void Steps()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "SyncDrive.Tests-main-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(data);
+            string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            ExecRun.UseUserRegistryStore(Path.Combine(data, "registry"));
+            try
+            {
+                TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
+                unused.Start();
+                int port = ((IPEndPoint)unused.LocalEndpoint).Port;
+                unused.Stop();
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PathManager.GetRegistryPath()))
+                {
+                    key.SetValue("SNCConfigHost", "http://127.0.0.1:" + port + "/");
+                }
+
+                Thread main = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] }));
+                main.SetApartmentState(ApartmentState.STA);
+                main.IsBackground = true;
+                main.Start();
+
+                Form message = WaitForForm(f => f.GetType().Name == "MessageBoxForm");
+                message.Invoke((MethodInvoker)(() => message.Controls.OfType<Button>().Single().PerformClick()));
+                SettingsForm settings = (SettingsForm)WaitForForm(f => f is SettingsForm);
+                settings.Invoke((MethodInvoker)delegate
+                {
+                    TabControl tabs = UiThread.Field<TabControl>(settings, "mainTabControl");
+                    TabPage proxy = UiThread.Field<TabPage>(settings, "proxySettingsTabPage");
+                    Assert.Same(proxy, tabs.SelectedTab);
+                    Assert.All(tabs.TabPages.Cast<TabPage>(), t => Assert.Equal(t == proxy, t.Enabled));
+                    UiThread.Field<Button>(settings, "cancelButton").PerformClick();
+                });
+                Assert.True(main.Join(30000), "Main did not end after Cancel");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            }
+            Directory.Delete(data, true);
+        }
+
+        /// <summary>
+        /// Waits for a visible form of the program's UI thread that matches.
+        /// </summary>
+        private static Form WaitForForm(Func<Form, bool> match)
+        {
+            for (int i = 0; i < 120; i++)
+            {
+                Form form = Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.Visible && match(f));
+                if (form != null)
+                {
+                    return form;
+                }
+                Thread.Sleep(250);
+            }
+            throw new TimeoutException("no form matched");
         }
 
         #endregion

@@ -132,13 +132,7 @@ namespace SyncDrive.Tests
         public void TheModemPlugInReportsConnectedRoamingAndNoModem()
         {
             string state = Path.Combine(_temp, "modem.state");
-            Environment.SetEnvironmentVariable("MODEM_MANAGER_STATE", state);
-            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "ModemManager", "register.sh");
-            using (Process register = Process.Start(new ProcessStartInfo("sh", "\"" + script + "\" \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ModemManager.dll") + "\"") { UseShellExecute = false }))
-            {
-                register.WaitForExit();
-                Assert.Equal(0, register.ExitCode);
-            }
+            RegisterModemManager(state);
             List<USBModemHandler.ErrorCode> errors = new List<USBModemHandler.ErrorCode>();
             using (USBModemHandler handler = Utility.GetHandler(1000))
             {
@@ -166,6 +160,20 @@ namespace SyncDrive.Tests
         #endregion
 
         #region Helpers
+
+        /// <summary>
+        /// Registers the modem manager stand-in as its installer would, reading its state from <paramref name="state"/>.
+        /// </summary>
+        internal static void RegisterModemManager(string state)
+        {
+            Environment.SetEnvironmentVariable("MODEM_MANAGER_STATE", state);
+            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "ModemManager", "register.sh");
+            using (Process register = Process.Start(new ProcessStartInfo("sh", "\"" + script + "\" \"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ModemManager.dll") + "\"") { UseShellExecute = false }))
+            {
+                register.WaitForExit();
+                Assert.Equal(0, register.ExitCode);
+            }
+        }
 
         /// <summary>
         /// Fetches the configuration and runs the program's update check on it.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Resources;
 using System.Windows.Forms;
 using JalvaRia.Common;
@@ -12,6 +13,7 @@ using JalvaRia.SyncDrive.Domain.RESTModel;
 using JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
 using JalvaRia.SyncDrive.UX.InteractionModel.Desktop;
 using Xunit;
 using static SyncDrive.Tests.UiThread;
@@ -175,6 +177,45 @@ namespace SyncDrive.Tests
             Assert.Equal(Text(before ? "PauseSyncing" : "ResumeSyncing"), UiThread.Run(() => pause.Text));
         }
 
+        [Fact]
+        public void ModemRoamingPausesSyncingAndNoModemResumesIt()
+        {
+            LoadConfiguration();
+            string state = Path.Combine(_dir, "modem.state");
+            File.WriteAllText(state, "state=NotAttached\n");
+            InfraTests.RegisterModemManager(state);
+            SettingsForm settings = Create(() => Program.SettingsFormInstance = new SettingsForm());
+            NetworkAccessManager network = DomainDirector.NetworkAccessManager;
+            network.Initialize(null, new Recorder());
+            // This machine's adapter is Ethernet: the hardware check's answer for a mobile-broadband adapter alone is set
+            object check = typeof(NetworkAccessManager).GetField("_hardwareCheck", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(network);
+            check.GetType().GetProperty("UsingUSBModem").SetValue(check, true);
+            RegistryProvider registry = InfrastructureDirector.PersistenceManager.Registry;
+            registry.PauseSyncOnUsingUSBModem = false;
+            registry.PauseSyncWhenRoaming = true;
+            ToolStripMenuItem pause = Field<ToolStripMenuItem>(settings, "pauseSyncingMenuItem");
+            using (USBModemManager modem = new USBModemManager())
+            {
+                modem.Initialize(null, new SysTrayUSBModemObserver());
+                modem.Activate();
+                Assert.True(network.IsCommsEnabled);
+
+                File.WriteAllText(state, "state=Connected\nbearer=HSDPA\nroaming=false\nnetwork=Home\n");
+                modem.ModemHandler.CheckNow();
+                Assert.True(network.IsCommsEnabled);
+
+                File.WriteAllText(state, "state=Connected\nbearer=HSDPA\nroaming=true\nnetwork=Abroad\n");
+                modem.ModemHandler.CheckNow();
+                Assert.False(network.IsCommsEnabled);
+                Assert.Equal(Text("ResumeSyncing"), pause.Text);
+
+                File.WriteAllText(state, "state=NotAttached\n");
+                modem.ModemHandler.CheckNow();
+                Assert.True(network.IsCommsEnabled);
+            }
+            registry.PauseSyncOnUsingUSBModem = true;
+        }
+
         [Theory]
         [InlineData(UpdateType.Voluntary)]
         [InlineData(UpdateType.Mandatory)]
@@ -295,6 +336,51 @@ namespace SyncDrive.Tests
             string lcid = "", token = "";
             persistence.GetLcidAndRefreshToken(ref lcid, ref token);
             Assert.Equal(ApplicationDirector.AuthManager.UserAuth.lcid, lcid);
+        }
+
+        [Fact]
+        public void AnotherAccountsDriveIsEmptiedWhenTheUserConfirmsTheDelete()
+        {
+            LoadConfiguration();
+            PersistenceManager persistence = InfrastructureDirector.PersistenceManager;
+            RegistryProvider registry = new RegistryProvider();
+            string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dir);
+            try
+            {
+                InfrastructureDirector.DiskManager.CreateVDrive(ApplicationDirector.PathManager.GetDrivePath());
+                string drive = InfrastructureDirector.DiskManager.DriveFolderUnderAppData;
+                Assert.StartsWith(_dir, drive);
+                File.WriteAllText(Path.Combine(drive, "other.txt"), "the other account's file");
+                persistence.SetLcidAndRefreshToken("another-account", "token");
+                registry.RecreateDB = false;
+                Create(() => Program.SettingsFormInstance = new SettingsForm());
+
+                // The provider's login dialog, then its delete confirmation, answered Yes
+                ICredentialsProvider provider = (ICredentialsProvider)Activator.CreateInstance(typeof(Program).Assembly.GetType("JalvaRia.SyncDrive.UX.InteractionModel.Desktop.UICredentialsProvider"));
+                IAsyncResult asking = UiThread.Begin(delegate { provider.GetCredentials(_server.User); return provider.IsLoggedIn; });
+                UiThread.WaitFor(() => Program.LoginFormInstance != null && Program.LoginFormInstance.Visible, "the login dialog");
+                UiThread.Run(delegate
+                {
+                    Field<TextBox>(Program.LoginFormInstance, "password").Text = _server.Password;
+                    Field<Button>(Program.LoginFormInstance, "dologin").PerformClick();
+                });
+                Form box = null;
+                UiThread.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !(f is LoginForm) && !(f is SettingsForm))) != null, "the delete confirmation");
+                UiThread.Run(() => box.Controls.OfType<Button>().Single(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+                Assert.True(UiThread.End<bool>(asking));
+
+                Assert.Empty(Directory.GetFileSystemEntries(drive));
+                Assert.True(registry.RecreateDB);
+                string lcid = "", token = "";
+                persistence.GetLcidAndRefreshToken(ref lcid, ref token);
+                Assert.Equal(ApplicationDirector.AuthManager.UserAuth.lcid, lcid);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+                persistence.SetLcidAndRefreshToken("", "");
+            }
         }
 
         [Fact]
