@@ -325,10 +325,11 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         private static readonly object _writeLock = new object();
 
         /// <summary>
-        /// Opens the key for writing, or creates it along with any missing parent keys. It then
-        /// stores a string value and flushes the key so the change is committed before Close.
+        /// Opens the key for writing, or creates it along with any missing parent keys, then stores the value as
+        /// <paramref name="kind"/> and flushes the key so the change is committed before Close. False when the key
+        /// could be neither opened nor created.
         /// </summary>
-        internal void setstring(RegistryKey rootKey, string keyName, string name, string value)
+        private static bool setValue(RegistryKey rootKey, string keyName, string name, object value, RegistryValueKind kind)
         {
             // Mono's registry throws when two threads write the same key at once (the engine and poll threads)
             lock (_writeLock)
@@ -338,13 +339,24 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
                 {
                     key = rootKey.CreateSubKey(keyName);
                 }
-                if (key != null)
+                if (key == null)
                 {
-                    key.SetValue(name, value, RegistryValueKind.String);
-                    key.Flush();
-                    key.Close();
+                    return false;
                 }
+                key.SetValue(name, value, kind);
+                key.Flush();
+                key.Close();
+                return true;
             }
+        }
+
+        /// <summary>
+        /// Opens the key for writing, or creates it along with any missing parent keys. It then
+        /// stores a string value and flushes the key so the change is committed before Close.
+        /// </summary>
+        internal void setstring(RegistryKey rootKey, string keyName, string name, string value)
+        {
+            setValue(rootKey, keyName, name, value, RegistryValueKind.String);
         }
         /// <summary>
         /// Booleans live as DWORDs. The default maps to 1 or 0, and any nonzero stored number reads
@@ -369,21 +381,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         /// </summary>
         internal void setBool(RegistryKey rootKey, string keyName, string name, bool value)
         {
-            // Mono's registry throws when two threads write the same key at once (the engine and poll threads)
-            lock (_writeLock)
-            {
-                RegistryKey key = rootKey.OpenSubKey(keyName, true);
-                if (key == null)
-                {
-                    key = rootKey.CreateSubKey(keyName);
-                }
-                if (key != null)
-                {
-                    key.SetValue(name, value, RegistryValueKind.DWord);
-                    key.Flush();
-                    key.Close();
-                }
-            }
+            setValue(rootKey, keyName, name, value, RegistryValueKind.DWord);
         }
         /// <summary>
         /// Returns def when the key or value is missing; a stored value is cast straight to int, so
@@ -404,21 +402,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         /// </summary>
         internal void setInt(RegistryKey rootKey, string keyName, string name, int value)
         {
-            // Mono's registry throws when two threads write the same key at once (the engine and poll threads)
-            lock (_writeLock)
-            {
-                RegistryKey key = rootKey.OpenSubKey(keyName, true);
-                if (key == null)
-                {
-                    key = rootKey.CreateSubKey(keyName);
-                }
-                if (key != null)
-                {
-                    key.SetValue(name, value, RegistryValueKind.DWord);
-                    key.Flush();
-                    key.Close();
-                }
-            }
+            setValue(rootKey, keyName, name, value, RegistryValueKind.DWord);
         }
 
         /// <summary>
@@ -450,22 +434,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         /// </summary>
         public bool WriteBinary(RegistryKey rootKey, string name, byte[] value)
         {
-            if (value != null)
-            {
-                RegistryKey key = rootKey.OpenSubKey(SyncDriveRootKey, true);
-                if (key == null)
-                {
-                    key = rootKey.CreateSubKey(SyncDriveRootKey);
-                }
-                if (key != null)
-                {
-                    key.SetValue(name, value, RegistryValueKind.Binary);
-                    key.Flush();
-                    key.Close();
-                    return true;
-                }
-            }
-            return false;
+            return value != null && setValue(rootKey, SyncDriveRootKey, name, value, RegistryValueKind.Binary);
         }
 
         public bool WriteCurrentUserBinary(string name, byte[] value)
