@@ -53,8 +53,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             foreach (KeyValuePair<string, NetworkInterface> kv in ActiveInterfaces)
             {
                 // Mono has no mobile-broadband type: off Windows a modem is known by its kernel name (wwan0, ...)
-                bool wwan = !OSDetails.IsWindows && kv.Value.Name.StartsWith("wwan");
-                switch (wwan ? (NetworkInterfaceType)USBMODEM_ADAPTER : kv.Value.NetworkInterfaceType)
+                NetworkInterfaceType type = !OSDetails.IsWindows && kv.Value.Name.StartsWith("wwan") ? (NetworkInterfaceType)USBMODEM_ADAPTER : kv.Value.NetworkInterfaceType;
+                switch (type)
                 {
                     case (NetworkInterfaceType.Ethernet):
                         _lan_pppoe_vpn = true;
@@ -63,7 +63,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         _wireless = true;
                         break;
                     default:
-                        if ((int)(kv.Value.NetworkInterfaceType) == USBMODEM_ADAPTER || wwan)
+                        if ((int)type == USBMODEM_ADAPTER)
                             _modem_broadband = true;
                         else
                             UsingEthernet = true;
