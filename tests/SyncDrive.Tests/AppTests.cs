@@ -32,35 +32,13 @@ namespace SyncDrive.Tests
         [Fact]
         public void ExecStartsLogsInSyncsAnswersASecondStartOffersAnUpdateReportsACrashAndExits()
         {
-            // Exec's directors are static singletons, which other tests use too: Exec runs in a domain of its own
-            AppDomain domain = AppDomain.CreateDomain("Exec", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                ExecRun run = (ExecRun)domain.CreateInstanceAndUnwrap(typeof(ExecRun).Assembly.FullName, typeof(ExecRun).FullName);
-                string failure = run.Run();
-                Assert.True(failure == null, failure);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            RunInADomainOfItsOwn<ExecRun>();
         }
 
         [Fact]
         public void AConfigurationFailureShowsTheMessageThenTheProxyTabAndCancelQuits()
         {
-            // Program.Main starts Exec, whose directors are static singletons: it runs in a domain of its own
-            AppDomain domain = AppDomain.CreateDomain("Main", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                MainRun run = (MainRun)domain.CreateInstanceAndUnwrap(typeof(MainRun).Assembly.FullName, typeof(MainRun).FullName);
-                string failure = run.Run();
-                Assert.True(failure == null, failure);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            RunInADomainOfItsOwn<MainRun>();
         }
 
         [Fact]
@@ -79,15 +57,36 @@ namespace SyncDrive.Tests
         }
 
         #endregion
+
+        #region Helpers
+
+        /// <summary>
+        /// Exec's directors are static singletons, which other tests use too: a run that starts Exec goes in a domain of
+        /// its own.
+        /// </summary>
+        private static void RunInADomainOfItsOwn<T>() where T : DomainRun
+        {
+            AppDomain domain = AppDomain.CreateDomain(typeof(T).Name, null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                T run = (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
+                string failure = run.Run();
+                Assert.True(failure == null, failure);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        #endregion
     }
 
     /// <summary>
-    /// <see cref="Exec"/> started, logged in and syncing against a replacement server of its own, as Program does it, in
-    /// the domain this is created in: the command line, the login dialog's answers, a file synced, a second start of the
-    /// program, the update offer, the crash report and the exit. The local data folder is a temporary XDG_DATA_HOME,
-    /// Mono's user registry a temporary folder.
+    /// Steps run in the domain this is created in, with a temporary local data folder (XDG_DATA_HOME) and a temporary
+    /// Mono user registry, both left in place when a step fails.
     /// </summary>
-    public sealed class ExecRun : MarshalByRefObject
+    public abstract class DomainRun : MarshalByRefObject
     {
         #region Methods
 
@@ -96,28 +95,61 @@ namespace SyncDrive.Tests
         /// </summary>
         public string Run()
         {
+            string data = Path.Combine(Path.GetTempPath(), "SyncDrive.Tests-" + GetType().Name + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(data);
+            string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            UseUserRegistryStore(Path.Combine(data, "registry"));
             try
             {
-                Steps();
-                return null;
+                Steps(data);
             }
             catch (Exception e)
             {
                 return e.ToString();
             }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            }
+            Directory.Delete(data, true);
+            return null;
         }
 
-        private static void Steps()
+        /// <summary>
+        /// The run's steps, with <paramref name="data"/> as the local data folder.
+        /// </summary>
+        protected abstract void Steps(string data);
+
+        /// <summary>
+        /// Points Mono's HKEY_CURRENT_USER store of this domain at <paramref name="folder"/>. Exec selects the program's
+        /// own registry key, whose user part holds the stored login and settings of whoever runs the program here; Mono
+        /// keeps the home folder for the process's life, so HOME cannot be changed instead.
+        /// </summary>
+        private static void UseUserRegistryStore(string folder)
         {
-            string data = Path.Combine(Path.GetTempPath(), "SyncDrive.Tests-app-" + Guid.NewGuid().ToString("N"));
+            typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler").GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// <see cref="Exec"/> started, logged in and syncing against a replacement server of its own, as Program does it, in
+    /// the domain this is created in: the command line, the login dialog's answers, a file synced, a second start of the
+    /// program, the update offer, the crash report and the exit.
+    /// </summary>
+    public sealed class ExecRun : DomainRun
+    {
+        #region Methods
+
+        protected override void Steps(string data)
+        {
             string dropped = Path.Combine(data, "hello.txt");
             string folder = Path.Combine(data, "album");
             Directory.CreateDirectory(folder);
             File.WriteAllText(dropped, "hello");
             File.WriteAllText(Path.Combine(folder, "a.txt"), "a");
-            string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-            UseUserRegistryStore(Path.Combine(data, "registry"));
             Observer observer = new Observer();
             bool active = false;
             using (ServerFixture server = ServerFixture.Start("--opco", "it"))
@@ -202,10 +234,8 @@ namespace SyncDrive.Tests
                     {
                         Exec.Shutdown();
                     }
-                    Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
                 }
             }
-            Directory.Delete(data, true);
         }
 
         #endregion
@@ -223,16 +253,6 @@ namespace SyncDrive.Tests
                 Thread.Sleep(250);
             }
             return false;
-        }
-
-        /// <summary>
-        /// Points Mono's HKEY_CURRENT_USER store of this domain at <paramref name="folder"/>. Exec selects the program's
-        /// own registry key, whose user part holds the stored login and settings of whoever runs the program here; Mono
-        /// keeps the home folder for the process's life, so HOME cannot be changed instead.
-        /// </summary>
-        internal static void UseUserRegistryStore(string folder)
-        {
-            typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler").GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
         }
 
         private static Exception Thrown()
@@ -322,67 +342,38 @@ namespace SyncDrive.Tests
     /// <see cref="Program"/>'s Main started with a config host where nothing listens, in the domain this is created in,
     /// answered as a user would: OK on the connection message, then Cancel on the settings dialog.
     /// </summary>
-    public sealed class MainRun : MarshalByRefObject
+    public sealed class MainRun : DomainRun
     {
         #region Methods
 
-        /// <summary>
-        /// Runs the steps; returns null, or what failed.
-        /// </summary>
-        public string Run()
+        protected override void Steps(string data)
         {
-            try
+            TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
+            unused.Start();
+            int port = ((IPEndPoint)unused.LocalEndpoint).Port;
+            unused.Stop();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PathManager.GetRegistryPath()))
             {
-                Steps();
-                return null;
+                key.SetValue("SNCConfigHost", "http://127.0.0.1:" + port + "/");
             }
-            catch (Exception e)
-            {
-                return e.ToString();
-            }
-        }
 
-        private static void Steps()
-        {
-            string data = Path.Combine(Path.GetTempPath(), "SyncDrive.Tests-main-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(data);
-            string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-            ExecRun.UseUserRegistryStore(Path.Combine(data, "registry"));
-            try
-            {
-                TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
-                unused.Start();
-                int port = ((IPEndPoint)unused.LocalEndpoint).Port;
-                unused.Stop();
-                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PathManager.GetRegistryPath()))
-                {
-                    key.SetValue("SNCConfigHost", "http://127.0.0.1:" + port + "/");
-                }
+            Thread main = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] }));
+            main.SetApartmentState(ApartmentState.STA);
+            main.IsBackground = true;
+            main.Start();
 
-                Thread main = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] }));
-                main.SetApartmentState(ApartmentState.STA);
-                main.IsBackground = true;
-                main.Start();
-
-                Form message = WaitForForm(f => f.GetType().Name == "MessageBoxForm");
-                message.Invoke((MethodInvoker)(() => message.Controls.OfType<Button>().Single().PerformClick()));
-                SettingsForm settings = (SettingsForm)WaitForForm(f => f is SettingsForm);
-                settings.Invoke((MethodInvoker)delegate
-                {
-                    TabControl tabs = UiThread.Field<TabControl>(settings, "mainTabControl");
-                    TabPage proxy = UiThread.Field<TabPage>(settings, "proxySettingsTabPage");
-                    Assert.Same(proxy, tabs.SelectedTab);
-                    Assert.All(tabs.TabPages.Cast<TabPage>(), t => Assert.Equal(t == proxy, t.Enabled));
-                    UiThread.Field<Button>(settings, "cancelButton").PerformClick();
-                });
-                Assert.True(main.Join(30000), "Main did not end after Cancel");
-            }
-            finally
+            Form message = WaitForForm(f => f.GetType().Name == "MessageBoxForm");
+            message.Invoke((MethodInvoker)(() => message.Controls.OfType<Button>().Single().PerformClick()));
+            SettingsForm settings = (SettingsForm)WaitForForm(f => f is SettingsForm);
+            settings.Invoke((MethodInvoker)delegate
             {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-            }
-            Directory.Delete(data, true);
+                TabControl tabs = UiThread.Field<TabControl>(settings, "mainTabControl");
+                TabPage proxy = UiThread.Field<TabPage>(settings, "proxySettingsTabPage");
+                Assert.Same(proxy, tabs.SelectedTab);
+                Assert.All(tabs.TabPages.Cast<TabPage>(), t => Assert.Equal(t == proxy, t.Enabled));
+                UiThread.Field<Button>(settings, "cancelButton").PerformClick();
+            });
+            Assert.True(main.Join(30000), "Main did not end after Cancel");
         }
 
         /// <summary>
