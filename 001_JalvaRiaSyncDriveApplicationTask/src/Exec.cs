@@ -397,10 +397,12 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 				user = DomainDirector.ProviderManager.Vault.GetUserProfile(vaultUser.lcid);
 			}
 
-			if (InfrastructureDirector.PersistenceManager.Registry.FirstRun)
+			if (InfrastructureDirector.PersistenceManager.Registry.FirstRun || InfrastructureDirector.PersistenceManager.Registry.RecreateDB)
 			{
 				if (File.Exists(PathManager.GetDBPath()))
 					DomainDirector.ProviderManager.RecreateDB();
+				InfrastructureDirector.PersistenceManager.Registry.FirstRun = false;
+				InfrastructureDirector.PersistenceManager.Registry.RecreateDB = false;
 			}
 
 			InitializeMapDrive();

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Windows.Forms;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Application.TaskModel;
+using JalvaRia.SyncDrive.Domain.DataModel;
 using JalvaRia.SyncDrive.Domain.DomainModel;
 using JalvaRia.SyncDrive.Domain.RESTModel;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
@@ -42,6 +43,29 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
+        public void ASecondStartKeepsTheDatabaseSoABackedUpFolderStaysBackedUp()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "SyncDrive.Tests-restart-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(data, "album");
+            Directory.CreateDirectory(folder);
+            using (ServerFixture server = ServerFixture.Start())
+            {
+                foreach (bool again in new[] { false, true })
+                {
+                    RunInADomainOfItsOwn<StartRun>(run =>
+                    {
+                        run.Data = data;
+                        run.ConfigHost = server.BaseUri.ToString();
+                        run.Credentials = new[] { server.User, server.Password };
+                        run.Backup = folder;
+                        run.Again = again;
+                    });
+                }
+            }
+            Directory.Delete(data, true);
+        }
+
+        [Fact]
         public void TheCommandLineSetsDevelopmentModeAndTheOperatorAndPassesOverFilePaths()
         {
             CommandLineManager manager = new CommandLineManager();
@@ -64,12 +88,13 @@ namespace SyncDrive.Tests
         /// Exec's directors are static singletons, which other tests use too: a run that starts Exec goes in a domain of
         /// its own.
         /// </summary>
-        private static void RunInADomainOfItsOwn<T>() where T : DomainRun
+        private static void RunInADomainOfItsOwn<T>(Action<T> prepare = null) where T : DomainRun
         {
             AppDomain domain = AppDomain.CreateDomain(typeof(T).Name, null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 T run = (T)domain.CreateInstanceAndUnwrap(typeof(T).Assembly.FullName, typeof(T).FullName);
+                prepare?.Invoke(run);
                 string failure = run.Run();
                 Assert.True(failure == null, failure);
             }
@@ -84,10 +109,17 @@ namespace SyncDrive.Tests
 
     /// <summary>
     /// Steps run in the domain this is created in, with a temporary local data folder (XDG_DATA_HOME) and a temporary
-    /// Mono user registry, both left in place when a step fails.
+    /// Mono user registry, both left in place when a step fails, or the test's own <see cref="Data"/> folder, kept.
     /// </summary>
     public abstract class DomainRun : MarshalByRefObject
     {
+        #region Properties
+
+        /// <summary>The local data folder when the test gives one, to share it between starts.</summary>
+        public string Data { get; set; }
+
+        #endregion
+
         #region Methods
 
         /// <summary>
@@ -95,7 +127,7 @@ namespace SyncDrive.Tests
         /// </summary>
         public string Run()
         {
-            string data = Path.Combine(Path.GetTempPath(), "SyncDrive.Tests-" + GetType().Name + "-" + Guid.NewGuid().ToString("N"));
+            string data = Data ?? Path.Combine(Path.GetTempPath(), "SyncDrive.Tests-" + GetType().Name + "-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(data);
             string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
@@ -112,7 +144,10 @@ namespace SyncDrive.Tests
             {
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
             }
-            Directory.Delete(data, true);
+            if (Data == null)
+            {
+                Directory.Delete(data, true);
+            }
             return null;
         }
 
@@ -129,6 +164,55 @@ namespace SyncDrive.Tests
         private static void UseUserRegistryStore(string folder)
         {
             typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler").GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
+        }
+
+        protected static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            for (int i = 0; i < seconds * 4; i++)
+            {
+                if (condition())
+                {
+                    return true;
+                }
+                Thread.Sleep(250);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Answers as the login dialog would: each password is typed in turn and tried with
+        /// <see cref="AuthManager.Authenticate"/>; the dialog closes on success and is cancelled when none is left.
+        /// </summary>
+        protected sealed class DialogCredentials : ICredentialsProvider
+        {
+            private readonly string _user;
+            private readonly Queue<string> _passwords;
+
+            public DialogCredentials(string user, params string[] passwords)
+            {
+                _user = user;
+                _passwords = new Queue<string>(passwords);
+                Results = new List<LoginStates>();
+            }
+
+            public List<LoginStates> Results { get; private set; }
+            public bool Cancelled { get; private set; }
+            public bool IsLoggedIn { get; private set; }
+            public string Username { get; private set; }
+
+            public void GetCredentials(string userName)
+            {
+                Username = _user;
+                while (!IsLoggedIn && !Cancelled)
+                {
+                    Cancelled = _passwords.Count == 0;
+                    if (!Cancelled)
+                    {
+                        Results.Add(ApplicationDirector.AuthManager.Authenticate(_user, _passwords.Dequeue()));
+                        IsLoggedIn = Results.Last() == LoginStates.Authenticated;
+                    }
+                }
+            }
         }
 
         #endregion
@@ -242,19 +326,6 @@ namespace SyncDrive.Tests
 
         #region Helpers
 
-        private static bool WaitFor(Func<bool> condition, int seconds)
-        {
-            for (int i = 0; i < seconds * 4; i++)
-            {
-                if (condition())
-                {
-                    return true;
-                }
-                Thread.Sleep(250);
-            }
-            return false;
-        }
-
         private static Exception Thrown()
         {
             try
@@ -264,42 +335,6 @@ namespace SyncDrive.Tests
             catch (InvalidOperationException e)
             {
                 return e;
-            }
-        }
-
-        /// <summary>
-        /// Answers as the login dialog would: each password is typed in turn and tried with
-        /// <see cref="AuthManager.Authenticate"/>; the dialog closes on success and is cancelled when none is left.
-        /// </summary>
-        private sealed class DialogCredentials : ICredentialsProvider
-        {
-            private readonly string _user;
-            private readonly Queue<string> _passwords;
-
-            public DialogCredentials(string user, params string[] passwords)
-            {
-                _user = user;
-                _passwords = new Queue<string>(passwords);
-                Results = new List<LoginStates>();
-            }
-
-            public List<LoginStates> Results { get; private set; }
-            public bool Cancelled { get; private set; }
-            public bool IsLoggedIn { get; private set; }
-            public string Username { get; private set; }
-
-            public void GetCredentials(string userName)
-            {
-                Username = _user;
-                while (!IsLoggedIn && !Cancelled)
-                {
-                    Cancelled = _passwords.Count == 0;
-                    if (!Cancelled)
-                    {
-                        Results.Add(ApplicationDirector.AuthManager.Authenticate(_user, _passwords.Dequeue()));
-                        IsLoggedIn = Results.Last() == LoginStates.Authenticated;
-                    }
-                }
             }
         }
 
@@ -332,6 +367,62 @@ namespace SyncDrive.Tests
 
             public void OnCompleted()
             {
+            }
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// One start of the program as <see cref="Exec"/> joins it, against the server at <see cref="ConfigHost"/>, logged in
+    /// and shut down: the first backs up <see cref="Backup"/> through the shell extension, a start <see cref="Again"/>
+    /// finds it in the database still.
+    /// </summary>
+    public sealed class StartRun : DomainRun
+    {
+        #region Properties
+
+        public string ConfigHost { get; set; }
+
+        /// <summary>The user name and password.</summary>
+        public string[] Credentials { get; set; }
+
+        public string Backup { get; set; }
+
+        public bool Again { get; set; }
+
+        #endregion
+
+        #region Methods
+
+        protected override void Steps(string data)
+        {
+            RegistryProvider.SyncDriveRootKey = PathManager.GetRegistryPath();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PathManager.GetRegistryPath()))
+            {
+                key.SetValue("SNCConfigHost", ConfigHost);
+            }
+            Exec.Initialize(new string[0], new DefaultLogging(PathManager.GetLogPath()), "SyncDrive", typeof(Exec).Assembly.GetName().Version.ToString());
+            Exec.LockEventStream();
+            Assert.True(Exec.Activate(new DialogCredentials(Credentials[0], Credentials[1])));
+            try
+            {
+                IDBProvider db = DomainDirector.ProviderManager.DB;
+                string file = Path.Combine(Backup, "a.txt");
+                Func<bool> uploaded = () => db.GetFileLocal(file, (int)FolderOrigin.Backup)?.Status == DBConstants.SQLDB_STATUS_SYNCED;
+                if (!Again)
+                {
+                    File.WriteAllText(file, "a");
+                    Assert.Equal("OK", DomainRig.ShellExtension("BACKUP", Backup));
+                    // The backup walked and uploaded, so the exit does not meet it midway
+                    Assert.True(WaitFor(() => uploaded() && db.GetTodo().Count == 0, 30), "the backup was not uploaded");
+                }
+                Assert.NotNull(db.GetWatcher(Backup));
+                Assert.True(uploaded(), "the backed-up file is not recorded as uploaded");
+            }
+            finally
+            {
+                Exec.Shutdown();
             }
         }
 

@@ -11,6 +11,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
         private bool _isLoaded = false;
         private bool _updateAvailable = false;
         private Dictionary<string, string> _values = new Dictionary<string, string>();
+        /// <summary>The feature list parsed at start, kept for every configuration loaded after it.</summary>
+        private static string _npValues;
 
         public Configuration(SNCConfig sncConfig)
         {
@@ -71,6 +73,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
             var platform = "Windows/" + OSDetails.GetOSPlatformIdentifier();
             _values.Add(KEY_CLIENT_IDENTIFIER, platform);
             _values.Add(KEY_CLIENT_PLATFORM, "DESKTOP");
+            if (_npValues != null)
+                ParseNpValues(_npValues);
 
             _isLoaded = true;
         }
@@ -175,6 +179,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
 
         public void ParseNpValues(string values)
         {
+            _npValues = values;
             string[] pairs = values.Replace(Environment.NewLine, ",").Split(new[] { ',' },
                                                                              StringSplitOptions.RemoveEmptyEntries);
 
