@@ -131,6 +131,64 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
+        public void LoginFormTakesThePointerOverItsEmptyStatusLine()
+        {
+            LoginForm form = Create(() => new LoginForm(""));
+            bool moved = false;
+            UiThread.Run(delegate
+            {
+                form.Show();
+                LinkLabel status = Field<LinkLabel>(form, "status");
+                form.MouseMove += delegate { moved = true; };
+                status.MouseMove += delegate { moved = true; };
+                Cursor.Position = System.Drawing.Point.Empty;
+                Cursor.Position = form.PointToScreen(new System.Drawing.Point(status.Left + status.Width / 2, status.Top + status.Height / 2));
+            });
+            UiThread.WaitFor(() => moved, "the pointer over the status line");
+        }
+
+        [Fact]
+        public void LoginFormLinksOpenTheConfiguredAddresses()
+        {
+            LoadConfiguration();
+            string opened = Path.Combine(_dir, "opened.txt");
+            File.WriteAllText(Path.Combine(_dir, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + opened + "'\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + Path.Combine(_dir, "xdg-open")).WaitForExit();
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", _dir + ":" + path);
+            try
+            {
+                LoginForm form = Create(() => new LoginForm(""));
+                UiThread.Run(delegate
+                {
+                    form.Show();
+                    foreach (string name in new[] { "notYetRegisteredLink", "forgotPasswordLink" })
+                    {
+                        LinkLabel link = Field<LinkLabel>(form, name);
+                        typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+                    }
+                });
+                UiThread.WaitFor(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2, "both addresses opened");
+                IConfiguration configuration = InfrastructureDirector.PersistenceManager.Configuration;
+                Assert.Equal(new[] { configuration.GetNotRegisteredURL(), configuration.GetServiceURL() }, File.ReadAllLines(opened));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
+        [Fact]
+        public void RecentActivityStaysInTheTrayMenuAfterAConfigurationCheck()
+        {
+            // The feature list is parsed once at start, as SyncDriveHiddenContext does; the periodic check loads the configuration again
+            LoadConfiguration();
+            InfrastructureDirector.PersistenceManager.Configuration.ParseNpValues(global::UX.InteractionModel.Desktop.Resource.FeaturList);
+            LoadConfiguration();
+            Assert.NotEqual(0, InfrastructureDirector.PersistenceManager.Configuration.RecentActivity);
+        }
+
+        [Fact]
         public void SettingsFormProxyTabSavesItsValues()
         {
             SettingsForm settings = Create(() => Program.SettingsFormInstance = new SettingsForm());

@@ -22,7 +22,11 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         {
             try
             {
-                Process.Start(url);
+                // Off Windows the address is handed to the desktop's opener
+                if (OSDetails.IsWindows)
+                    Process.Start(url);
+                else
+                    Process.Start("xdg-open", url);
             }
             catch (Exception ex)
             {

@@ -81,6 +81,9 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             InfrastructureDirector.ThreadingManager.SetCulture(
                 InfrastructureDirector.PersistenceManager.Registry.LanguageToUse);
             InitializeComponent();
+            // Mono's LinkLabel fails on every mouse event while its text is empty: the status line shows only with a text
+            status.TextChanged += delegate { status.Visible = status.Text.Length > 0; };
+            status.Visible = false;
             
             _username = username;
         }

@@ -253,12 +253,6 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 UnsubscribeFromExec();
                 Log.LogDebug0("Application.Run() complete");
                 Exec.Shutdown();
-                if (SettingsFormInstance != null)
-                {
-                    // Mono's NotifyIcon does not join the designer's container: disposed alone, it leaves the tray before the UI goes
-                    SettingsFormInstance.SystemTray.Dispose();
-                    SettingsFormInstance.Dispose();
-                }
 			}
 			catch (ExecException Ex)
 			{
@@ -276,6 +270,16 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                  
                 // inform crash report provider about this unhandled exception
                 ApplicationDirector.CrashReportManager.CreateCrashReport(Ex);
+            }
+            finally
+            {
+                // On every way out of Main, after an error message too, the UI goes before the process ends
+                if (SettingsFormInstance != null)
+                {
+                    // Mono's NotifyIcon does not join the designer's container: disposed alone, it leaves the tray before the UI goes
+                    SettingsFormInstance.SystemTray.Dispose();
+                    SettingsFormInstance.Dispose();
+                }
             }
         }
 
