@@ -166,6 +166,17 @@ namespace SyncDrive.Tests
             typeof(RegistryKey).Assembly.GetType("Microsoft.Win32.KeyHandler").GetField("user_store", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
         }
 
+        /// <summary>
+        /// Writes <paramref name="uri"/> as the program's config host (HKLM value SNCConfigHost under its own key).
+        /// </summary>
+        protected static void UseConfigHost(string uri)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PathManager.GetRegistryPath()))
+            {
+                key.SetValue("SNCConfigHost", uri);
+            }
+        }
+
         protected static bool WaitFor(Func<bool> condition, int seconds)
         {
             for (int i = 0; i < seconds * 4; i++)
@@ -397,11 +408,7 @@ namespace SyncDrive.Tests
 
         protected override void Steps(string data)
         {
-            RegistryProvider.SyncDriveRootKey = PathManager.GetRegistryPath();
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PathManager.GetRegistryPath()))
-            {
-                key.SetValue("SNCConfigHost", ConfigHost);
-            }
+            UseConfigHost(ConfigHost);
             Exec.Initialize(new string[0], new DefaultLogging(PathManager.GetLogPath()), "SyncDrive", typeof(Exec).Assembly.GetName().Version.ToString());
             Exec.LockEventStream();
             Assert.True(Exec.Activate(new DialogCredentials(Credentials[0], Credentials[1])));
@@ -443,10 +450,7 @@ namespace SyncDrive.Tests
             unused.Start();
             int port = ((IPEndPoint)unused.LocalEndpoint).Port;
             unused.Stop();
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(PathManager.GetRegistryPath()))
-            {
-                key.SetValue("SNCConfigHost", "http://127.0.0.1:" + port + "/");
-            }
+            UseConfigHost("http://127.0.0.1:" + port + "/");
 
             Thread main = new Thread(() => typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] }));
             main.SetApartmentState(ApartmentState.STA);
