@@ -550,7 +550,9 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             if (!Exec.Activate((ICredentialsProvider)provider))
             {
                 // When Activate returns false the process ends here, because Environment.Exit(0)
-                // does not return to Main.
+                // does not return to Main. Main's finally is skipped, so the UI goes here first.
+                SettingsFormInstance.SystemTray.Dispose();
+                SettingsFormInstance.Dispose();
                 Application.Exit();
                 System.Environment.Exit(0);
             }
