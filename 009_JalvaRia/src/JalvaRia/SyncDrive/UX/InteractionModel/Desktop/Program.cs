@@ -274,12 +274,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             finally
             {
                 // On every way out of Main, after an error message too, the UI goes before the process ends
-                if (SettingsFormInstance != null)
-                {
-                    // Mono's NotifyIcon does not join the designer's container: disposed alone, it leaves the tray before the UI goes
-                    SettingsFormInstance.SystemTray.Dispose();
-                    SettingsFormInstance.Dispose();
-                }
+                DisposeUI();
             }
         }
 
@@ -487,6 +482,20 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         }
 
         /// <summary>
+        /// Disposes the tray icon and the settings form, if the form exists. Main's finally and a
+        /// cancelled login in InitializeUI call this before the process ends.
+        /// </summary>
+        private static void DisposeUI()
+        {
+            if (SettingsFormInstance != null)
+            {
+                // Mono's NotifyIcon does not join the designer's container: disposed alone, it leaves the tray before the UI goes
+                SettingsFormInstance.SystemTray.Dispose();
+                SettingsFormInstance.Dispose();
+            }
+        }
+
+        /// <summary>
         /// Enable the Application Update menu item if an update is available
         /// </summary>
         public static void EnableApplicationUpdateMenuItem()
@@ -551,8 +560,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             {
                 // When Activate returns false the process ends here, because Environment.Exit(0)
                 // does not return to Main. Main's finally is skipped, so the UI goes here first.
-                SettingsFormInstance.SystemTray.Dispose();
-                SettingsFormInstance.Dispose();
+                DisposeUI();
                 Application.Exit();
                 System.Environment.Exit(0);
             }
