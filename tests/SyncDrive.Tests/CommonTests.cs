@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
 using Xunit;
@@ -32,6 +33,31 @@ namespace SyncDrive.Tests
             }
             Assert.Contains("reached the file", text);
             Assert.DoesNotContain("dropped", text);
+        }
+
+        [Fact]
+        public void AThreadAbortedWhileLoggingLeavesTheLogToTheOthers()
+        {
+            // Shutdown aborts the engine's threads, which log all the time; most of a call is the pipe write
+            using (DefaultLogging logging = new DefaultLogging(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log")))
+            {
+                logging.PipeName = "SyncDrive.Tests-" + Guid.NewGuid().ToString("N");
+                logging.LogToPipe = true;
+                logging.LogToFile = false;
+                // An abort does not always land in the write: a few of them make it likely
+                for (int i = 0; i < 5; i++)
+                {
+                    Thread worker = new Thread(() => { while (true) logging.LogInformation("worker"); });
+                    worker.Start();
+                    Thread.Sleep(100);
+                    worker.Abort();
+                    worker.Join();
+                    logging.LogInformation("this thread goes on");
+                }
+                Thread other = new Thread(() => logging.LogInformation("another thread")) { IsBackground = true };
+                other.Start();
+                Assert.True(other.Join(5000), "a log call still waits for the mutex");
+            }
         }
 
         [Fact]

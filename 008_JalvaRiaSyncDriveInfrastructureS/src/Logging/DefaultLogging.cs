@@ -359,10 +359,19 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
                 {
                     if (_pipeLogger != null)
                     {
-                        if (this._mutex.WaitOne())
+                        // As for the file: a write that throws (an abort too) still lets the mutex go, or every later log call waits on it
+                        try
                         {
-                            _pipeLogger.LogEvent(eSeverity, sText);
-                            this._mutex.ReleaseMutex();
+                            if (this._mutex.WaitOne())
+                            {
+                                _pipeLogger.LogEvent(eSeverity, sText);
+                                this._mutex.ReleaseMutex();
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            try { _mutex.ReleaseMutex(); }
+                            catch (Exception) { }
                         }
                     }
                 }
