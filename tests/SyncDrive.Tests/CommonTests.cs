@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
+using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging.PipeLogging;
 using Xunit;
 
 namespace SyncDrive.Tests
@@ -36,24 +37,16 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
-        public void AThreadAbortedWhileLoggingLeavesTheLogToTheOthers()
+        public void APipeWriteThatThrowsLeavesTheLogToTheOthers()
         {
-            // Shutdown aborts the engine's threads, which log all the time; most of a call is the pipe write
-            using (DefaultLogging logging = new DefaultLogging(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log")))
+            // At shutdown the engine's threads are aborted while they log, most often in the pipe write
+            using (PipeLogging logging = new PipeLogging())
             {
-                logging.PipeName = "SyncDrive.Tests-" + Guid.NewGuid().ToString("N");
                 logging.LogToPipe = true;
                 logging.LogToFile = false;
-                // An abort does not always land in the write: a few of them make it likely
-                for (int i = 0; i < 5; i++)
-                {
-                    Thread worker = new Thread(() => { while (true) logging.LogInformation("worker"); });
-                    worker.Start();
-                    Thread.Sleep(100);
-                    worker.Abort();
-                    worker.Join();
-                    logging.LogInformation("this thread goes on");
-                }
+                logging.Pipe._Events = null; // the write's own fallback throws
+                logging.LogInformation("this write throws");
+                logging.Pipe._Events = new List<CPipeLogEvent>();
                 Thread other = new Thread(() => logging.LogInformation("another thread")) { IsBackground = true };
                 other.Start();
                 Assert.True(other.Join(5000), "a log call still waits for the mutex");
@@ -73,6 +66,20 @@ namespace SyncDrive.Tests
 #pragma warning restore 612
             Assert.Equal(new[] { "init a", "init b", "status a", "status b", "dispose b", "dispose a" }, calls);
             Assert.Contains("[Test/a]", writer.ToString());
+        }
+
+        private class PipeLogging : DefaultLogging
+        {
+            public PipeLogging()
+                : base(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".log"))
+            {
+                PipeName = "SyncDrive.Tests-" + Guid.NewGuid().ToString("N");
+            }
+
+            public PipeLogger Pipe
+            {
+                get { return _pipeLogger; }
+            }
         }
 
         private class Director : LayerDirectorBase

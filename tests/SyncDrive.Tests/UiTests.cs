@@ -316,7 +316,8 @@ namespace SyncDrive.Tests
             ApplicationUpdate update = new ApplicationUpdate(_dir + Path.DirectorySeparatorChar, "setup.tmp", false);
             update.Data.URL = new Uri(source).AbsoluteUri;
             bool done = false;
-            Assert.True(update.downloadUpdate(Path.Combine(_dir, "setup.tmp"), form.UpdateDownloadProgress, (s, e) => done = true));
+            // Started on the UI thread, as Program does, so the download's events reach the form in order
+            UiThread.Run(() => Assert.True(update.downloadUpdate(Path.Combine(_dir, "setup.tmp"), form.UpdateDownloadProgress, (s, e) => done = true)));
             UiThread.WaitFor(() => done && Field<ProgressBar>(form, "downloadProgressBar").Value == 100, "the progress to reach 100");
             UiThread.Run(delegate
             {
