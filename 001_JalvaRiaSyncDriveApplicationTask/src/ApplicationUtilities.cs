@@ -250,12 +250,13 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
                 for (int i = 0; i < oldNumbers.Count; i++)
                 {
-                    if (oldNumbers[i] < newNumbers[i])
+                    if (i < newNumbers.Count && oldNumbers[i] < newNumbers[i])
                     {
                         break;
                     }
 
-                    if (oldNumbers[i] > newNumbers[i])
+                    // A new version without this part, all parts before it equal, is no newer (1.5.12 after 1.5.12.17)
+                    if (i >= newNumbers.Count || oldNumbers[i] > newNumbers[i])
                     {
                         Log.LogInformation("No update available");
                         return false;

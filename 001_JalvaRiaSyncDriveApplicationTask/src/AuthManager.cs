@@ -211,14 +211,14 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             }
 
             DirectoryInfo di = new DirectoryInfo(InfrastructureDirector.DiskManager.DriveFolderUnderAppData);
-            if (!di.Exists)
-            {
-                return LoginStates.Unauthenticated;
-            }
 
             try
             {
-                di.Delete(true);
+                // A drive folder already gone has nothing to delete; it is created again below
+                if (di.Exists)
+                {
+                    di.Delete(true);
+                }
             }
             catch (Exception)
             {
@@ -261,7 +261,8 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         public bool Reauthenticate()
         {
             InformUserLoggedOut();
-            LoginStates ls = this.Reauthenticate(UserAuth.lcid, UserAuth.refresh_token, UserAuth.tenant_id);
+            // No user whose token to renew (a token reauthentication returned none): the login dialog asks
+            LoginStates ls = null == UserAuth ? LoginStates.Unauthenticated : this.Reauthenticate(UserAuth.lcid, UserAuth.refresh_token, UserAuth.tenant_id);
 
             Log.LogDebug2("Authentication result is: " + ls.ToString());
 

@@ -95,9 +95,9 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                         // Set-flags on Other Command-Line Arguments
                         if (ConfigArg)
                         {
-                            // Config File Initialization-flag
+                            // Config File Initialization-flag: the path as given, not the switch form
                             ConfigArg = false;
-                            Config = lcarg;
+                            Config = arg.Trim();
                         }
                         else if (OpCoArg)
                         {

@@ -109,8 +109,18 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                     _pipeStreamServer.BeginWaitForConnection(PipeServerCallback, null);
                 }
             }
+            catch (ObjectDisposedException)
+            {
+                // The pipe was released at log out
+            }
             catch (Exception )
             {
+                // A client gone abnormally leaves the pipe unusable: while logged in, a new one waits for the next client
+                if (null != _pipeStreamServer)
+                {
+                    ReleaseLoggedInPipe();
+                    CreateLoggedInPipe();
+                }
             }
         }
 

@@ -28,6 +28,13 @@ namespace SyncDrive.Tests
     [Collection(ServerFixture.Collection)]
     public class AppTests
     {
+        private readonly ServerFixture _server;
+
+        public AppTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
         #region Tests
 
         [Fact]
@@ -66,7 +73,31 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
-        public void TheCommandLineSetsDevelopmentModeAndTheOperatorAndPassesOverFilePaths()
+        public void AnAccountChangeIsStoredWhenTheOldDriveFolderIsAlreadyGone()
+        {
+            RunInADomainOfItsOwn<AccountChangeRun>(run =>
+            {
+                run.ConfigHost = _server.BaseUri.ToString();
+                run.Credentials = new[] { _server.User, _server.Password };
+            });
+        }
+
+        [Fact]
+        public void AReauthenticationWithNoUserLeftAsksForTheLoginAgain()
+        {
+            AuthManager auth = new AuthManager();
+            Assert.Equal(LoginStates.Cancelled, auth.UserLogin(new DomainRun.DialogCredentials("user"), true));
+            Assert.False(auth.Reauthenticate());
+        }
+
+        [Fact]
+        public void ANewVersionWithFewerPartsAndTheSameLeadingOnesIsNoUpdate()
+        {
+            Assert.False(ApplicationUtilities.isNewVersion("1.5.12.17", "1.5.12"));
+        }
+
+        [Fact]
+        public void TheCommandLineSetsDevelopmentModeTheOperatorAndTheConfigFileAndPassesOverFilePaths()
         {
             CommandLineManager manager = new CommandLineManager();
             manager.ParseCommandLine(new[] { "/tmp/a.txt", "/development", "/opco", "IT", "/tmp/b.txt" });
@@ -75,9 +106,10 @@ namespace SyncDrive.Tests
             Assert.Null(manager.Config);
 
             manager = new CommandLineManager();
-            manager.ParseCommandLine(new[] { "/tmp/a.txt" });
+            manager.ParseCommandLine(new[] { "/tmp/a.txt", "/config", "/tmp/Sync-Drive/My-Config.xml" });
             Assert.False(manager.DevelopmentMode);
             Assert.Null(manager.OpCo);
+            Assert.Equal("/tmp/Sync-Drive/My-Config.xml", manager.Config);
         }
 
         #endregion
@@ -194,7 +226,7 @@ namespace SyncDrive.Tests
         /// Answers as the login dialog would: each password is typed in turn and tried with
         /// <see cref="AuthManager.Authenticate"/>; the dialog closes on success and is cancelled when none is left.
         /// </summary>
-        protected sealed class DialogCredentials : ICredentialsProvider
+        internal sealed class DialogCredentials : ICredentialsProvider
         {
             private readonly string _user;
             private readonly Queue<string> _passwords;
@@ -431,6 +463,45 @@ namespace SyncDrive.Tests
             {
                 Exec.Shutdown();
             }
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// An account change confirmed, in the domain this is created in, while the old account's drive folder is already gone:
+    /// the new account is stored, against the server at <see cref="ConfigHost"/>.
+    /// </summary>
+    public sealed class AccountChangeRun : DomainRun
+    {
+        #region Properties
+
+        public string ConfigHost { get; set; }
+
+        /// <summary>The user name and password.</summary>
+        public string[] Credentials { get; set; }
+
+        #endregion
+
+        #region Methods
+
+        protected override void Steps(string data)
+        {
+            RegistryProvider.SyncDriveRootKey = PathManager.GetRegistryPath();
+            UseConfigHost(ConfigHost);
+            SNCConfigurationUpdate update = new SNCConfigurationUpdate("ie", false);
+            update.DoUpdate();
+            PersistenceManager persistence = InfrastructureDirector.PersistenceManager;
+            persistence.LoadConfig(update.SNCConfig);
+            InfrastructureDirector.DiskManager.CreateVDrive(ApplicationDirector.PathManager.GetDrivePath());
+            Directory.Delete(InfrastructureDirector.DiskManager.DriveFolderUnderAppData);
+            persistence.SetLcidAndRefreshToken("another-account", "token");
+
+            Assert.Equal(LoginStates.MismatchedLCIDs, ApplicationDirector.AuthManager.Authenticate(Credentials[0], Credentials[1]));
+            Assert.Equal(LoginStates.Authenticated, ApplicationDirector.AuthManager.FixMismatchedLCIDs());
+            string lcid = "", token = "";
+            persistence.GetLcidAndRefreshToken(ref lcid, ref token);
+            Assert.Equal(ApplicationDirector.AuthManager.UserAuth.lcid, lcid);
         }
 
         #endregion
