@@ -67,6 +67,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         /// <param name="ex"></param>
         public void CreateCrashReport(Exception ex)
         {
+            StreamWriter sw = null;
             try
             {
                 // Check if we're swallowing nested exceptions
@@ -74,7 +75,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                     return;
 
                 // OPEN CRASH REPORT
-                StreamWriter sw = new StreamWriter(CrashReportPath, true);
+                sw = new StreamWriter(CrashReportPath, true);
 
                 // SUMMARY + ENVIRONMENT
                 DumpEnvDetails(sw);
@@ -93,13 +94,21 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
                 // STATUS
                 DumpStatus(sw);
-
-                // CLOSE CRASH REPORT
-                sw.Close();
             }
             catch (Exception)
             {
                 // Eat it if we can't write to log-file
+            }
+            finally
+            {
+                // CLOSE CRASH REPORT, with what was written before any failure; a failed close is eaten too
+                try
+                {
+                    if (null != sw) sw.Close();
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 
