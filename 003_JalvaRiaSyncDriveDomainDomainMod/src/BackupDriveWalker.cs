@@ -91,7 +91,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                            // If we have reach the max specified in this sync operation
                            // then bail out.
-                           if (walkedFiles > _maxFilesPerSync)
+                           if (walkedFiles >= _maxFilesPerSync)
                            {
                                return;
                            }

@@ -75,6 +75,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             if (_backupEvent != null)
             {
                 _backupEvent.Set();
+                _backupEvent.Close();
             }
             Log.LogDebug0("Leaving BackupManager.Dispose();");
         }
@@ -171,9 +172,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         private void BackupManagerThreadProc()
         {
             Log.LogDebug0("Entering BackupManagerThreadProc");
-            try
+            do
             {
-                do
+                try
                 {
                     Log.LogDebug0("BackupManagerThreadProc: Waiting for next Backup Event");
                     _backupEvent.WaitOne();
@@ -182,12 +183,13 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     {
                         ConsumeTodoAction(null);
                     }
-                } while (IsBackupManagerFinished == false);
-            }
-            catch (Exception ex)
-            {
-                Log.LogDebug0("BackupManagerThreadProc exception detected - " + ex.ToString());
-            }
+                }
+                catch (Exception ex)
+                {
+                    // One failed pass (e.g. a database error) must not end the thread: the next event retries the todos
+                    Log.LogError("BackupManagerThreadProc exception detected", ex);
+                }
+            } while (IsBackupManagerFinished == false);
             Log.LogDebug0("Leaving BackupManagerThreadProc");
         }
     }

@@ -347,7 +347,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                 FileAttributes fileAttribs = File.GetAttributes(eventArgs.FullPath);
                 if (((fileAttribs & FileAttributes.Directory) != FileAttributes.Directory)
-                        && ((fileAttribs & FileAttributes.Directory) != FileAttributes.ReadOnly))
+                        && ((fileAttribs & FileAttributes.ReadOnly) != FileAttributes.ReadOnly))
                 {
                     FileEntity fe = _db.GetFileLocal(eventArgs.FullPath, _folder.DBOrigin);
                     if (fe != null)
@@ -518,7 +518,16 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             {
                                 // This implies the old name wasn't a tmp file
                                 FileEntity fe = _db.GetFileLocal(eventArgs.OldFullPath, _folder.DBOrigin);
-                                if (fe.Status == (long)EntityStatus.Synced)
+                                // Not known under the old name (never registered, e.g. a filtered name): add it as new
+                                if (fe == null)
+                                {
+                                    if (_db.AddFileForUpload(eventArgs.FullPath, _folder.DBOrigin) != null)
+                                    {
+                                        DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(eventArgs.FullPath, fi.Length);
+                                        result = true;
+                                    }
+                                }
+                                else if (fe.Status == (long)EntityStatus.Synced)
                                 {
                                     // If it was an add that wasn't uploaded yet, just remove the add and create a new add
                                     if ((fe.Operation == (long)SyncOperation.Add))

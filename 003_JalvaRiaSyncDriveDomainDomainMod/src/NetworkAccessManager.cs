@@ -83,6 +83,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         public void Dispose()
         {
+            SystemEvents.PowerModeChanged -= SystemEvents_PowerModeChanged;
+            SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
+            SystemEvents.SessionEnded -= SystemEvents_SessionEnded;
+            NetworkChange.NetworkAvailabilityChanged -= NetworkChange_NetworkAvailabilityChanged;
+            NetworkChange.NetworkAddressChanged -= NetworkChange_NetworkAddressChanged;
         }
 
         #endregion

@@ -66,7 +66,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         if ((int)type == USBMODEM_ADAPTER)
                             _modem_broadband = true;
                         else
-                            UsingEthernet = true;
+                            _lan_pppoe_vpn = true;
                         break;
                 }
             }
@@ -99,6 +99,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         private void FilterVirtualEthernetInterfaces(ref Dictionary<string, NetworkInterface> ActiveInterfaces)
         {
             ManagementObjectSearcher searcher = null;
+            ManagementObjectCollection ManagementObjects = null;
 
             string strWin32QueryText = string.Format(@"SELECT * 
                                   FROM   Win32_NetworkAdapter
@@ -110,7 +111,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             try
             {
-                ManagementObjectCollection ManagementObjects = searcher.Get();
+                ManagementObjects = searcher.Get();
                 DumpMOSCollection(ref ManagementObjects);
 
                 if (_osInfoEx.dwMajorVersion >= 6)  //Windows Vista and higher
@@ -123,6 +124,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 Log.LogError("Exception retrieving MOS collection. Virtual adapters not filtered.", ex);
             }
+            if (ManagementObjects != null)
+                ManagementObjects.Dispose();
             searcher.Dispose();
 
             Log.LogInformation("All active Adapter Interfaces (excluding virtual adapters):");

@@ -56,7 +56,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     FileEntity fileInDb = _db.GetFileLocal(dirInDb.RowId, file.Name);
                     if (fileInDb == null)
                     {
-                        if (_walkedFilesToUpdate++ > _maxFilesPerSync)
+                        if (_walkedFilesToUpdate++ >= _maxFilesPerSync)
                         {
                             return;
                         }

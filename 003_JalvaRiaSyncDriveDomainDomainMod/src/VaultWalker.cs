@@ -31,7 +31,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             _startTime = start;
             _drivePath = drivePath;
 
-            LastModified = new DateTime(2000, 1, 1);
+            LastModified = start;
             AllFilesProcessed = true;
             Stop = false;
         }
@@ -222,7 +222,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         {
                             // If the remote update of the "delete-change'"  is newer than repository snapshot at beginning of syncing we should't mark for delete, because syncing will eventually notice this change.
                             // In case the file has been modified twice before above happens we miss one update, however this will be catched by sycing next time.
-                            if ((local.RemoteUpdate > _currentRepo.lastModified ) && (local.Operation == (long)SyncOperation.upload))
+                            if ((local.RemoteUpdate > _currentRepo.lastModified.ToUniversalTime()) && (local.Operation == (long)SyncOperation.upload))
                             {
                                 Log.LogDebug0("File modified AFTER repo-snapshot: NOT acting on...");
                             }
@@ -330,7 +330,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 }
 
                 // Only update hash when we're asked to modify! Because inself we want to modify...  face it.
-                if (f.versionCreated > file.RemoteUpdate)
+                if (f.versionCreated.ToUniversalTime() > file.RemoteUpdate)
                 {
                     if ((file.Hash == null) || (file.Hash != f.checksum))
                     {

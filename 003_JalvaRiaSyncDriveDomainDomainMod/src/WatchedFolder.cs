@@ -196,7 +196,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         public void ReconcileFolder(WatchedFolder folder)
         {
-            _queueReconcilliation.Enqueue(folder);
+            lock (_queueReconcilliation)
+            {
+                _queueReconcilliation.Enqueue(folder);
+            }
             ReconcileWatchedFolders();
         }
 
@@ -227,18 +230,23 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             while (_startProcessingReconcilliationQueue.WaitOne())
             {
-                if (_queueReconcilliation.Count > 0)
+                WatchedFolder folder = null;
+                // Taken and reset under the queue's lock, so a folder enqueued (and signalled) meanwhile is not missed
+                lock (_queueReconcilliation)
                 {
-                    WatchedFolder folder = this._queueReconcilliation.Dequeue();
-                    if (folder != null)
+                    if (_queueReconcilliation.Count > 0)
                     {
-                        folder.RunDriveWalker();
-                        DomainDirector.SyncDriveEngine.StartProcessing();
+                        folder = this._queueReconcilliation.Dequeue();
+                    }
+                    else
+                    {
+                        _startProcessingReconcilliationQueue.Reset();
                     }
                 }
-                else
+                if (folder != null)
                 {
-                    _startProcessingReconcilliationQueue.Reset();
+                    folder.RunDriveWalker();
+                    DomainDirector.SyncDriveEngine.StartProcessing();
                 }
             }
         }
@@ -310,7 +318,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
             WatchedFolder watchedFolder = new WatchedFolder(watcher.Path, 2, DomainDirector.ProviderManager.DB, DomainDirector.ProviderManager.RegistryHandler, DomainDirector.ProviderManager.Vault, this._backupRepository, DomainDirector.ProviderManager.Queue);
             _folderList.Add(watchedFolder);
-			_queueReconcilliation.Enqueue(watchedFolder);
+            lock (_queueReconcilliation)
+            {
+                _queueReconcilliation.Enqueue(watchedFolder);
+            }
             if (start)
             {
                 watchedFolder.Start();

@@ -100,6 +100,31 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
+        public void BackupRequestsAreServedAfterAFailedPass()
+        {
+            using (DomainRig rig = new DomainRig(_server))
+            {
+                bool failed = false;
+                DomainDirector.BackupManager.OnWatcherAdded += watcher =>
+                {
+                    if (!failed)
+                    {
+                        failed = true;
+                        throw new IOException("transient");
+                    }
+                };
+                foreach (string name in new[] { "One", "Two" })
+                {
+                    Directory.CreateDirectory(Path.Combine(rig.Root, name));
+                    File.WriteAllText(Path.Combine(rig.Root, name, "x.txt"), name);
+                    Assert.Equal("OK", DomainRig.ShellExtension("BACKUP", Path.Combine(rig.Root, name)));
+                    rig.WaitFor(() => failed, "first pass failed");
+                }
+                rig.WaitFor(() => rig.RemoteText(Environment.MachineName, Path.Combine(rig.Root, "Two"), "x.txt") == "Two", "later backup uploaded");
+            }
+        }
+
+        [Fact]
         public void TooLargeFoldersAreRefusedAndUploadsStopAtTheQuota()
         {
             using (ServerFixture server = ServerFixture.Start("--allowance", "20000"))
