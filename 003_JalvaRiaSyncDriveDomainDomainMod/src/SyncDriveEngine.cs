@@ -398,6 +398,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     Log.LogDebug0("Updated folder");
                 }
             }
+            else
+            {
+                folder.Operation = (long)Converters.SQLDB_OPERATION_NONE;
+                folder.Status = (long)Converters.SQLDB_STATUS_FOLDER_SYNCED;
+                _db.UpdateFromRename(folder, new string[] { SQLDBEntityFactory.ENTITY_FOLDER_STATUS, SQLDBEntityFactory.ENTITY_FOLDER_OPERATION });
+            }
         }
 
         internal void RenameFolders()
@@ -939,6 +945,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     Log.LogError("Cannot delete folder " + folder.RemotePath + " [Perhaps it does not exist in the Vault]", e);
                 }
             }
+            else
+            {
+                _db.RemoveFolder(folder.RowId);
+            }
         }
 
         private void DeleteLocal(FileEntity file)
@@ -948,7 +958,16 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             if (f.Exists)
             {
                 Log.LogDebug2("Deleting local: " + fullname);
-                f.Delete();
+                try
+                {
+                    f.Delete();
+                }
+                catch (Exception)
+                {
+                    file.Status = Converters.SQLDB_STATUS_ERROR;
+                    _db.Update(file, new string[] { SQLDBEntityFactory.ENTITY_FILE_STATUS });
+                    return;
+                }
             }
             _db.Remove(file);
             FolderEntity fold =  file.Parent;
@@ -1049,6 +1068,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             _downloadfs = null;
             string localFilePath = null;
+            Stream source = null;
             try
             {
                 PathResolver resolver = new PathResolver(_db, DomainDirector.MappedDriveManager.SyncRoot);
@@ -1085,7 +1105,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     Log.LogError("Download( " + str + " ) called while there is an existing SQLDB_STATUS_PROGRESS file");
                 }
 
-                Stream source = _vault.DownloadFile(_auth.lcid, SyncRespository.name, file.Parent.RemotePath, file.Remote, "", false);
+                source = _vault.DownloadFile(_auth.lcid, SyncRespository.name, file.Parent.RemotePath, file.Remote, "", false);
 
                 file.Status = Converters.SQLDB_STATUS_PROGRESS;
                 file.Local = pathinf.Name;
@@ -1109,7 +1129,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 }
                 _db.UpdateFileProgress(file, totalBytesRead, file.Length);
                 CloseDownloadFileStream();
-                if (bytesRead != 0) // given that IsExiting marks the end of the program execution, it may or may not gets written into the stream
+                if (bytesRead != 0) // the read loop ended early (IsExiting), so the file is incomplete
                 {
                     OnDownloadError(file, localFilePath, null);
                 }
@@ -1135,6 +1155,13 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     _db.Remove(file);
                 }
                 OnDownloadError(file, localFilePath, e);
+            }
+            finally
+            {
+                if (source != null)
+                {
+                    source.Close();
+                }
             }
         }
 
@@ -1396,7 +1423,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     {
                         Log.LogDebug0("file.Local = " + file.Local);
                     }
-                    FileInfo info = new FileInfo(file.Local);
+                    FileInfo info = new FileInfo(Path.Combine(file.Parent.LocalPath, file.Local));
                     if (info.Exists)
                     {
                         if (info.Length < (CurrentUsage.total - currentUploadingVaultItemsSize))

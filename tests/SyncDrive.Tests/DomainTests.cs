@@ -148,6 +148,75 @@ namespace SyncDrive.Tests
             }
         }
 
+        [Fact]
+        public void FoldersTheEngineCannotRenameOrDeleteRemotelyDoNotHoldIt()
+        {
+            using (DomainRig rig = new DomainRig(_server))
+            {
+                IDBProvider db = DomainDirector.ProviderManager.DB;
+                string renamed = Path.Combine(rig.Drive, "renamed"), gone = Path.Combine(rig.Drive, "gone");
+                Directory.CreateDirectory(renamed);
+                Directory.CreateDirectory(gone);
+                rig.WaitFor(() => db.GetFolderByLocalPath(renamed, 1)?.Status == DBConstants.SQLDB_STATUS_SYNCED
+                    && db.GetFolderByLocalPath(gone, 1)?.Status == DBConstants.SQLDB_STATUS_SYNCED, "folders uploaded");
+
+                FolderEntity folder = db.GetFolderByLocalPath(renamed, 1); // marked for rename with no old name
+                folder.Status = DBConstants.SQLDB_STATUS_PENDING;
+                folder.Operation = DBConstants.SQLDB_OPERATION_RENAME_REMOTE;
+                db.Update(folder, new[] { "status", "operation" });
+                folder = db.GetFolderByLocalPath(gone, 1); // marked for remote deletion with no remote path
+                folder.RemotePath = "";
+                folder.Status = DBConstants.SQLDB_STATUS_PENDING;
+                folder.Operation = DBConstants.SQLDB_OPERATION_DELETE_REMOTE;
+                db.Update(folder, new[] { "remotepath", "status", "operation" });
+                DomainDirector.SyncDriveEngine.StartProcessing();
+                rig.WaitFor(() => db.GetFolderByRemotePath("", 1) == null
+                    && db.GetFolderByLocalPath(renamed, 1).Operation != DBConstants.SQLDB_OPERATION_RENAME_REMOTE, "folders passed over");
+            }
+        }
+
+        [Fact]
+        public void UploadsRefusedForLackOfSpaceAreQueuedAgain()
+        {
+            using (DomainRig rig = new DomainRig(_server))
+            {
+                string first = Path.Combine(rig.Drive, "first.txt"), refused = Path.Combine(rig.Drive, "refused.txt");
+                File.WriteAllText(first, "uploaded first");
+                File.WriteAllText(refused, "refused");
+                rig.WaitFor(() => rig.Synced(first) && rig.Synced(refused), "files uploaded");
+
+                FileEntity file = DomainDirector.ProviderManager.DB.GetFileLocal(refused, 1); // as Upload leaves it on DVVaultNoSpaceException
+                file.Status = DBConstants.SQLDB_STATUS_ERROR;
+                file.Operation = DBConstants.SQLDB_OPERATION_UPLOAD;
+                file.Additional1 = "VaultNoSpaceException";
+                DomainDirector.ProviderManager.DB.Update(file, new[] { "status", "operation", "additional1" });
+                DomainDirector.SyncDriveEngine.StartProcessing();
+                rig.WaitFor(() => rig.Synced(refused), "refused upload queued again");
+            }
+        }
+
+        [Fact]
+        public void ALockedFileDeletedInTheVaultIsMarkedInError()
+        {
+            using (DomainRig rig = new DomainRig(_server))
+            {
+                string local = Path.Combine(rig.Drive, "locked.txt");
+                File.WriteAllText(local, "locked");
+                Process.Start("chattr", "+i \"" + local + "\"").WaitForExit(); // immutable: unlink fails even for root
+                try
+                {
+                    rig.WaitFor(() => rig.Synced(local), "file uploaded");
+                    rig.Vault.DeleteFile(rig.Lcid, SyncRepository, "/", "locked.txt", false);
+                    rig.WaitFor(() => DomainDirector.ProviderManager.DB.GetFileLocal(local, 1)?.Status == DBConstants.SQLDB_STATUS_ERROR, "file in error");
+                    Assert.True(File.Exists(local));
+                }
+                finally
+                {
+                    Process.Start("chattr", "-i \"" + local + "\"").WaitForExit();
+                }
+            }
+        }
+
         #endregion
     }
 
