@@ -1178,7 +1178,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             if (file != null)
             {
                 file = local ? GetFileLocal((p as DBFolder).RowId, path) : GetFileRemote((p as DBFolder).RowId, path);
-                UpdateFolderStatus(file.Parent);
+                if (file != null) UpdateFolderStatus(file.Parent);
             }
             return file;
         }
@@ -1316,16 +1316,16 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     string temp = file.Local.Replace(filter, "");
                     if (string.IsNullOrEmpty(temp))
                     {
-                        result = 0;
+                        continue;
                     }
                     else
                     {
                         temp = temp.Replace("(", "");
                         temp = temp.Replace(")", "");
                         string extension = Path.GetExtension(temp);
-                        temp = temp.Replace(extension, "");
-                        int i = Convert.ToInt32(temp);
-                        if (i > result)
+                        temp = temp.Substring(0, temp.Length - extension.Length);
+                        int i;
+                        if (int.TryParse(temp, out i) && i > result)
                         {
                             result = i;
                         }

@@ -135,6 +135,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     {
                         _stop = true;
                         _signalNewObject.Set();
+                        _signalNewObject.Close();
                     }
                     catch (Exception e)
                     {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Data.SQLite;
@@ -122,6 +123,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     sql.Append((long)o);
                 else if (o is DateTime)
                     sql.Append(string.Format("\"{0:yyyy-MM-dd HH:mm:ss}\"", (DateTime)o));
+                else if (o == null || o is DBNull)
+                    sql.Append("NULL");
+                else
+                    sql.Append(Convert.ToString(o, CultureInfo.InvariantCulture));
                 if (++j < fields.Length) sql.Append(",");
             }
 
@@ -175,6 +180,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     sql.Append((long)enumerator.Current.Value);
                 else if (enumerator.Current.Value is DateTime)
                     sql.Append(string.Format("\"{0:yyyy-MM-dd HH:mm:ss}\"", (DateTime)enumerator.Current.Value));
+                else if (enumerator.Current.Value == null || enumerator.Current.Value is DBNull)
+                    sql.Append("NULL");
+                else
+                    sql.Append(Convert.ToString(enumerator.Current.Value, CultureInfo.InvariantCulture));
 
                 if (++i < _data.Count)
                     sql.Append(",");

@@ -122,6 +122,8 @@ namespace SyncDrive.Tests
             Assert.True(_db.GetFoldersRemote("/", 1).ContainsKey("/docs"));
 
             FileEntity file = _db.AddFileRemote(new VaultFile { name = "r.txt", parentPath = "/docs", size = 7 }, 2, 1);
+            // A local file of that name before the download has set the local name is not added a second time.
+            Assert.Null(_db.AddFileForUpload(MakeFile(Path.Combine("docs", "r.txt"), 7), 1));
             file.Local = "r.txt";
             Assert.True(_db.Update(file, new string[] { "local" }, true));
 
@@ -132,6 +134,27 @@ namespace SyncDrive.Tests
             int up = 0, down = 0;
             _db.GetCountOfFilesPending(ref up, ref down);
             Assert.Equal(1, down);
+        }
+
+        [Fact]
+        public void NullValuesAreStoredAndUpdated()
+        {
+            AddSyncFolders();
+            FileEntity file = _db.AddFileLocal(MakeFile(Path.Combine("docs", "n.txt"), 3), 3, 1, 1, null);
+            Assert.Equal("", file.Additional1);
+            Assert.True(_db.Update(file, new string[] { "additional1", "length" }));
+        }
+
+        [Fact]
+        public void NextNormalizedIndexFollowsNumberedNames()
+        {
+            AddSyncFolders();
+            foreach (string name in new[] { "report", "report(1).txt", "report(2)", "report.txt", "report-old.txt" })
+            {
+                _db.AddFileForUpload(MakeFile(Path.Combine("docs", name), 1), 1);
+            }
+            long docs = (_db.GetFolderByLocalPath(Path.Combine(_dir, "docs"), 1) as DBFolder).RowId;
+            Assert.Equal(3, _db.GetCountOfNormalizedEntriesLike("report", docs.ToString()));
         }
 
         [Fact]
