@@ -27,7 +27,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
 
 				case RegistryConfig.ProxyType.Auto:
 					httpBinding.UseDefaultWebProxy = true;	// this is to enable automatic proxy discovery, the WebRequest setting has no effect
-					WebRequest.DefaultWebProxy = null;	// but for the client to pick up the configuration, it needs to be set explicitly anyway
+					WebRequest.DefaultWebProxy = WebRequest.GetSystemWebProxy();	// but for the client to pick up the configuration, it needs to be set explicitly anyway
 					Log.LogInformation("Using proxy auto-detect");
 					break;
 

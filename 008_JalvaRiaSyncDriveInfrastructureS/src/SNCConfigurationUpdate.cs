@@ -134,18 +134,20 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
                     {
                         _docCarriers = sl.Carriers;
                     }
-                    else
+                    else if (!ReadStreamToXDocument(data.CarriersFile, ref _docCarriers))
                     {
-                        ReadStreamToXDocument(data.CarriersFile, ref _docCarriers);
+                        // else the last update's document (or none) stays in use
+                        throw new SncConfigException("Error reading the carriers file.");
                     }
 
                     if ((true == sl.Loaded) && (null != sl.Config))
                     {
                         _docConfig = sl.Config;
                     }
-                    else
+                    else if (!ReadStreamToXDocument(data.ConfigFile, ref _docConfig))
                     {
-                        ReadStreamToXDocument(data.ConfigFile, ref _docConfig);
+                        // else the last update's document (or none) stays in use
+                        throw new SncConfigException("Error reading the config file.");
                     }
 
                     if ((true== sl.Loaded)&&(null!=sl.Update))

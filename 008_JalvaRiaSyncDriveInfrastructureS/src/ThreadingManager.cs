@@ -56,7 +56,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
         {
             if (_appRunningMutex != null)
             {
-                _appRunningMutex.ReleaseMutex();
+                if (_appRunningMutexOwned)
+                {
+                    _appRunningMutex.ReleaseMutex();
+                }
                 _appRunningMutex = null;
             }
         }
@@ -65,6 +68,11 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
         /// Mutex for One instance of the App
         /// </summary>
         private Mutex _appRunningMutex = null;
+
+        /// <summary>
+        /// Whether this instance owns the mutex: only when it created it
+        /// </summary>
+        private bool _appRunningMutexOwned = false;
 
         /// <summary>
         /// Loopback port held by the running instance where named mutexes are per process (Mono)
@@ -98,6 +106,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
 
             // first check if the mutex exists
             _appRunningMutex = new Mutex(true, "Jalvaria.SyncDrive.AppRunningMutex", out mutexCreated);
+            _appRunningMutexOwned = mutexCreated;
 
             if (true == mutexCreated)
             {
@@ -113,9 +122,17 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
                     // If we are here, someone is pressing F5 repeatedly.
                     // we have obtained a mutex handle but there is another process of SDrive active
                     // kill that process
-                    if (anotherProcess.MainModule.FileName == currentProcess.MainModule.FileName)
+                    try
                     {
-                        anotherProcess.Kill();
+                        if (anotherProcess.MainModule.FileName == currentProcess.MainModule.FileName)
+                        {
+                            anotherProcess.Kill();
+                        }
+                    }
+                    catch (Exception exc)
+                    {
+                        // another user's process, or one that has just exited: not ours to kill
+                        Log.LogDebug0("ProcessAlreadyRunning: Exception reading module filename: " + exc.Message);
                     }
                 }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Threading;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
@@ -46,10 +47,19 @@ namespace SyncDrive.Tests
                 logging.LogToFile = false;
                 logging.Pipe._Events = null; // the write's own fallback throws
                 logging.LogInformation("this write throws");
-                logging.Pipe._Events = new List<CPipeLogEvent>();
-                Thread other = new Thread(() => logging.LogInformation("another thread")) { IsBackground = true };
-                other.Start();
-                Assert.True(other.Join(5000), "a log call still waits for the mutex");
+                AssertAnotherThreadLogs(logging);
+            }
+        }
+
+        [Fact]
+        public void APeriodicFlushThatThrowsLeavesTheLogToTheOthers()
+        {
+            using (PipeLogging logging = new PipeLogging())
+            using (new NamedPipeServerStream(logging.PipeName, PipeDirection.In))
+            {
+                logging.Pipe._Events = null; // the flush connects to the viewer, then its own loop throws
+                logging.PeriodicFlush(null);
+                AssertAnotherThreadLogs(logging);
             }
         }
 
@@ -66,6 +76,17 @@ namespace SyncDrive.Tests
 #pragma warning restore 612
             Assert.Equal(new[] { "init a", "init b", "status a", "status b", "dispose b", "dispose a" }, calls);
             Assert.Contains("[Test/a]", writer.ToString());
+        }
+
+        /// <summary>
+        /// Another thread's log call ends at once (the pipe logger's buffer given back first).
+        /// </summary>
+        private static void AssertAnotherThreadLogs(PipeLogging logging)
+        {
+            logging.Pipe._Events = new List<CPipeLogEvent>();
+            Thread other = new Thread(() => logging.LogInformation("another thread")) { IsBackground = true };
+            other.Start();
+            Assert.True(other.Join(5000), "a log call still waits for the mutex");
         }
 
         private class PipeLogging : DefaultLogging

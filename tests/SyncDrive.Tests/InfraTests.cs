@@ -4,6 +4,9 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using System.Text;
 using System.Threading;
 using JalvaRia.SyncDrive.Infrastructure.ExtensibilityModel.VFUSBModem;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel;
@@ -11,6 +14,7 @@ using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig;
 using JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem;
+using Microsoft.Win32;
 using Xunit;
 
 namespace SyncDrive.Tests
@@ -54,6 +58,51 @@ namespace SyncDrive.Tests
             Assert.Equal(_server.BaseUri + "auth/", configuration.GetAuthUri());
             Assert.Equal(_server.BaseUri + "dv/", configuration.GetVaultUri());
             Assert.Equal(15, configuration.GetVaultPollingPeriodSeconds());
+        }
+
+        [Fact]
+        public void AConfigDocumentThatDoesNotLoadFailsTheNextConfigurationUpdate()
+        {
+            // A config host whose answer names the server's carriers and a config file that stops being XML
+            string config = Path.Combine(_temp, "config.xml");
+            byte[] answer = Encoding.UTF8.GetBytes("<sncConfig version=\"1\"><carriers>" + _server.BaseUri + "snc-conf/carriers.xml</carriers><config.xml>"
+                + new Uri(config) + "</config.xml></sncConfig>");
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string host = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            using (HttpListener listener = new HttpListener())
+            using (WebClient client = new WebClient())
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryProvider.SyncDriveRootKey))
+            {
+                listener.Prefixes.Add(host);
+                listener.Start();
+                AsyncCallback reply = r =>
+                {
+                    HttpListenerContext context = listener.EndGetContext(r);
+                    context.Response.OutputStream.Write(answer, 0, answer.Length);
+                    context.Response.Close();
+                };
+                key.SetValue("SNCConfigHost", host);
+                File.WriteAllText(config, client.DownloadString(_server.BaseUri + "snc-conf/config.xml"));
+                SNCConfigurationUpdate update = new SNCConfigurationUpdate("ie", false);
+                listener.BeginGetContext(reply, null);
+                update.DoUpdate();
+
+                File.WriteAllText(config, "<configs>");
+                listener.BeginGetContext(reply, null);
+                Assert.Throws<SncConfigException>(() => update.DoUpdate());
+            }
+        }
+
+        [Fact]
+        public void AutomaticProxyDetectionKeepsTheSystemProxy()
+        {
+            new RegistryProvider().ProxyType = ProxyType.Auto;
+            WebHttpBinding binding = new WebHttpBinding();
+            IOHelper.ConfigureProxy(ref binding);
+            Assert.True(binding.UseDefaultWebProxy);
+            Assert.NotNull(WebRequest.DefaultWebProxy);
         }
 
         [Theory]

@@ -111,7 +111,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging
             }
             catch (Exception)
             {
-                //do nothing
+                // a connect or flush that throws still lets the mutex go, or every later log call waits on it
+                try { _mutex.ReleaseMutex(); }
+                catch (Exception) { }
             }
         }
         #endregion
