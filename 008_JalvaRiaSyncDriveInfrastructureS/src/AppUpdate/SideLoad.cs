@@ -58,7 +58,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
                 foreach (string line in lines)
                 {
                     string[] spl = line.Split(new[] { '=' });
-                    _data.Add(spl[0].ToLower(), spl[1]);
+                    if (spl.Length > 1)
+                    {
+                        _data[spl[0].ToLower()] = spl[1];
+                    }
                 }
 
                 if (0 != _data.Count())

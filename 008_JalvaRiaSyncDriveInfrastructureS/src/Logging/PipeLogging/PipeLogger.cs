@@ -91,7 +91,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging.PipeLogging
             }
             catch (IOException e)
             {
-                _fConnected = false;
+                Disconnect();
                 System.Diagnostics.Debug.Print(e.Message);
             }
 
@@ -116,13 +116,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging.PipeLogging
             catch (IOException e)
             {
                 System.Diagnostics.Debug.WriteLine(e.ToString());
-                _fConnected = false;
+                Disconnect();
                 this.BufferEvent(oEvent);
             }
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine(e.ToString());
-                _fConnected = false;
+                Disconnect();
                 this.BufferEvent(oEvent);
             }
         }
