@@ -48,9 +48,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.ExtensibilityModel.VFUSBModem
 
             if (key != null)
             {
+                // a native component has no code base
                 string value = key.GetValue("CodeBase", "").ToString();
-                Uri uri = new System.Uri(value);
-                filepath = uri.LocalPath;
+                if (value.Length > 0)
+                {
+                    Uri uri = new System.Uri(value);
+                    filepath = uri.LocalPath;
+                }
             }
             else
             {

@@ -206,6 +206,28 @@ namespace SyncDrive.Tests
             }
         }
 
+        [Fact]
+        public void TheModemPlugInFindsNoAPIWhenItsServerHasNoCodeBase()
+        {
+            RegisterModemManager(Path.Combine(_temp, "modem.state"));
+            // the registered server as a native component has it: no code base
+            string server = string.Format(@"{0}CLSID\{1}\InProcServer32", IntPtr.Size == 4 ? "" : @"Wow6432Node\", Registry.ClassesRoot.OpenSubKey(@"VMCAPI\CLSID").GetValue(""));
+            using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(server, true))
+            using (USBModemHandler handler = Utility.GetHandler(1000))
+            {
+                object codeBase = key.GetValue("CodeBase");
+                key.DeleteValue("CodeBase");
+                try
+                {
+                    Assert.False(handler.Initialize());
+                }
+                finally
+                {
+                    key.SetValue("CodeBase", codeBase);
+                }
+            }
+        }
+
         #endregion
 
         #region Helpers
