@@ -316,7 +316,6 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
             if (key != null)
             {
                 val = key.GetValue(name, def).ToString();
-                key.Close();
             }
             return val;
         }
@@ -373,7 +372,6 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
                 int temp = def ? 1 : 0;
                 int valueRead = (int)key.GetValue(name, temp);
                 val = (valueRead == 0 ? false : true);
-                key.Close();
             }
             return val;
         }
@@ -396,7 +394,6 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
             if (key != null)
             {
                 val = (int)key.GetValue(name, def);
-                key.Close();
             }
             return val;
         }
