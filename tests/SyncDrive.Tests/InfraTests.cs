@@ -71,9 +71,12 @@ namespace SyncDrive.Tests
             probe.Start();
             string host = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
             probe.Stop();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryProvider.SyncDriveRootKey))
+            {
+                key.SetValue("SNCConfigHost", host);
+            }
             using (HttpListener listener = new HttpListener())
             using (WebClient client = new WebClient())
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(RegistryProvider.SyncDriveRootKey))
             {
                 listener.Prefixes.Add(host);
                 listener.Start();
@@ -83,7 +86,6 @@ namespace SyncDrive.Tests
                     context.Response.OutputStream.Write(answer, 0, answer.Length);
                     context.Response.Close();
                 };
-                key.SetValue("SNCConfigHost", host);
                 File.WriteAllText(config, client.DownloadString(_server.BaseUri + "snc-conf/config.xml"));
                 SNCConfigurationUpdate update = new SNCConfigurationUpdate("ie", false);
                 listener.BeginGetContext(reply, null);
@@ -92,6 +94,7 @@ namespace SyncDrive.Tests
                 File.WriteAllText(config, "<configs>");
                 listener.BeginGetContext(reply, null);
                 Assert.Throws<SncConfigException>(() => update.DoUpdate());
+                _server.UseAsConfigHost();
             }
         }
 
@@ -210,7 +213,7 @@ namespace SyncDrive.Tests
         public void TheModemPlugInFindsNoAPIWhenItsServerHasNoCodeBase()
         {
             RegisterModemManager(Path.Combine(_temp, "modem.state"));
-            // the registered server as a native component has it: no code base
+            // the server key as a native component leaves it: without a code base
             string server = string.Format(@"{0}CLSID\{1}\InProcServer32", IntPtr.Size == 4 ? "" : @"Wow6432Node\", Registry.ClassesRoot.OpenSubKey(@"VMCAPI\CLSID").GetValue(""));
             using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(server, true))
             using (USBModemHandler handler = Utility.GetHandler(1000))
