@@ -47,7 +47,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
         ~Auth()
         {
             if (_authChannel != null)
-                ((IDisposable)_authChannel).Dispose();
+                ((ICommunicationObject)_authChannel).Abort();
         }
       
         /// <summary>

@@ -322,7 +322,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
       #region Share
 
       [OperationContract]
-      [WebGet(UriTemplate = "user/{useruid}/share&start={start}&count={count}&hideExpired={hideexpired}",
+      [WebGet(UriTemplate = "user/{useruid}/share?start={start}&count={count}&hideExpired={hideexpired}",
       BodyStyle = WebMessageBodyStyle.Bare)]
       Stream GetShares(string useruid, string start, string count, string hideexpired);
 

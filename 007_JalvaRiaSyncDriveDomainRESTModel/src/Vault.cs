@@ -307,7 +307,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     try
                     {
                         HttpWebResponse htresp = (HttpWebResponse)resp;
-                        if (htresp.StatusCode == HttpStatusCode.PreconditionFailed)
+                        if (htresp != null && htresp.StatusCode == HttpStatusCode.PreconditionFailed)
                         {
                             //file on the server but different checksum
                             Stream rstream = resp.GetResponseStream();
@@ -571,8 +571,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     CheckResponseCookie();
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                IOHelper.HandleException(e, "DeleteFile", userUid, repositoryname, path, OnAuthChange);
             }
         }
 
@@ -935,7 +936,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     }
                     Log.LogDebug2("Vault.CreateFileChunked: uploaded chunk");
                     processed += _chunkSize;
-                    if (processed > fileLength)
+                    if (processed >= fileLength)
                     {
                         Log.LogDebug2("Vault.CreateFileChunked: final chunk");
                         hasRemainingChunks = false;
@@ -1232,7 +1233,6 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                 using (var scope = new OperationContextScope(_vaultChannel as IContextChannel))
                 {
                     SetVaultRequestHeaders(WebOperationContext.Current);
-                    scope.Dispose();
                     _statistics.LogEvent("TESTAuthenticateUser");
                     Stream stream = _vaultChannel.TESTAuthenticateUser(accountName, password);
                     XmlSerializer xs = new XmlSerializer(typeof(JalvaRia.Common.UserAuth));

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.ServiceModel.Web;
 using System.Threading;
 using JalvaRia.Common;
 using JalvaRia.SyncDrive.Domain.RESTModel;
@@ -72,12 +73,13 @@ namespace SyncDrive.Tests
             string folder = "/" + vault.CreateFolder(_lcid, Repository, "/", "up-" + Guid.NewGuid().ToString("N")).name;
             long usedBefore = vault.GetUsage(_lcid, false).total;
             byte[] small = WriteLocal("small.txt", 100);
-            byte[] big = WriteLocal("big.bin", 1536 * 1024);
+            byte[] big = WriteLocal("big.bin", (int)vault.ChunkSize);
 
             Assert.Equal("small.txt", vault.CreateFile(_lcid, Repository, "small.txt", folder, _local, false, "text/plain").files[0].name);
             Callback callback = new Callback();
             Job job = Assert.IsType<Job>(vault.CreateFileChunked(_lcid, Repository, "big.bin", folder, _local, false, "application/octet-stream", callback));
             Assert.Equal(big.Length, callback.Uploaded);
+            Assert.Equal(1, callback.Chunks);
             for (int i = 0; i < 100 && job.status == "running"; i++)
             {
                 Thread.Sleep(100);
@@ -104,6 +106,7 @@ namespace SyncDrive.Tests
             Assert.Equal("b.txt", vault.RenameFile(_lcid, Repository, folder, "a.txt", "b.txt").name);
             Assert.Throws<DVResourceNotFoundException>(() => vault.GetFileMetadata(_lcid, Repository, folder, "a.txt", false));
             vault.DeleteFile(_lcid, Repository, folder, "b.txt", false);
+            Assert.Throws<DVResourceNotFoundException>(() => vault.DeleteFile(_lcid, Repository, folder, "a.txt", false));
             Assert.True(vault.GetFileMetadata(_lcid, Repository, folder, "b.txt", true).deleted);
             Assert.Throws<DVResourceNotFoundException>(() => vault.GetFileMetadata(_lcid, Repository, folder, "b.txt", false));
             Assert.Equal(used - 10, vault.GetUsage(_lcid, false).total);
@@ -124,6 +127,25 @@ namespace SyncDrive.Tests
                 Assert.Null(vault.GetRepositories(_lcid));
                 Assert.Equal(1, raised);
             }
+        }
+
+        [Fact]
+        public void AChecksumRequestToAServerThatIsGoneFailsAsAConnectionError()
+        {
+            Vault vault;
+            using (ServerFixture server = ServerFixture.Start())
+            {
+                vault = new Vault(server.LoadConfiguration(), _local, "", new NoReauthentication(), WireStatistics.Instance);
+            }
+            Assert.Throws<DVConnectionException>(() => vault.GetChecksum("user", Repository, "00", "/a.txt", null));
+        }
+
+        [Fact]
+        public void SharesAreListedWithThePagingOptionsInTheQuery()
+        {
+            WebGetAttribute get = (WebGetAttribute)typeof(IVault).GetMethod("GetShares").GetCustomAttributes(typeof(WebGetAttribute), false)[0];
+            Uri uri = new UriTemplate(get.UriTemplate).BindByPosition(new Uri(_configuration.GetVaultUri()), "user", "0", "10", "true");
+            Assert.Equal(_configuration.GetVaultUri() + "user/user/share?start=0&count=10&hideExpired=true", uri.ToString());
         }
 
         #endregion
@@ -169,6 +191,7 @@ namespace SyncDrive.Tests
         private class Callback : IAsyncCallBack
         {
             public long Uploaded;
+            public int Chunks;
 
             public List<IIoOperationEntity> Operations
             {
@@ -190,6 +213,7 @@ namespace SyncDrive.Tests
 
             public void Persist(long size, string token, string checksum)
             {
+                Chunks++;
             }
 
             public void ClearIoOperations()
