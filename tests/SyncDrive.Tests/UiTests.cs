@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -70,6 +71,14 @@ namespace SyncDrive.Tests
             T form = UiThread.Run(create);
             _forms.Add(form);
             return form;
+        }
+
+        /// <summary>
+        /// Calls a private method of a form, as its event handlers do.
+        /// </summary>
+        private static void Invoke(Form form, string method, params object[] args)
+        {
+            form.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, args);
         }
 
         private static string Text(string name)
@@ -342,7 +351,7 @@ namespace SyncDrive.Tests
             File.WriteAllText(path, "data");
             FileEntity file = db.AddFileForUpload(path, 1);
             File.WriteAllText(path + ".2", "more");
-            db.AddFileForUpload(path + ".2", 1);
+            FileEntity gone = db.AddFileForUpload(path + ".2", 1);
             DomainDirector.SyncDriveEngine.DB = db;
             try
             {
@@ -359,6 +368,11 @@ namespace SyncDrive.Tests
                     Field<Button>(form, "clearList").PerformClick();
                     Assert.Equal(0, list.Controls.Count);
                 });
+
+                // A file no longer on disk is listed too, without an icon
+                File.Delete(path + ".2");
+                Assert.True(db.UpdateStatus(gone, 2));
+                UiThread.WaitFor(() => list.Controls.Count == 1, "the deleted file in the list");
             }
             finally
             {
@@ -443,7 +457,7 @@ namespace SyncDrive.Tests
         }
 
         [Fact]
-        public void BrowserFormListsARepositoryOfTheServer()
+        public void BrowserFormListsARepositoryOfTheServerAndUploadsAFolder()
         {
             LoadConfiguration();
             Assert.Equal(LoginStates.Authenticated, ApplicationDirector.AuthManager.Authenticate(_server.User, _server.Password));
@@ -451,6 +465,7 @@ namespace SyncDrive.Tests
             IVaultProvider vault = new LoggingVaultProvider(new Vault(InfrastructureDirector.PersistenceManager.Configuration, _dir, ApplicationDirector.AuthManager.Auth.Cookie, null, WireStatistics.Instance));
             string folder = "browse-" + Guid.NewGuid().ToString("N");
             vault.CreateFolder(lcid, "V-Drive", "/", folder);
+            vault.CreateFolder(lcid, "V-Drive", "/" + folder, "inner");
             File.WriteAllText(Path.Combine(_dir, "a.txt"), "12345");
             vault.CreateFile(lcid, "V-Drive", "a.txt", "/" + folder, _dir, false, "text/plain");
             DomainDirector.ProviderManager.Vault = vault;
@@ -477,6 +492,45 @@ namespace SyncDrive.Tests
                 Assert.Equal("a.txt", file.Text);
                 Assert.NotEqual("", file.SubItems[1].Text);
             });
+
+            // A local folder uploaded into the inner folder, as its menu's Add does once a folder is chosen:
+            // the subfolder's files go below it under their own local path, and the tree stays
+            // disabled until the folder has been fetched again
+            string local = Path.Combine(_dir, "up");
+            Directory.CreateDirectory(Path.Combine(local, "sub"));
+            File.WriteAllText(Path.Combine(local, "sub", "b.txt"), "b");
+            BackgroundWorker upload = Field<BackgroundWorker>(form, "VaultUploadFolder");
+            bool enabledAtUploadEnd = false;
+            UiThread.Run(delegate
+            {
+                upload.RunWorkerCompleted += delegate { enabledAtUploadEnd = tree.Enabled; };
+                Field<ContextMenuStrip>(form, "StructureMenu").Tag = node.Nodes.Cast<TreeNode>().Single(n => n.Text == "inner");
+                Invoke(form, "ToggleControls", false);
+                upload.RunWorkerAsync(new object[] { local, "/" + folder + "/inner" });
+            });
+            UiThread.WaitFor(() => !upload.IsBusy && tree.Enabled, "the upload and the new fetch");
+            Assert.False(enabledAtUploadEnd);
+            Assert.Equal(1, vault.GetFileMetadata(lcid, "V-Drive", "/" + folder + "/inner" + Path.Combine(local, "sub"), "b.txt", false).size);
+        }
+
+        [Fact]
+        public void BrowserFormStaysUsableWhenTheVaultFails()
+        {
+            Vault vault;
+            using (ServerFixture gone = ServerFixture.Start())
+            {
+                vault = new Vault(gone.LoadConfiguration(), _dir, "", null, WireStatistics.Instance);
+            }
+            DomainDirector.ProviderManager.UserAuth = new UserAuth { lcid = "user" };
+            Exec.Repositories = new RepositoryCollection { repositories = new[] { new Repository { name = "V-Drive" } } };
+            BrowserForm form = Create(() => new BrowserForm(vault));
+            UiThread.Run(() => form.Show());
+            TreeView tree = Field<TreeView>(form, "Structure");
+            UiThread.WaitFor(() => tree.Enabled, "the failed listing");
+            TreeNode node = UiThread.Run(() => tree.Nodes[0].Nodes.Add("docs"));
+            UiThread.Run(() => Invoke(form, "DeleteFolder", node));
+            UiThread.WaitFor(() => tree.Enabled, "the failed delete");
+            Assert.Same(tree.Nodes[0], UiThread.Run(() => node.Parent));
         }
 
         #endregion

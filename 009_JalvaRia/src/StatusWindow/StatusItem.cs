@@ -110,7 +110,9 @@ namespace StatusWindow
         internal void UpdateImage()
         {
             // get Large Icon
-            this.pictureBox1.Image = (Image)GetBitmap(GetLargeIcon(path.FullName));
+            // A file with no icon (gone, or none from the shell) leaves the picture empty.
+            Icon icon = GetLargeIcon(path.FullName);
+            this.pictureBox1.Image = icon == null ? null : (Image)GetBitmap(icon);
         }
 
         public StatusItem()
@@ -131,12 +133,16 @@ namespace StatusWindow
         private static Icon GetIcon(string fileName, uint flags)
         {
             // Off Windows there is no shell to ask; the framework gives the file's associated icon.
-            if (!JalvaRia.Common.OSDetails.IsWindows) return Icon.ExtractAssociatedIcon(fileName);
+            if (!JalvaRia.Common.OSDetails.IsWindows) return File.Exists(fileName) ? Icon.ExtractAssociatedIcon(fileName) : null;
             SHFILEINFO shfi = new SHFILEINFO();
             // The shell returns an icon handle owned by the caller. The icon is therefore cloned
             // into a managed copy before DestroyIcon frees the handle, and the clone stays usable
             // afterwards.
             SHGetFileInfo(fileName, 0, ref shfi, (uint)Marshal.SizeOf(shfi), SHGFI_ICON | flags);
+            if (shfi.hIcon == IntPtr.Zero)
+            {
+                return null;
+            }
 
             Icon icon = (Icon)Icon.FromHandle(shfi.hIcon).Clone();
 

@@ -140,6 +140,12 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
         private void StructureWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A failed fetch leaves the tree as it was; the user can try again.
+            if (e.Error != null)
+            {
+                ToggleControls(true);
+                return;
+            }
             object[] result = e.Result as object[];
             TreeNode parent = result[1] as TreeNode;
             VaultFolder folder = result[0] as VaultFolder;
@@ -283,7 +289,11 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 
         private void VaultOp_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            Structure.Nodes.Remove(e.Result as TreeNode);
+            // A failed delete keeps the node.
+            if (e.Error == null)
+            {
+                Structure.Nodes.Remove(e.Result as TreeNode);
+            }
             ToggleControls(true);
         }
 
@@ -379,12 +389,11 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 Parent += "/";
             }
 
-            // Strips the drive colon and turns backslashes into slashes. For Parent "/docs" and
-            // "C:\Photos" this gives "/docs/C/Photos".
-            String dest = Parent + info.FullName.Replace(":", "").Replace("\\","/");
+            // UploadPath adds each subfolder's own full path: for Parent "/docs" and
+            // "C:\Photos\Trip" its files go to "/docs/C/Photos/Trip".
             foreach (DirectoryInfo subInfo in infos)
             {
-                UploadPath(subInfo, dest);
+                UploadPath(subInfo, Parent);
             }
         }
 
@@ -439,7 +448,11 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             ((TreeNode)StructureMenu.Tag).Expand();
 
             statusLabel.Text = "";
-            ToggleControls(true);
+            // The expansion above fetches the folder again; that fetch enables the controls when it ends.
+            if (!StructureWorker.IsBusy)
+            {
+                ToggleControls(true);
+            }
 
         }
 

@@ -72,6 +72,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 Cancelled = (loginForm.LoginResult == LoginStates.LOGIN_CANCELLED);
                 IsLoggedIn = (loginForm.LoginResult == LoginStates.LOGIN_SUCCEEDED);
                 Program.LoginFormInstance = null;
+                loginForm.Dispose();
             }
         }
 
