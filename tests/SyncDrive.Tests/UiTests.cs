@@ -527,6 +527,7 @@ namespace SyncDrive.Tests
             UiThread.Run(() => form.Show());
             TreeView tree = Field<TreeView>(form, "Structure");
             UiThread.WaitFor(() => tree.Enabled, "the failed listing");
+            UiThread.Run(() => tree.SelectedNode = tree.Nodes[0]);
             TreeNode node = UiThread.Run(() => tree.Nodes[0].Nodes.Add("docs"));
             UiThread.Run(() => Invoke(form, "DeleteFolder", node));
             UiThread.WaitFor(() => tree.Enabled, "the failed delete");

@@ -238,8 +238,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             VaultFolder folder = e.Node.Tag as VaultFolder;
             Contents.Items.Clear();
 
-            // A folder whose files list is null leaves the list empty.
-            if (folder.files != null)
+            // A folder not fetched (its listing failed), or whose files list is null, leaves the list empty.
+            if (folder != null && folder.files != null)
             {
                 foreach (VaultFile file in folder.files)
                 {
