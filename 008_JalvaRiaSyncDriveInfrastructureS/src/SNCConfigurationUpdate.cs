@@ -209,17 +209,18 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
             {
                 Uri uri = new Uri(location);
                         
-                WebClient client = new WebClient();
-                Stream stream = client.OpenRead(uri);
-
-                if (null != stream)
+                // disposed also when the download or the load throws
+                using (WebClient client = new WebClient())
+                using (Stream stream = client.OpenRead(uri))
                 {
-                    StreamReader reader = new StreamReader(stream);
-                    docTarget = XDocument.Load(reader);
-                    reader.Close();
-                    stream.Close();
+                    if (null != stream)
+                    {
+                        StreamReader reader = new StreamReader(stream);
+                        docTarget = XDocument.Load(reader);
+                        reader.Close();
+                        stream.Close();
+                    }
                 }
-                client.Dispose();
                 res = true;
             }
             catch(Exception e)

@@ -105,19 +105,25 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
             WebClient client = new WebClient();
             try
             {
-                Stream stream = client.OpenRead(uri);
-                if (null != stream)
+                // disposed also when the file is missing or its XML does not load
+                using (Stream stream = client.OpenRead(uri))
                 {
-                    StreamReader reader = new StreamReader(stream);
-                    res = XDocument.Load(reader);
-                    reader.Close();
-                    stream.Close();
+                    if (null != stream)
+                    {
+                        StreamReader reader = new StreamReader(stream);
+                        res = XDocument.Load(reader);
+                        reader.Close();
+                        stream.Close();
+                    }
                 }
-                client.Dispose();
             }
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+            }
+            finally
+            {
+                client.Dispose();
             }
 
             return res;
