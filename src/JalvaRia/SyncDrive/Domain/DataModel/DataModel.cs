@@ -383,9 +383,9 @@ namespace JalvaRia.SyncDrive.Domain.DataModel
         [DllImport("Shlwapi.dll", CharSet = CharSet.Auto)]
         private static extern long StrFormatByteSize(long fileSize, [MarshalAs(UnmanagedType.LPTStr)] StringBuilder buffer, int bufferSize);
 
-        public static void UpdateExplorerObject(String obj)
+        public static void UpdateExplorerObject(String path)
         {
-            IntPtr ptr = Marshal.StringToHGlobalUni(obj);
+            IntPtr ptr = Marshal.StringToHGlobalUni(path);
             Imports.SHChangeNotify(Imports.HChangeNotifyEventID.SHCNE_UPDATEITEM, Imports.HChangeNotifyFlags.SHCNF_IDLIST | Imports.HChangeNotifyFlags.SHCNF_FLUSHNOWAIT | Imports.HChangeNotifyFlags.SHCNF_PATHW, ptr, IntPtr.Zero);
             Marshal.FreeHGlobal(ptr);
         }
