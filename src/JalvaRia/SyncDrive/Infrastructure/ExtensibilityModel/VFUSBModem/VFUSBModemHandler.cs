@@ -10,8 +10,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.ExtensibilityModel.VFUSBModem
     {
         public static USBModemHandler GetHandler(int pollingPeriod)
         {
-            USBModemHandler handler = new VFUSBModemHandler(pollingPeriod);
-            return handler;
+            return new VFUSBModemHandler(pollingPeriod);
         }
     }
 
@@ -101,9 +100,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.ExtensibilityModel.VFUSBModem
             }
             else
             {
-                string warning = String.Format("Vodafone VMCAPI API DLL not found: {0}", path);
-
-                Log.LogInformation(warning);
+                Log.LogInformation(String.Format("Vodafone VMCAPI API DLL not found: {0}", path));
                 _vmcAPI = null;
                 _apiType = null;
             }
