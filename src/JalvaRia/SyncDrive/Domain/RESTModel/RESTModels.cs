@@ -217,9 +217,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 		string _parentPath;
 		string _checksum;
 		string _baseChecksum;
-		Custom[] _tags;
+		Custom[] _customAttributes;
 		long _size;
-		Changes _change;
+		Changes _changes;
 		bool _customAttributesChanged;
 		bool _fileContentChanged;
 		string _contentType;
@@ -258,8 +258,8 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 		[XmlElement("customAttribute")]
 		public Custom[] customAttributes
 		{
-			set { _tags = value; }
-			get { return _tags; }
+			set { _customAttributes = value; }
+			get { return _customAttributes; }
 		}
 
 		[XmlElement]
@@ -272,8 +272,8 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 		[XmlElement]
 		public Changes changes
 		{
-			set { _change = value; }
-			get { return _change; }
+			set { _changes = value; }
+			get { return _changes; }
 		}
 
 		[XmlElement]
