@@ -115,28 +115,28 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                 {
                     Log.LogInformation("Vault.Open: opening connection to Vault server on: \"" + _configuration.GetVaultUri() + "\"");
 
-                    WebHttpBinding _vaultBinding = null;
+                    WebHttpBinding binding = null;
                     if (_configuration.GetVaultUri().ToLower().StartsWith("https:"))
                     {
-                        _vaultBinding = new WebHttpBinding(WebHttpSecurityMode.Transport);
+                        binding = new WebHttpBinding(WebHttpSecurityMode.Transport);
                     }
                     else
                     {
-                        _vaultBinding = new WebHttpBinding();
+                        binding = new WebHttpBinding();
                     }
 
-                    _vaultBinding.TransferMode = TransferMode.Streamed;
-                    _vaultBinding.MaxReceivedMessageSize = 1024 * 1024 * 1024 + 512 * 1024 * 1024; //1.5GB
-                    _vaultBinding.OpenTimeout = new System.TimeSpan(0, 10, 0);
-                    _vaultBinding.SendTimeout = new System.TimeSpan(0, 10, 0);
-                    _vaultBinding.ReceiveTimeout = new System.TimeSpan(0, 10, 0);
-                    _vaultBinding.AllowCookies = false;
+                    binding.TransferMode = TransferMode.Streamed;
+                    binding.MaxReceivedMessageSize = 1024 * 1024 * 1024 + 512 * 1024 * 1024; //1.5GB
+                    binding.OpenTimeout = new System.TimeSpan(0, 10, 0);
+                    binding.SendTimeout = new System.TimeSpan(0, 10, 0);
+                    binding.ReceiveTimeout = new System.TimeSpan(0, 10, 0);
+                    binding.AllowCookies = false;
 
-                    IOHelper.ConfigureProxy(ref _vaultBinding);
+                    IOHelper.ConfigureProxy(ref binding);
 
                     _uri = new Uri(_configuration.GetVaultUri());
-                    _factory = new WebChannelFactory<IVault>(_vaultBinding, _uri);
-                    _vaultChannel = Type.GetType("Mono.Runtime") != null ? Stubs.WebChannel.MonoWebChannel.CreateChannel<IVault>(_vaultBinding, _uri) : _factory.CreateChannel();
+                    _factory = new WebChannelFactory<IVault>(binding, _uri);
+                    _vaultChannel = Type.GetType("Mono.Runtime") != null ? Stubs.WebChannel.MonoWebChannel.CreateChannel<IVault>(binding, _uri) : _factory.CreateChannel();
                     if (_vaultChannel != null)
                     {
                         _baseUrl = _configuration.GetVaultUri();
@@ -217,9 +217,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     _statistics.LogEvent("CreateRepository");
                     Stream stream = _vaultChannel.CreateRepository(userUid, repositoryname);
                     XmlSerializer xs = new XmlSerializer(typeof(smp.Repository));
-                    smp.Repository reponame = (smp.Repository)xs.Deserialize(stream);
+                    smp.Repository repository = (smp.Repository)xs.Deserialize(stream);
                     CheckResponseCookie();
-                    return reponame;
+                    return repository;
                 }
             }
             catch (Exception e)
@@ -241,9 +241,9 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                     _statistics.LogEvent("GetRepositoryDetails");
                     Stream stream = _vaultChannel.GetRepositoryDetails(userUid, repositoryname);
                     XmlSerializer xs = new XmlSerializer(typeof(smp.Repository));
-                    smp.Repository repos = (smp.Repository)xs.Deserialize(stream);
+                    smp.Repository repository = (smp.Repository)xs.Deserialize(stream);
                     CheckResponseCookie();
-                    return repos;
+                    return repository;
                 }
             }
             catch (Exception e)
@@ -718,10 +718,10 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
             fileWriter.Flush();
 
             MemoryStream minStrmFooter = new MemoryStream();
-            StreamWriter fileWriter2 = new StreamWriter(minStrmFooter);
-            fileWriter2.WriteLine();
-            fileWriter2.WriteLine("--{0}--", multipartBoundary);
-            fileWriter2.Flush();
+            StreamWriter footerWriter = new StreamWriter(minStrmFooter);
+            footerWriter.WriteLine();
+            footerWriter.WriteLine("--{0}--", multipartBoundary);
+            footerWriter.Flush();
 
             return new MultiStream(new Stream[] { inStrmHeader, deltaStream, minStrmFooter },
                 (long)_chunkSize, windowsFilesystemName);
