@@ -540,9 +540,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                 {
                     SetVaultRequestHeaders(WebOperationContext.Current);
                     _statistics.LogEvent("CopyFile");
-                    string from = src;
-                    string to = dest;
-                    Stream stream = _vaultChannel.CopyFile(userUid, repositoryname, from, to);
+                    Stream stream = _vaultChannel.CopyFile(userUid, repositoryname, src, dest);
                     XmlSerializer xs = new XmlSerializer(typeof(smp.VaultFile));
                     smp.VaultFile file = (smp.VaultFile)xs.Deserialize(stream);
                     CheckResponseCookie();
@@ -724,7 +722,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
             footerWriter.Flush();
 
             return new MultiStream(new Stream[] { inStrmHeader, deltaStream, minStrmFooter },
-                (long)_chunkSize, windowsFilesystemName);
+                _chunkSize, windowsFilesystemName);
         }
 
         public smp.FilesCollection CreateFile(string userUid, string repositoryname, string remoteFilename, 
@@ -770,8 +768,8 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
 
                     /* check if content length is allowed */
                     Usage usage = GetUsage(userUid, false);
-                    Int64 remainingSpace = (Int64)(usage.allowed - usage.total);
-                    if (((MultiStream)uploadstream).Length > remainingSpace)
+                    Int64 remainingSpace = usage.allowed - usage.total;
+                    if (uploadstream.Length > remainingSpace)
                     {
                         throw new smp.DVVaultNoSpaceException();
                     }
@@ -818,7 +816,7 @@ namespace JalvaRia.SyncDrive.Domain.RESTModel
                 callback.Progress(totalUploaded, fileLength);
                 /* check if content length is allowed */
                 Usage usage = GetUsage(userUid, false);
-                Int64 remainingSpace = (Int64)(usage.allowed - usage.total);
+                Int64 remainingSpace = usage.allowed - usage.total;
                 if (fileLength > remainingSpace)
                 {
                     callback.Error(new DVVaultNoSpaceException());
