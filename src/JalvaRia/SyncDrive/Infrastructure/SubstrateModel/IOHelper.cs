@@ -33,8 +33,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
 
 				case RegistryConfig.ProxyType.Manual:
 					string host = registryProvider.ProxyHost;
-					string u = Convert.ToString(registryProvider.ProxyPort);
-					Uri uri = new Uri("http://" + host + ":" + u);
+					string port = Convert.ToString(registryProvider.ProxyPort);
+					Uri uri = new Uri("http://" + host + ":" + port);
 
 					string userName = "";
 					string password = "";
