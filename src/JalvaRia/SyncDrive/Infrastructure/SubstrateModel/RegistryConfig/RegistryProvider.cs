@@ -74,7 +74,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
             {
                 _logToFile = getBool(Registry.CurrentUser, SyncDriveRootKey, "LogToFile", true);
                 _logToPipe = getBool(Registry.LocalMachine, SyncDriveRootKey, "LogToPipe", true);
-                _logLevel = (int)getInt(Registry.CurrentUser, SyncDriveRootKey, "LogLevel", 0);
+                _logLevel = getInt(Registry.CurrentUser, SyncDriveRootKey, "LogLevel", RegistrySettings.DEFAULT_LOG_LEVEL);
 
                 // This is to make sure the logging keys exist in the registry
                 setBool(Registry.CurrentUser, SyncDriveRootKey, "LogToFile", _logToFile);
@@ -100,7 +100,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         }
         public int MaxFilesPerSync
         {
-            get { return (getInt(Registry.LocalMachine, SyncDriveRootKey, "MaxFilesPerSync", 1024)); }
+            get { return (getInt(Registry.LocalMachine, SyncDriveRootKey, "MaxFilesPerSync", RegistrySettings.DEFAULT_MAX_FILES_PER_SYNC)); }
         }
         /// <summary>
         /// RegistryDefaults captures this value once per process, so changes made through the
@@ -108,7 +108,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         /// </summary>
         public int DefaultServerTimeout
         {
-            get { return (getInt(Registry.LocalMachine, SyncDriveRootKey, "defaultServerTimeout", 30000)); }
+            get { return (getInt(Registry.LocalMachine, SyncDriveRootKey, "defaultServerTimeout", RegistrySettings.DEFAULT_SERVER_TIMEOUT)); }
             internal set { setInt(Registry.LocalMachine, SyncDriveRootKey, "defaultServerTimeout", value); }
         }
 
@@ -161,7 +161,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
 
         public int ProxyType
         {
-            get { return (getInt(Registry.CurrentUser, SyncDriveRootKey, "ProxyType", 1)); }
+            get { return (getInt(Registry.CurrentUser, SyncDriveRootKey, "ProxyType", RegistrySettings.DEFAULT_PROXY_TYPE)); }
             set { setInt(Registry.CurrentUser, SyncDriveRootKey, "ProxyType", value); }
         }
         public string ProxyHost
@@ -171,7 +171,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         }
         public int ProxyPort
         {
-            get { return (getInt(Registry.CurrentUser, SyncDriveRootKey, "ProxyPort", 8080)); }
+            get { return (getInt(Registry.CurrentUser, SyncDriveRootKey, "ProxyPort", RegistrySettings.DEFAULT_PROXY_PORT)); }
             set { setInt(Registry.CurrentUser, SyncDriveRootKey, "ProxyPort", value); }
         }
 
@@ -297,7 +297,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
 
         public int VaultPollInterval
         {
-            get { return getInt(Registry.LocalMachine, SyncDriveRootKey, "PollInterval", 30); }
+            get { return getInt(Registry.LocalMachine, SyncDriveRootKey, "PollInterval", RegistrySettings.DEFAULT_POLL_INTERVAL); }
         }
 
         public string ApplicationGUID
