@@ -249,7 +249,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         public void DeleteLcidStringKey()
         {
             RegistryKey key = Registry.CurrentUser.OpenSubKey(SyncDriveRootKey, true);
-            DeleteKeyIfPresent(key, "LcidString");
+            DeleteValueIfPresent(key, "LcidString");
         }
 
         public string TenantId
@@ -369,8 +369,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
             RegistryKey key = rootKey.OpenSubKey(keyName, false);
             if (key != null)
             {
-                int temp = def ? 1 : 0;
-                int valueRead = (int)key.GetValue(name, temp);
+                int defaultValue = def ? 1 : 0;
+                int valueRead = (int)key.GetValue(name, defaultValue);
                 val = (valueRead == 0 ? false : true);
             }
             return val;
@@ -481,10 +481,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.RegistryConfig
         }
 
         /// <summary>
-        /// Despite its name, this removes a value, not a subkey, from rootKey; passing false to
+        /// Removes a value, not a subkey, from rootKey; passing false to
         /// DeleteValue turns a missing value into a no-op.
         /// </summary>
-        public void DeleteKeyIfPresent(RegistryKey rootKey, string name)
+        public void DeleteValueIfPresent(RegistryKey rootKey, string name)
         {
             rootKey.DeleteValue(name, false);
         }
