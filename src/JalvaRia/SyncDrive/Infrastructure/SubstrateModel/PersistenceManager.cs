@@ -76,16 +76,16 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
         private byte[] Encode(string data, string regKey)
         {
             byte[] utf8Data = new UTF8Encoding().GetBytes(data);
-            byte[] utf8Conv = new UTF8Encoding().GetBytes(regKey);
-            return ProtectedData.Protect(utf8Data, utf8Conv, DataProtectionScope.CurrentUser);
+            byte[] entropy = new UTF8Encoding().GetBytes(regKey);
+            return ProtectedData.Protect(utf8Data, entropy, DataProtectionScope.CurrentUser);
         }
 
         public bool Decode(byte[] value, ref string firstTarget, ref string secondTarget, string regKey)
         {
             if (value != null)
             {
-                byte[] utf8Conv = new UTF8Encoding().GetBytes(regKey);
-                byte[] utf8Data = ProtectedData.Unprotect(value, utf8Conv, DataProtectionScope.CurrentUser);
+                byte[] entropy = new UTF8Encoding().GetBytes(regKey);
+                byte[] utf8Data = ProtectedData.Unprotect(value, entropy, DataProtectionScope.CurrentUser);
                 if (utf8Data != null)
                 {
                     string data = new UTF8Encoding().GetString(utf8Data);
@@ -169,8 +169,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
         {
             string credentials = user + CredentialsSeparator + pass;
             byte[] utf8Data = new UTF8Encoding().GetBytes(credentials);
-            byte[] utf8Conv = new UTF8Encoding().GetBytes(ProxyCredentialsKey);
-            byte[] protectData = ProtectedData.Protect(utf8Data, utf8Conv, DataProtectionScope.CurrentUser);
+            byte[] entropy = new UTF8Encoding().GetBytes(ProxyCredentialsKey);
+            byte[] protectData = ProtectedData.Protect(utf8Data, entropy, DataProtectionScope.CurrentUser);
 
             _rh.WriteCurrentUserBinary(ProxyCredentialsKey, protectData);
         }
@@ -180,8 +180,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
             byte[] value = _rh.ReadCurrentUserBinary(ProxyCredentialsKey);
             if (value != null)
             {
-                byte[] utf8Conv = new UTF8Encoding().GetBytes(ProxyCredentialsKey);
-                byte[] utf8Data = ProtectedData.Unprotect(value, utf8Conv, DataProtectionScope.CurrentUser);
+                byte[] entropy = new UTF8Encoding().GetBytes(ProxyCredentialsKey);
+                byte[] utf8Data = ProtectedData.Unprotect(value, entropy, DataProtectionScope.CurrentUser);
                 if (utf8Data != null)
                 {
                     string data = new UTF8Encoding().GetString(utf8Data);
