@@ -237,8 +237,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
 
         public int GetModemPollPeriod()
         {
-            int seconds = Convert.ToInt32(_values[SNCConfig.KEY_MODEM_POLL_PERIOD]);
-            return seconds;
+            int milliseconds = Convert.ToInt32(_values[SNCConfig.KEY_MODEM_POLL_PERIOD]);
+            return milliseconds;
         }
 
         public int GetPopupWarningIntervalMinutes()

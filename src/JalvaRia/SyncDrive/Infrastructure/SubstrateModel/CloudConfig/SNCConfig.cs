@@ -124,9 +124,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
         /// <summary>
         /// Reads the text of node/element under theElement. A null theElement or a missing node or
         /// element throws during the lookup, and that exception is rethrown as SncConfigException
-        /// carrying errrorMessage. An element that is present but empty yields an empty string.
+        /// carrying errorMessage. An element that is present but empty yields an empty string.
         /// </summary>
-        private string LoadRequiredParameter(ref XElement theElement, string node, string element, string errrorMessage)
+        private string LoadRequiredParameter(ref XElement theElement, string node, string element, string errorMessage)
         {
             string param = null;
             try
@@ -135,7 +135,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
             }
             catch (Exception e)
             {
-                throw new SncConfigException(errrorMessage, e);
+                throw new SncConfigException(errorMessage, e);
             }
 
             return param;
