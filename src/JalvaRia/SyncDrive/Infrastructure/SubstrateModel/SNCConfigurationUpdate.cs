@@ -108,9 +108,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel
 
                 if (CommsEnabled)
                 {
-                    string sNCConfigAddress = (null != testAddress) ? testAddress : GetSNCConfigAddress();
-                    Log.LogDebug0("AppUpdater.GetSNCConfigFiles: GetSNCConfigAddress returns: " + (string.IsNullOrEmpty(sNCConfigAddress) ? ("<NULL>") : (sNCConfigAddress)));
-                    request = new SNCConfigRequest(sNCConfigAddress, _opco, _rh.SNCConfigClient, _rh.DefaultServerTimeout);
+                    string configAddress = (null != testAddress) ? testAddress : GetSNCConfigAddress();
+                    Log.LogDebug0("AppUpdater.GetSNCConfigFiles: GetSNCConfigAddress returns: " + (string.IsNullOrEmpty(configAddress) ? ("<NULL>") : (configAddress)));
+                    request = new SNCConfigRequest(configAddress, _opco, _rh.SNCConfigClient, _rh.DefaultServerTimeout);
 
                     if (null != requestTestStream)
                     {

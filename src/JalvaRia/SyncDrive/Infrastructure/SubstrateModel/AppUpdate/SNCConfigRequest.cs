@@ -61,7 +61,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
             string OSIdentifier = "Windows/" + OSDetails.GetOSPlatformIdentifier();
 
             string httpAgent = string.Format("{0}/{1} ({2}_{3}; Desktop) {4}", _client, (null == versionTest) ? (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Version.ToString() : versionTest, _opco.ToLower(), _opco.ToUpper(), OSIdentifier);
-            context.OutgoingRequest.UserAgent = httpAgent.ToString();
+            context.OutgoingRequest.UserAgent = httpAgent;
             context.OutgoingRequest.Headers.Add("X-Client-Platform", "DESKTOP");
             context.OutgoingRequest.Headers.Add("X-Client-Identifier", OSIdentifier);
             context.OutgoingRequest.ContentType = "application/x-www-form-urlencoded;charset=UTF8";

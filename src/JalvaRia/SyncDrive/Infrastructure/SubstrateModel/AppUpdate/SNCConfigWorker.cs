@@ -73,8 +73,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.AppUpdate
 
         internal string extractFilename(String URL)
         {
-            int lastIndexOfBackslash = URL.LastIndexOf('/');
-            return URL.Substring(lastIndexOfBackslash + 1);
+            int lastIndexOfSlash = URL.LastIndexOf('/');
+            return URL.Substring(lastIndexOfSlash + 1);
         }
 
         internal string extractVersionNumber(String URL)
