@@ -156,8 +156,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.USBModem
         /// <returns>if the component file exists in the application path</returns>
         public static bool IsUSBModemDLLPresent()
         {
-            string myPath = Path.Combine(ApplicationPath(), USBModemHandler.USBModemDLL);
-            return File.Exists(myPath);
+            string dllPath = Path.Combine(ApplicationPath(), USBModemHandler.USBModemDLL);
+            return File.Exists(dllPath);
         }
         #endregion
 
