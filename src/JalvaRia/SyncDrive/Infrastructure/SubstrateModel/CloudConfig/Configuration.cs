@@ -70,8 +70,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.SubstrateModel.CloudConfig
                 tenantId.ToUpper());
 
             _values.Add(KEY_USERAGENT, userAgent);
-            var platform = "Windows/" + OSDetails.GetOSPlatformIdentifier();
-            _values.Add(KEY_CLIENT_IDENTIFIER, platform);
+            var clientIdentifier = "Windows/" + OSDetails.GetOSPlatformIdentifier();
+            _values.Add(KEY_CLIENT_IDENTIFIER, clientIdentifier);
             _values.Add(KEY_CLIENT_PLATFORM, "DESKTOP");
             if (_npValues != null)
                 ParseNpValues(_npValues);
