@@ -167,7 +167,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
       {
             Log.LogError("Error initialising configuration", ex);
             Log.LogFatal("Application terminated abnormally.");
-            throw new ExecException(1);          
+            throw new ExecException(ExecException.ErrorLoadingConfiguration);          
       }
     }
 
@@ -223,7 +223,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         catch (Exception ex)
         {
           Log.LogError("Error loading configuration", ex);
-          throw new ExecException(1);
+          throw new ExecException(ExecException.ErrorLoadingConfiguration);
         }
     }
 
@@ -244,7 +244,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
       {
         Log.LogError("Error retrieving update", ex);
         Log.LogFatal("Application terminated abnormally.");
-        throw new ExecException(1);
+        throw new ExecException(ExecException.ErrorLoadingConfiguration);
       }
     }
 

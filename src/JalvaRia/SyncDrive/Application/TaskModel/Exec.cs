@@ -331,8 +331,8 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
 			// attempt to map the drive 
 			if (!DomainDirector.MappedDriveManager.MapDrive
-				('V',
-				InfrastructureDirector.DiskManager.DriveFolderUnderAppData, extensionPath, 0, _productName))
+				(ApplicationConstants.DEFAULT_DRIVE_LETTER,
+				InfrastructureDirector.DiskManager.DriveFolderUnderAppData, extensionPath, ApplicationConstants.ICON_INDEX, _productName))
 			{
 				Log.LogError("Failed to map virtual drive");
                 Log.LogFatal("Application terminated abnormally");
