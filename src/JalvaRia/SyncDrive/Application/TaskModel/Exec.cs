@@ -235,9 +235,9 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 			  var fileInfo = new FileInfo(fullPath);
 			  string directory = fileInfo.DirectoryName;
 
-			  String temporaryAndroidNonExistantFileName = directory + @"\" + @"UX.InteractionModel.ShellExt64-NEW.dll";
+			  String pendingShellExtensionFileName = directory + @"\" + @"UX.InteractionModel.ShellExt64-NEW.dll";
 
-			  return !File.Exists(temporaryAndroidNonExistantFileName);
+			  return !File.Exists(pendingShellExtensionFileName);
 		  }
 
 		  private static void InitializeVaultProvider()
@@ -385,16 +385,16 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 			}
 
 			// The call to get user profile populates localised messages
-			var vaultUser = ApplicationDirector.AuthManager.UserAuth;
+			var userAuth = ApplicationDirector.AuthManager.UserAuth;
 
 			VaultUser user = null;
 			if (_useTestAuth)
 			{
-				user = DomainDirector.ProviderManager.Vault.TESTGetUserDetails(vaultUser.lcid);
+				user = DomainDirector.ProviderManager.Vault.TESTGetUserDetails(userAuth.lcid);
 			}
 			else
 			{
-				user = DomainDirector.ProviderManager.Vault.GetUserProfile(vaultUser.lcid);
+				user = DomainDirector.ProviderManager.Vault.GetUserProfile(userAuth.lcid);
 			}
 
 			if (InfrastructureDirector.PersistenceManager.Registry.FirstRun || InfrastructureDirector.PersistenceManager.Registry.RecreateDB)
