@@ -28,9 +28,9 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         {
             if (IsloggedIn())
             {
-                RegistryProvider _rh = new RegistryProvider();
+                RegistryProvider rh = new RegistryProvider();
 
-                string drive = _rh.AssignedVDrive;
+                string drive = rh.AssignedVDrive;
                 // Off Windows no drive letter is mapped: the drive folder is opened with the desktop's opener
                 string root = OSDetails.IsWindows ? drive + ":\\" : ApplicationDirector.PathManager.GetDrivePath();
 
@@ -55,9 +55,9 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             {
                 if (IsloggedIn())
                 {
-                    RegistryProvider _rh = new RegistryProvider();
+                    RegistryProvider rh = new RegistryProvider();
 
-                    string drive = _rh.AssignedVDrive;
+                    string drive = rh.AssignedVDrive;
                     // Off Windows no drive letter is mapped: the drive folder itself is the sync root
                     string root = OSDetails.IsWindows ? drive + ":\\" : ApplicationDirector.PathManager.GetDrivePath() + Path.DirectorySeparatorChar;
 
@@ -107,41 +107,41 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
             }
             if (Args.Length > 0)
             {
-                StringBuilder from1 = new StringBuilder();
-                StringBuilder to1 = new StringBuilder();
+                StringBuilder fromPaths = new StringBuilder();
+                StringBuilder toPaths = new StringBuilder();
 
                 foreach (string dir in Args)
                 {
-                    from1.Append(dir);
-                    from1.Append('\0');
-                    to1.Append(syncDrive);
-                    to1.Append(new FileInfo(dir).Name);
-                    to1.Append('\0');
+                    fromPaths.Append(dir);
+                    fromPaths.Append('\0');
+                    toPaths.Append(syncDrive);
+                    toPaths.Append(new FileInfo(dir).Name);
+                    toPaths.Append('\0');
                 }
-                from1.Append('\0');
-                to1.Append('\0');
+                fromPaths.Append('\0');
+                toPaths.Append('\0');
 
                 if (IntPtr.Size == 8)   // 64 Bit need a different marshaling
                 {
-                    Imports.SHFILEOPSTRUCT64 shf1 = new Imports.SHFILEOPSTRUCT64();
+                    Imports.SHFILEOPSTRUCT64 fileOp = new Imports.SHFILEOPSTRUCT64();
 
-                    shf1.hwnd = IntPtr.Zero;
-                    shf1.wFunc = Imports.FO_Func.FO_COPY;
-                    shf1.pFrom = from1.ToString();
-                    shf1.pTo = to1.ToString();
-                    shf1.fFlags = 1;    // FOF_MULTIDESTFILES
-                    Imports.SHFileOperation64(ref shf1);
+                    fileOp.hwnd = IntPtr.Zero;
+                    fileOp.wFunc = Imports.FO_Func.FO_COPY;
+                    fileOp.pFrom = fromPaths.ToString();
+                    fileOp.pTo = toPaths.ToString();
+                    fileOp.fFlags = 1;    // FOF_MULTIDESTFILES
+                    Imports.SHFileOperation64(ref fileOp);
                 }
                 else                    // 32 Bit (ok but not recommended for manipulating 64 Bit long ints
                 {
-                    Imports.SHFILEOPSTRUCT32 shf1 = new Imports.SHFILEOPSTRUCT32();
+                    Imports.SHFILEOPSTRUCT32 fileOp = new Imports.SHFILEOPSTRUCT32();
 
-                    shf1.hwnd = IntPtr.Zero;
-                    shf1.wFunc = Imports.FO_Func.FO_COPY;
-                    shf1.pFrom = from1.ToString();
-                    shf1.pTo = to1.ToString();
-                    shf1.fFlags = 1;    // FOF_MULTIDESTFILES
-                    Imports.SHFileOperation32(ref shf1);
+                    fileOp.hwnd = IntPtr.Zero;
+                    fileOp.wFunc = Imports.FO_Func.FO_COPY;
+                    fileOp.pFrom = fromPaths.ToString();
+                    fileOp.pTo = toPaths.ToString();
+                    fileOp.fFlags = 1;    // FOF_MULTIDESTFILES
+                    Imports.SHFileOperation32(ref fileOp);
                 }
             }
         }
@@ -166,8 +166,8 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         {
             Log.LogInformation(" ");
 
-            bool n = NetworkInterface.GetIsNetworkAvailable();
-            string s = string.Format("Network info: Is Network available: {0}", n.ToString());
+            bool networkAvailable = NetworkInterface.GetIsNetworkAvailable();
+            string s = string.Format("Network info: Is Network available: {0}", networkAvailable.ToString());
             Log.LogInformation(s);
 
             NetworkInterface[] nis = NetworkInterface.GetAllNetworkInterfaces();

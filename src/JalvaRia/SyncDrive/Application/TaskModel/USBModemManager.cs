@@ -67,7 +67,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
         public void Activate()
         {
-            Type[] tarray = null;
+            Type[] pluginTypes = null;
 
             if (USBModemHandler.IsUSBModemDLLPresent() == true)
             {
@@ -75,12 +75,12 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
                 try
                 {
                     Assembly pluginlibrary = Assembly.LoadFrom(dllPath);
-                    tarray = pluginlibrary.GetTypes();
+                    pluginTypes = pluginlibrary.GetTypes();
                     if (InfrastructureDirector.PersistenceManager.Configuration != null)
                     {
                         int heartBeat = InfrastructureDirector.PersistenceManager.Configuration.GetModemPollPeriod();
                         // GetHandler is a static factory method of one of the plug-in's types
-                        Type factory = Array.Find(tarray, t => t.GetMethod("GetHandler", BindingFlags.Public | BindingFlags.Static) != null);
+                        Type factory = Array.Find(pluginTypes, t => t.GetMethod("GetHandler", BindingFlags.Public | BindingFlags.Static) != null);
                         _theUSBModem = (USBModemHandler)factory.InvokeMember("GetHandler", BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Static, Type.DefaultBinder, null, new object[] { heartBeat });
                         if (_theUSBModem != null)
                         {
