@@ -152,7 +152,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
         {
             int order = 0;
             UInt64 min = 64 * 1024;
-            double size = (UInt64)(Math.Max(0, bytes) > min ? (Int64)bytes : 0);
+            double size = Math.Max(0, bytes) > min ? bytes : 0;
             while (size >= 1024 && order + 1 < _sizeOrders.Length)
             {
                 order++;

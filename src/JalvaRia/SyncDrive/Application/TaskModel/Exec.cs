@@ -315,8 +315,7 @@ namespace JalvaRia.SyncDrive.Application.TaskModel
 
 				if (errorCode != 0)
 				{
-					const string key = "MINIFILTER";
-					throw new Infrastructure.SubstrateModel.InitializationException(key);
+					throw new Infrastructure.SubstrateModel.InitializationException("MINIFILTER");
 				}
 		  }
 
