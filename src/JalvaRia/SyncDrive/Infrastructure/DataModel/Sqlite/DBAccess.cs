@@ -1368,8 +1368,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 while (reader.Read())
                 {
-                    int retval = (int)reader.GetInt64(0);
-                    switch (retval)
+                    int operation = (int)reader.GetInt64(0);
+                    switch (operation)
                     {
                         case 1:
                             //upload
@@ -1410,8 +1410,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         public int GetCountOfNormalizedEntriesLike(string filter, string folder)
         {
             lock (DBQueueProvider._bufferLock) { };
-            string temp = filter.Replace("!", "!!");
-            temp = temp.Replace("_", "!_");
+            string escapedFilter = filter.Replace("!", "!!");
+            escapedFilter = escapedFilter.Replace("_", "!_");
             StringBuilder command = new StringBuilder();
             command.Append("SELECT ");
             command.Append(FileFields);
@@ -1429,7 +1429,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             command.Append(" ORDER BY local DESC");
 
             var sql = newSQLiteCommand(command.ToString());
-            sql.Parameters.AddWithValue("@filter", temp);
+            sql.Parameters.AddWithValue("@filter", escapedFilter);
             sql.Prepare();
             SQLiteDataReader reader = sql.ExecuteReader();
 
@@ -2516,9 +2516,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 while (reader.Read())
                 {
-                    FileEntity dB = new DBFile(reader);
-                    dB = GetFile(dB.RowId);
-                    result.Add(dB);
+                    FileEntity file = new DBFile(reader);
+                    file = GetFile(file.RowId);
+                    result.Add(file);
                 }
             }
             return result;

@@ -83,9 +83,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 _links = new List<LinkEntity>();
 
-                foreach (var link0 in links)
+                foreach (var vaultLink in links)
                 {
-                    DBLink link = new DBLink(link0);
+                    DBLink link = new DBLink(vaultLink);
 
                     link.Parent = RowId;
                     link.ParentType = 1;

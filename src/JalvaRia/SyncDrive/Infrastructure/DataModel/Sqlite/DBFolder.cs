@@ -86,9 +86,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 _links = new List<LinkEntity>();
 
-                foreach (var link0 in links)
+                foreach (var vaultLink in links)
                 {
-                    DBLink link = new DBLink(link0);
+                    DBLink link = new DBLink(vaultLink);
 
                     link.Parent = RowId;
                     link.ParentType = 2;
