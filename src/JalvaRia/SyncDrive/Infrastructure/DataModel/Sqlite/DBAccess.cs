@@ -896,7 +896,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 }
             }
             string clause = "rowid = " + (folder as DBFolder).RowId;
-            if (ExecuteCommand((folder as DBFolder).Update(fields, clause.ToString())) > 0)
+            if (ExecuteCommand((folder as DBFolder).Update(fields, clause)) > 0)
             {
                 if (!previousAdditional1Used) UpdateFolderStatus(folder);
                 else UpdateFolderStatus(GetFolderByRow(folder.Parent));
@@ -909,7 +909,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         {
             lock (DBQueueProvider._bufferLock) { };
             string clause = "rowid = " + (folder as DBFolder).RowId;
-            if (ExecuteCommand((folder as DBFolder).Update(fields, clause.ToString())) > 0)
+            if (ExecuteCommand((folder as DBFolder).Update(fields, clause)) > 0)
             {
                 var parent = GetFolderByRow(folder.Parent);
                 UpdateFolderStatus(parent);
@@ -937,7 +937,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             if (result)
             {
                 UpdateLinks(f.RowId, 1, f.Links);
-                UpdateFolderStatus(folder as FolderEntity);
+                UpdateFolderStatus(folder);
                 if (OnFileModified != null)
                 {
                     OnFileModified(file);
@@ -965,18 +965,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 string name = f.Local.Length > 0 ? file.Local : file.Remote;
                 clause.Append("parent");
                 clause.Append(" = ");
-
-                var clauseString = clause.ToString();
-
-                clause = null;
-                var newClause = new StringBuilder(clauseString);
-                newClause.Append(f.ToObject("parent") is DBFolder ? (file.Parent as DBFolder).RowId : (file as DBFile).ToLong("parent"));
-                result = ExecuteCommand(f.Update(fields, newClause.ToString()), "@name", name) > 0;
+                clause.Append(f.ToObject("parent") is DBFolder ? (file.Parent as DBFolder).RowId : f.ToLong("parent"));
+                result = ExecuteCommand(f.Update(fields, clause.ToString()), "@name", name) > 0;
             }
             if (result)
             {
                 UpdateLinks(f.RowId, 1, f.Links);
-                UpdateFolderStatus(folder as FolderEntity);
+                UpdateFolderStatus(folder);
                 if (OnFileModified != null)
                 {
                     OnFileModified(file);
@@ -1004,7 +999,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 clause.Append(f.ToObject("parent") is FolderEntity ? (f.Parent as DBFolder).RowId : f.ToLong("parent"));
                 if (ExecuteCommand(f.Update(fields, clause.ToString()), "@name", f.Remote) > 0)
                 {
-                    UpdateFolderStatus(folder as FolderEntity);
+                    UpdateFolderStatus(folder);
                     return true;
                 }
             }
@@ -1533,7 +1528,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             DBFolder f = GetFolderByRemotePath(parent, origin) as DBFolder;
             if (f != null)
             {
-                result = GetFileLocal((f).RowId, name);
+                result = GetFileLocal(f.RowId, name);
                 if (result != null)
                 {
                     result.Parent = f;
@@ -1549,7 +1544,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             DBFolder f = GetFolderByRemotePath(parent, origin) as DBFolder;
             if (f != null)
             {
-                result = GetFileRemote((f).RowId, name);
+                result = GetFileRemote(f.RowId, name);
                 if (result != null)
                 {
                     result.Parent = f;
@@ -1867,7 +1862,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                                 parent = GetFolderByPath(f.FullName, field, 1) as DBFolder;
                             }
                         }
-                        parentId = (parent as DBFolder).RowId;
+                        parentId = parent.RowId;
                     }
                 }
 
@@ -1908,11 +1903,11 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                                     parent = GetFolderByRemotePath(runningPath, 1) as DBFolder;
                                 }
                             }
-                            parentId = (parent).RowId;
+                            parentId = parent.RowId;
                         }
                     }
                 }
-                result = ((useLocal) ? GetFolderByLocalPath(path, 1) : GetFolderByRemotePath(path, 1)) as DBFolder;
+                result = (useLocal ? GetFolderByLocalPath(path, 1) : GetFolderByRemotePath(path, 1)) as DBFolder;
             }
             return result;
         }
@@ -1982,7 +1977,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
                 foreach (DBFile f in files)
                 {
-                    if (ExecuteCommand(command.ToString(), "@remote", (f as DBFile).Remote) != 1)
+                    if (ExecuteCommand(command.ToString(), "@remote", f.Remote) != 1)
                     {
                         trans.Rollback();
                         trans.Dispose();
@@ -2209,8 +2204,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         {
             DBFolder dbfolder = folder as DBFolder;
             bool result = false;
-            ReadStatuses(ref values, (folder as DBFolder).RowId, "folder", "status", "parent");
-            ReadStatuses(ref values, (folder as DBFolder).RowId, "file", "status", "parent");
+            ReadStatuses(ref values, dbfolder.RowId, "folder", "status", "parent");
+            ReadStatuses(ref values, dbfolder.RowId, "file", "status", "parent");
             long status = this.DetermineStatus(ref values);
             if (status != folder.Status)
             {
@@ -2284,7 +2279,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 var dictionary = new Dictionary<long, long>();
                 while (reader.Read())
                 {
-                    dictionary.Add((long)reader.GetInt32(1), (long)reader.GetInt32(0));
+                    dictionary.Add(reader.GetInt32(1), reader.GetInt32(0));
                 }
                 if (dictionary.Count > 0)
                 {
@@ -2534,7 +2529,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             if (ExecuteCommand(todo.Insert) > 0)
             {
                 Trace.WriteLine("Exiting DBAccess.AddTodo - ExecuteCommand > 0");
-                return todo as TodoEntity;
+                return todo;
             }
             else
             {
@@ -2866,9 +2861,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         public long DeltaOfFilesOnDiskFromTheVault()
         {
             lock (DBQueueProvider._bufferLock) { };
-            StringBuilder command = null;
+            StringBuilder command = new StringBuilder();
             var size = 0L;
-            command = new StringBuilder();
             command.Append("SELECT SUM(");
             command.Append("length");
             command.Append(") FROM ");
@@ -2988,7 +2982,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             lock (DBQueueProvider._bufferLock) { };
 
             var entity = new DBIoOperation(parent, operation, size, token, checksum);
-            return ExecuteCommand(entity.SqlInsert) == 1 ? entity as IIoOperationEntity : null;
+            return ExecuteCommand(entity.SqlInsert) == 1 ? entity : null;
         }
 
         public List<IIoOperationEntity> GetIOs(long parent, long operation)
