@@ -322,7 +322,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 var enumerator = folders.GetEnumerator();
                 while (enumerator.MoveNext() && result)
                 {
-                    result = result && UpdateFolderPaths(enumerator.Current.Value, oldPath, newPath, false, origin == 2);
+                    result = result && UpdateFolderPaths(enumerator.Current.Value, oldPath, newPath, false, origin == DBConstants.ORIGIN_BACKUP);
                 }
             }
             if (!result)
@@ -338,7 +338,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             trans = null;
             if (OnRootStatus != null)
             {
-                OnRootStatus.Invoke(1);
+                OnRootStatus.Invoke(DBConstants.SQLDB_STATUS_PENDING);
             }
             return result;
         }
@@ -354,7 +354,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             FolderEntity parent = GetFolderByLocalPath(oldPath, origin);
             if (parent != null)
             {
-                bool originalRemoteNotSet = parent.Status != 1 && parent.Operation != 5;
+                bool originalRemoteNotSet = parent.Status != DBConstants.SQLDB_STATUS_PENDING && parent.Operation != DBConstants.SQLDB_OPERATION_RENAME_REMOTE;
                 if (originalRemoteNotSet)
                 {
                     if (string.IsNullOrEmpty((parent as DBFolder).Additional1))
@@ -368,11 +368,11 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     (parent as DBFolder).Additional1 = parent.RemotePath;
                 }
                 trans = _connection.BeginTransaction();
-                parent.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(newPath, origin == 2);
+                parent.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(newPath, origin == DBConstants.ORIGIN_BACKUP);
                 Log.LogDebug0("parent.RemotePath = " + parent.RemotePath);
                 parent.LocalPath = newPath;
-                parent.Operation = 5;
-                parent.Status = 1;
+                parent.Operation = DBConstants.SQLDB_OPERATION_RENAME_REMOTE;
+                parent.Status = DBConstants.SQLDB_STATUS_PENDING;
                 result = Update(parent, new string[] { "localpath", "status", "operation", "remotepath", "additional1" });
                 if (result)
                 {
@@ -380,7 +380,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     var enumerator = folders.GetEnumerator();
                     while (enumerator.MoveNext() && result)
                     {
-                        result = result && UpdateFolderPaths(enumerator.Current.Value, oldPath, newPath, updateAdditional1, origin == 2);
+                        result = result && UpdateFolderPaths(enumerator.Current.Value, oldPath, newPath, updateAdditional1, origin == DBConstants.ORIGIN_BACKUP);
                     }
                 }
                 if (!result)
@@ -394,7 +394,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 }
                 trans.Dispose();
                 trans = null;
-                if (OnRootStatus != null) OnRootStatus.Invoke(1);
+                if (OnRootStatus != null) OnRootStatus.Invoke(DBConstants.SQLDB_STATUS_PENDING);
             }
             return result;
         }
@@ -455,19 +455,19 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 FileInfo fi = new FileInfo(newPath);
                 if (fi != null && !string.IsNullOrEmpty(fi.Name))
                 {
-                    if (file.Status != 1 || (file.Status == 1 && file.Operation == 2))
+                    if (file.Status != DBConstants.SQLDB_STATUS_PENDING || (file.Status == DBConstants.SQLDB_STATUS_PENDING && file.Operation == DBConstants.SQLDB_OPERATION_DOWNLOAD))
                     {
                         file.Additional1 = file.Remote;
                         file.Remote = fi.Name;
-                        file.Operation = 5;
-                        file.Status = 1;
+                        file.Operation = DBConstants.SQLDB_OPERATION_RENAME_REMOTE;
+                        file.Status = DBConstants.SQLDB_STATUS_PENDING;
                     }
                     else
                     {
-                        if (file.Operation == 1)
+                        if (file.Operation == DBConstants.SQLDB_OPERATION_UPLOAD)
                         {
                         }
-                        else if (file.Operation == 5)
+                        else if (file.Operation == DBConstants.SQLDB_OPERATION_RENAME_REMOTE)
                         {
                             file.Remote = fi.Name;
                         }
@@ -533,12 +533,12 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     var file = GetFileLocal((folder as DBFolder).RowId, fi.Name) as DBFile;
                     if (file != null)
                     {
-                        if (file.Status == 2)
+                        if (file.Status == DBConstants.SQLDB_STATUS_PROGRESS)
                         {
                             Log.LogInformation("File changed. File operation in progress ignore...");
                             return true;
                         }
-                        if (file.Operation == 3)
+                        if (file.Operation == DBConstants.SQLDB_OPERATION_DELETE_REMOTE)
                         {
                             Log.LogInformation("File changed. File scheduled for remote deletion ignore...");
                             return true;
@@ -553,9 +553,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                         clause.Append(" = @name");
                         string oldLocal = file.Local;
 
-                        file.Operation = 1;
+                        file.Operation = DBConstants.SQLDB_OPERATION_UPLOAD;
                         file.LastUpdate = fi.LastWriteTimeUtc;
-                        file.Status = 1;
+                        file.Status = DBConstants.SQLDB_STATUS_PENDING;
                         string command = file.Update(new string[] {  "operation", "status", "lastupdate" }, clause.ToString());
                         SQLiteCommand s = newSQLiteCommand(command);
                         s.Parameters.AddWithValue("@name", oldLocal);
@@ -570,19 +570,19 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         public bool MarkFolderForDeleteFromRemote(string remotePath, long origin)
         {
             lock (DBQueueProvider._bufferLock) { };
-            return MarkFolderForOperationRemote(remotePath, 3, origin);
+            return MarkFolderForOperationRemote(remotePath, DBConstants.SQLDB_OPERATION_DELETE_REMOTE, origin);
         }
 
         public bool MarkFileForDeleteFromRemote(string remotePath, string remoteName, long origin)
         {
             lock (DBQueueProvider._bufferLock) { };
-            return MarkFileForOperationRemote(remotePath, remoteName, 3, origin);
+            return MarkFileForOperationRemote(remotePath, remoteName, DBConstants.SQLDB_OPERATION_DELETE_REMOTE, origin);
         }
 
         public bool MarkFolderForDeleteFromLocal(string localPath, long origin)
         {
             lock (DBQueueProvider._bufferLock) { };
-            return MarkFolderForOperationLocal(localPath, 4, origin);
+            return MarkFolderForOperationLocal(localPath, DBConstants.SQLDB_OPERATION_DELETE_LOCAL, origin);
         }
 
         public bool IsParentPendingRename(long parentRowId, ref string currentRemotePath, ref string oldRemotePath)
@@ -592,7 +592,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             FolderEntity folder = GetFolderByRow(parentRowId);
             for (; folder != null; folder = GetFolderByRow(folder.Parent))
             {
-                if (folder.Status == 1 && folder.Operation == 5)
+                if (folder.Status == DBConstants.SQLDB_STATUS_PENDING && folder.Operation == DBConstants.SQLDB_OPERATION_RENAME_REMOTE)
                 {
                     oldRemotePath = folder.Additional1;
                     currentRemotePath = folder.RemotePath;
@@ -662,7 +662,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         public bool MarkFolderForDeleteFromRemotePath(string remotePath, long origin)
         {
             lock (DBQueueProvider._bufferLock) { };
-            return MarkFolderForOperation(remotePath, 4, false, origin);
+            return MarkFolderForOperation(remotePath, DBConstants.SQLDB_OPERATION_DELETE_LOCAL, false, origin);
         }
 
         internal bool MarkFolderForOperation(string path, long operation, bool local, long origin)
@@ -671,7 +671,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             if (folder != null)
             {
                 folder.Operation = operation;
-                folder.Status = 1;
+                folder.Status = DBConstants.SQLDB_STATUS_PENDING;
                 StringBuilder clause = new StringBuilder();
                 clause.Append("rowid");
                 clause.Append(" = ");
@@ -829,7 +829,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             {
                 if (f.Links != null && file.RowId != null)
                 {
-                    if (DeleteLinks(file.RowId, 1))
+                    if (DeleteLinks(file.RowId, DBConstants.LINK_PARENT_FILE))
                     {
                         UpdateFolderStatus(f.Parent);
                         result = true;
@@ -849,7 +849,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             lock (DBQueueProvider._bufferLock) { };
             bool result = false;
             bool previousAdditional1Used = false;
-            if (folder.Status == 3)
+            if (folder.Status == DBConstants.SQLDB_STATUS_SYNCED)
             {
                 folder.Operation = 0; //reset the operation because it is no longer necessary
                 (folder as DBFolder).Additional1 = "";   //empty the field "Additional1" because we use it to store the previous remote path in case of rename and not sync
@@ -936,7 +936,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             }
             if (result)
             {
-                UpdateLinks(f.RowId, 1, f.Links);
+                UpdateLinks(f.RowId, DBConstants.LINK_PARENT_FILE, f.Links);
                 UpdateFolderStatus(folder);
                 if (OnFileModified != null)
                 {
@@ -970,7 +970,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             }
             if (result)
             {
-                UpdateLinks(f.RowId, 1, f.Links);
+                UpdateLinks(f.RowId, DBConstants.LINK_PARENT_FILE, f.Links);
                 UpdateFolderStatus(folder);
                 if (OnFileModified != null)
                 {
@@ -1062,7 +1062,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     result = new DBFile(reader);
                     long parent = result.ToLong("parent");
                     result.Parent = GetFolderByRow(parent);
-                    result.Links = GetLinks(result.RowId, 1);  // 1 == FILE type
+                    result.Links = GetLinks(result.RowId, DBConstants.LINK_PARENT_FILE);
                     (result.Parent as DBFolder).RowId = parent;
                 }
             }
@@ -1106,7 +1106,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     {
                         var link = new DBLink(l);
                         link.Parent = file.RowId;
-                        link.ParentType = 1;
+                        link.ParentType = DBConstants.LINK_PARENT_FILE;
                         InsertLink(link);
                     }
                 }
@@ -1149,7 +1149,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     var dbFile = new DBFile();
                     dbFile.Add("parent", (p as DBFolder).RowId);
                     dbFile.Operation = operation;
-                    dbFile.Status = 1;
+                    dbFile.Status = DBConstants.SQLDB_STATUS_PENDING;
                     dbFile.Additional1 = additional1;
                     dbFile.Origin = origin;
                     dbFile.Add(local ? "local" : "remote", path);
@@ -1587,11 +1587,11 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             if (file == null)
             {
                 FileInfo info = new FileInfo(path);
-                if (2 == origin)
+                if (DBConstants.ORIGIN_BACKUP == origin)
                 {
                     AddFolderForBackup(info.Directory.FullName);
                 }
-                file = AddFileLocal(path, info.Length, 1, origin);
+                file = AddFileLocal(path, info.Length, DBConstants.SQLDB_OPERATION_UPLOAD, origin);
             }
             return file;
         }
@@ -1602,10 +1602,10 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             var file = GetFileLocal(path, origin);
             if (file == null)
             {
-                file = AddFileLocal(path, 0, 12, origin);
+                file = AddFileLocal(path, 0, DBConstants.SQLDB_OPERATION_PROCESS_TEMP_FILE, origin);
                 if (file != null)
                 {
-                    file.Status = 3;
+                    file.Status = DBConstants.SQLDB_STATUS_SYNCED;
                     Update(file, new string[]{"status"}); 
                 }
             }
@@ -1687,7 +1687,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             lock (DBQueueProvider._bufferLock) { };
             var retVal = false;
             FileInfo info = new FileInfo(targetPath);
-            if (2 == origin)
+            if (DBConstants.ORIGIN_BACKUP == origin)
             {
                 AddFolderForBackup(info.Directory.FullName);
             }
@@ -1715,12 +1715,12 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 throw new ArgumentNullException("path");
 
             Log.LogDebug0("Entering AddFolderForBackup( " + path + " )");
-            DBFolder parent = GetFolderByLocalPath(path, 3) as DBFolder;
+            DBFolder parent = GetFolderByLocalPath(path, DBConstants.ORIGIN_AWAITING_PROCESSING) as DBFolder;
             if (parent != null)
             {
                 RemoveFolder(parent.RowId);
             }
-            parent = GetFolderByLocalPath(path, 2) as DBFolder;
+            parent = GetFolderByLocalPath(path, DBConstants.ORIGIN_BACKUP) as DBFolder;
             if (parent == null)
             {
                 Log.LogDebug0("AddFolderForBackup(" + path + ") called");
@@ -1753,11 +1753,11 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 long parentId = 0;
                 foreach (DirectoryInfo f in runner)
                 {
-                    parent = GetFolderByLocalPath(f.FullName, 2) as DBFolder;
+                    parent = GetFolderByLocalPath(f.FullName, DBConstants.ORIGIN_BACKUP) as DBFolder;
                     if (parent == null)
                     {
                         parent = new DBFolder();
-                        parent.Origin = 2;
+                        parent.Origin = DBConstants.ORIGIN_BACKUP;
                         parent.LocalPath = f.FullName;
                         string remotePath = ("\\" + f.FullName.Replace(":", "")).Replace("\\", "/");
                         if (remotePath.Length > 1 && remotePath.EndsWith("/"))
@@ -1765,13 +1765,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                             remotePath = remotePath.Substring(0, remotePath.Length - 1);
                         }
                         parent.RemotePath = remotePath;
-                        parent.Status = 1;
-                        parent.Operation = 1;
+                        parent.Status = DBConstants.SQLDB_STATUS_PENDING;
+                        parent.Operation = DBConstants.SQLDB_OPERATION_UPLOAD;
                         parent.Parent = parentId;
                         Log.LogDebug0("Creating folder [loop]: " + parent.LocalPath);
                         if (ExecuteCommand(parent.InsertSql) > 0)
                         {
-                            parent = GetFolderByLocalPath(f.FullName, 2) as DBFolder;
+                            parent = GetFolderByLocalPath(f.FullName, DBConstants.ORIGIN_BACKUP) as DBFolder;
                         }
                     }
                     parentId = parent.RowId;
@@ -1783,15 +1783,15 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     DBFolder dBFolder = new DBFolder();
                     dBFolder.LocalPath = path;
                     dBFolder.RemotePath = ("\\" + path.Replace(":", "")).Replace("\\", "/");
-                    dBFolder.Status = 1;
-                    dBFolder.Operation = 1;
-                    dBFolder.Origin = 2;
+                    dBFolder.Status = DBConstants.SQLDB_STATUS_PENDING;
+                    dBFolder.Operation = DBConstants.SQLDB_OPERATION_UPLOAD;
+                    dBFolder.Origin = DBConstants.ORIGIN_BACKUP;
                     dBFolder.Parent = parentId;
                     Log.LogDebug0("Creating folder [null result]: " + dBFolder.LocalPath);
 
                     if (ExecuteCommand(dBFolder.Insert("folder")) == 1)
                     {
-                        parent = GetFolderByLocalPath(path, 2) as DBFolder;
+                        parent = GetFolderByLocalPath(path, DBConstants.ORIGIN_BACKUP) as DBFolder;
                     }
                 }
                 Log.LogDebug0("Returning from AddFolderForBackup");
@@ -1806,15 +1806,15 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 throw new ArgumentNullException("path");
 
             Log.LogDebug0("Entering AddFolderForAwaitingProcessing( " + path + " )");
-            DBFolder parent = GetFolderByLocalPath(path, 3) as DBFolder;
+            DBFolder parent = GetFolderByLocalPath(path, DBConstants.ORIGIN_AWAITING_PROCESSING) as DBFolder;
             if (parent == null)
             {
                 DBFolder dBFolder = new DBFolder();
                 dBFolder.LocalPath = path;
                 dBFolder.RemotePath = ("\\" + path.Replace(":", "")).Replace("\\", "/");
-                dBFolder.Status = 1;
-                dBFolder.Operation = 1;
-                dBFolder.Origin = 3;
+                dBFolder.Status = DBConstants.SQLDB_STATUS_PENDING;
+                dBFolder.Operation = DBConstants.SQLDB_OPERATION_UPLOAD;
+                dBFolder.Origin = DBConstants.ORIGIN_AWAITING_PROCESSING;
                 dBFolder.Parent = 0;
                 Log.LogDebug0("Creating folder [null result]: " + dBFolder.LocalPath);
                 ExecuteCommand(dBFolder.Insert("folder"));
@@ -1824,7 +1824,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
         internal FolderEntity AddFolderForSync(string path, string field)
         {
-            DBFolder result = GetFolderByPath(path, field, 1) as DBFolder;
+            DBFolder result = GetFolderByPath(path, field, DBConstants.ORIGIN_SYNC) as DBFolder;
             if (result == null)
             {
                 bool useLocal = field == "localpath";
@@ -1841,25 +1841,25 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     long parentId = 0;
                     foreach (DirectoryInfo f in runner)
                     {
-                        DBFolder parent = GetFolderByLocalPath(f.FullName, 1) as DBFolder;
+                        DBFolder parent = GetFolderByLocalPath(f.FullName, DBConstants.ORIGIN_SYNC) as DBFolder;
                         if (parent == null)
                         {
                             parent = new DBFolder();
                             parent.LocalPath = f.FullName;
-                            parent.Origin = 1;
+                            parent.Origin = DBConstants.ORIGIN_SYNC;
 
                             parent.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(parent.LocalPath, false);
                             if (parent.LocalPath.Length == 3 || parent.LocalPath == DataModelUtilities.SyncRoot)
-                                parent.Status = 3;
+                                parent.Status = DBConstants.SQLDB_STATUS_SYNCED;
                             else
                             {
-                                parent.Status = 1;
-                                parent.Operation = 1;
+                                parent.Status = DBConstants.SQLDB_STATUS_PENDING;
+                                parent.Operation = DBConstants.SQLDB_OPERATION_UPLOAD;
                             }
                             parent.Parent = parentId;
                             if (ExecuteCommand(parent.InsertSql) > 0)
                             {
-                                parent = GetFolderByPath(f.FullName, field, 1) as DBFolder;
+                                parent = GetFolderByPath(f.FullName, field, DBConstants.ORIGIN_SYNC) as DBFolder;
                             }
                         }
                         parentId = parent.RowId;
@@ -1873,8 +1873,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     {
                         DBFolder dBFolder = new DBFolder();
                         dBFolder.Add(field, path);
-                        dBFolder.Status = 0;
-                        dBFolder.Origin = 1;
+                        dBFolder.Status = DBConstants.SQLDB_STATUS_NONE;
+                        dBFolder.Origin = DBConstants.ORIGIN_SYNC;
                         dBFolder.Parent = 0;
 
                         if (ExecuteCommand(dBFolder.InsertSql) > 0)
@@ -1890,24 +1890,24 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                         {
                             runningPath += (runningPath.EndsWith("/") ? "" : "/") + str;
 
-                            DBFolder parent = GetFolderByRemotePath(runningPath, 1) as DBFolder;
+                            DBFolder parent = GetFolderByRemotePath(runningPath, DBConstants.ORIGIN_SYNC) as DBFolder;
                             if (parent == null)
                             {
                                 parent = new DBFolder();
                                 parent.Add(field, runningPath);
-                                parent.Status = 0;
-                                parent.Origin = 1;
+                                parent.Status = DBConstants.SQLDB_STATUS_NONE;
+                                parent.Origin = DBConstants.ORIGIN_SYNC;
                                 parent.Parent = parentId;
                                 if (ExecuteCommand(parent.InsertSql) > 0)
                                 {
-                                    parent = GetFolderByRemotePath(runningPath, 1) as DBFolder;
+                                    parent = GetFolderByRemotePath(runningPath, DBConstants.ORIGIN_SYNC) as DBFolder;
                                 }
                             }
                             parentId = parent.RowId;
                         }
                     }
                 }
-                result = (useLocal ? GetFolderByLocalPath(path, 1) : GetFolderByRemotePath(path, 1)) as DBFolder;
+                result = (useLocal ? GetFolderByLocalPath(path, DBConstants.ORIGIN_SYNC) : GetFolderByRemotePath(path, DBConstants.ORIGIN_SYNC)) as DBFolder;
             }
             return result;
         }
@@ -2048,9 +2048,9 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             lock (DBQueueProvider._bufferLock) { };
             if (folder != null)
             {
-                if (folder.Operation == 5 || folder.Operation == 1)
+                if (folder.Operation == DBConstants.SQLDB_OPERATION_RENAME_REMOTE || folder.Operation == DBConstants.SQLDB_OPERATION_UPLOAD)
                 {
-                    if (folder.Status == 1)
+                    if (folder.Status == DBConstants.SQLDB_STATUS_PENDING)
                     {
                         return;
                     }
@@ -2071,7 +2071,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     dBFolder = GetFolderByRow(dBFolder.Parent, FolderMinimumFields + ",operation") as DBFolder;
                     if (dBFolder != null)
                     {
-                        if (dBFolder.Operation == 5 && dBFolder.Status == 1)
+                        if (dBFolder.Operation == DBConstants.SQLDB_OPERATION_RENAME_REMOTE && dBFolder.Status == DBConstants.SQLDB_STATUS_PENDING)
                             dBFolder = null;
                     }
                 }
@@ -2210,7 +2210,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             if (status != folder.Status)
             {
                 result = true;
-                if (folder.Operation != 3)
+                if (folder.Operation != DBConstants.SQLDB_OPERATION_DELETE_REMOTE)
                 {
                     folder.Status = status;
                     folder.LastUpdate = DateTime.Now;
@@ -2234,26 +2234,26 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
 
         internal long DetermineStatus(ref long[] values)
         {
-            long status = 3;
-            if (values[4] > 0)
+            long status = DBConstants.SQLDB_STATUS_SYNCED;
+            if (values[DBConstants.INDEX_SQLDB_STATUS_ERROR] > 0)
             {
-                status = -1;
+                status = DBConstants.SQLDB_STATUS_ERROR;
             }
-            else if (values[2] > 0)
+            else if (values[DBConstants.INDEX_SQLDB_STATUS_PROGRESS] > 0)
             {
-                status = 2;
+                status = DBConstants.SQLDB_STATUS_PROGRESS;
             }
-            else if (values[5] > 0)
+            else if (values[DBConstants.INDEX_SQLDB_STATUS_PENDING_ASSEMBLY] > 0)
             {
-                status = 5;
+                status = DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY;
             }
-            else if (values[1] > 0)
+            else if (values[DBConstants.INDEX_SQLDB_STATUS_PENDING] > 0)
             {
-                status = 1;
+                status = DBConstants.SQLDB_STATUS_PENDING;
             }
-            else if (values[3] > 0)
+            else if (values[DBConstants.INDEX_SQLDB_STATUS_SYNCED] > 0)
             {
-                status = 3;
+                status = DBConstants.SQLDB_STATUS_SYNCED;
             }
             return status;
         }
@@ -2261,7 +2261,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         public long GetPrevailingFileStatus()
         {
             lock (DBQueueProvider._bufferLock) { };
-            long result = 3;
+            long result = DBConstants.SQLDB_STATUS_SYNCED;
             var command = new StringBuilder();
             command.Append("SELECT COUNT(");
             command.Append("status");
@@ -2283,21 +2283,21 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                 }
                 if (dictionary.Count > 0)
                 {
-                    if (dictionary.ContainsKey(-1))
+                    if (dictionary.ContainsKey(DBConstants.SQLDB_STATUS_ERROR))
                     {
-                        result = -1;
+                        result = DBConstants.SQLDB_STATUS_ERROR;
                     }
-                    else if (dictionary.ContainsKey(1))
+                    else if (dictionary.ContainsKey(DBConstants.SQLDB_STATUS_PENDING))
                     {
-                        result = 1;
+                        result = DBConstants.SQLDB_STATUS_PENDING;
                     }
-                    else if (dictionary.ContainsKey(5))
+                    else if (dictionary.ContainsKey(DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY))
                     {
-                        result = 5;
+                        result = DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY;
                     }
-                    else if (dictionary.ContainsKey(3))
+                    else if (dictionary.ContainsKey(DBConstants.SQLDB_STATUS_SYNCED))
                     {
-                        result = 3;
+                        result = DBConstants.SQLDB_STATUS_SYNCED;
                     }
                 }
             }
@@ -2333,29 +2333,29 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                         long status = reader.GetInt32(1);
                         switch (status)
                         {
-                            case -1:
+                            case DBConstants.SQLDB_STATUS_ERROR:
                                 {
-                                    values[4] += count;
+                                    values[DBConstants.INDEX_SQLDB_STATUS_ERROR] += count;
                                     break;
                                 }
-                            case 1:
+                            case DBConstants.SQLDB_STATUS_PENDING:
                                 {
-                                    values[1] += count;
+                                    values[DBConstants.INDEX_SQLDB_STATUS_PENDING] += count;
                                     break;
                                 }
-                            case 2:
+                            case DBConstants.SQLDB_STATUS_PROGRESS:
                                 {
-                                    values[2] += count;
+                                    values[DBConstants.INDEX_SQLDB_STATUS_PROGRESS] += count;
                                     break;
                                 }
-                            case 5:
+                            case DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY:
                                 {
-                                    values[5] += count;
+                                    values[DBConstants.INDEX_SQLDB_STATUS_PENDING_ASSEMBLY] += count;
                                     break;
                                 }
-                            case 3:
+                            case DBConstants.SQLDB_STATUS_SYNCED:
                                 {
-                                    values[3] += count;
+                                    values[DBConstants.INDEX_SQLDB_STATUS_SYNCED] += count;
                                     break;
                                 }
                         }
@@ -2471,7 +2471,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         public long GetRootStatus(string root)
         {
             lock (DBQueueProvider._bufferLock) { };
-            var folder = GetFolderByLocalPath(root, 1);
+            var folder = GetFolderByLocalPath(root, DBConstants.ORIGIN_SYNC);
             if (folder == null)
             {
                 return 0;
@@ -2906,7 +2906,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             lock (DBQueueProvider._bufferLock) { };
             string result = null;
 
-            FileEntity file = GetNextFile(2, 2, 1);
+            FileEntity file = GetNextFile(DBConstants.SQLDB_STATUS_PROGRESS, DBConstants.SQLDB_OPERATION_DOWNLOAD, DBConstants.ORIGIN_SYNC);
             if (file != null)
             {
                 var parent = GetFolderByRow((file.Parent as DBFolder).RowId);
@@ -2919,7 +2919,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                         {
                             try
                             {
-                                UpdateStatus(file, 1);
+                                UpdateStatus(file, DBConstants.SQLDB_STATUS_PENDING);
                                 File.Delete(result);
                             }
                             catch (Exception)
@@ -2952,7 +2952,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     command.Append(parent);
                     if (ExecuteCommand(command.ToString()) == 1)
                     {
-                        f.Status = 3;
+                        f.Status = DBConstants.SQLDB_STATUS_SYNCED;
                         bool result = Update(f, new string[] { "status" });
                         trans.Commit();
                         trans.Dispose();

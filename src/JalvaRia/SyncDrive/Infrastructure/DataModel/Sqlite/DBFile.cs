@@ -88,7 +88,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     DBLink link = new DBLink(vaultLink);
 
                     link.Parent = RowId;
-                    link.ParentType = 1;
+                    link.ParentType = DBConstants.LINK_PARENT_FILE;
 
                     _links.Add(link);
                 }

@@ -91,7 +91,7 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
                     DBLink link = new DBLink(vaultLink);
 
                     link.Parent = RowId;
-                    link.ParentType = 2;
+                    link.ParentType = DBConstants.LINK_PARENT_FOLDER;
 
                     _links.Add(link);
                 }
