@@ -307,18 +307,18 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             return (folder as DBFolder).Raw.ContainsKey(key);
         }
 
-        public bool ChangeLocalAndRemoteFolder(FolderEntity parent, string newPath, long origin)
+        public bool ChangeLocalAndRemoteFolder(FolderEntity folder, string newPath, long origin)
         {
             lock (DBQueueProvider._bufferLock) { };
             var fields = new string[] { "localpath", "remotepath" };
-            string oldPath = parent.LocalPath;
-            parent.LocalPath = newPath;
-            parent.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(newPath, false);
+            string oldPath = folder.LocalPath;
+            folder.LocalPath = newPath;
+            folder.RemotePath = DataModelUtilities.GenerateRemotePathOptionallyWithRoot(newPath, false);
             trans = _connection.BeginTransaction();
-            bool result = Update(parent, fields);
+            bool result = Update(folder, fields);
             if (result)
             {
-                var folders = GetFolders((parent as DBFolder).RowId);
+                var folders = GetFolders((folder as DBFolder).RowId);
                 var enumerator = folders.GetEnumerator();
                 while (enumerator.MoveNext() && result)
                 {
@@ -2599,8 +2599,8 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
             if (result == null)
             {
                 Log.LogDebug0("result == null");
-                SqliteWatcher s = new SqliteWatcher(path);
-                if (ExecuteCommand(s.Insert) == 1)
+                SqliteWatcher watcher = new SqliteWatcher(path);
+                if (ExecuteCommand(watcher.Insert) == 1)
                 {
                     result = GetWatcher(path);
                 }
@@ -2707,13 +2707,13 @@ namespace JalvaRia.SyncDrive.Infrastructure.DataModel.Sqlite
         public bool AddPendingUpload(long parent, string rel)
         {
             lock (DBQueueProvider._bufferLock) { };
-            SqlitePendingUpload f = new SqlitePendingUpload();
-            f.Parent = parent;
-            f.Rel = rel;
+            SqlitePendingUpload pendingUpload = new SqlitePendingUpload();
+            pendingUpload.Parent = parent;
+            pendingUpload.Rel = rel;
 
             try
             {
-                return ExecuteCommand(f.Insert("pending_uploads")) == 1;
+                return ExecuteCommand(pendingUpload.Insert("pending_uploads")) == 1;
             }
             catch (Exception ex)
             {
