@@ -138,7 +138,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 // Exec.Initialize sets this on the first attempt and every retry receives it
                 // unchanged. When it is true, Main returns after initialisation without starting
                 // the UI.
-                Boolean LoadingFromMemoryDrive = false;
+                Boolean alreadyRunning = false;
 
 				// Visual styles and text rendering must be set before the first window is created.
 				// Inside the retry loop below, a window can already appear as a message box or the
@@ -165,13 +165,13 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                             // PostConfigurationInitialization.
                             if (retries == 0)
                             {
-                                LoadingFromMemoryDrive = Exec.Initialize(Args, new JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging.DefaultLogging(PathManager.GetLogPath()), Application.ProductName, Application.ProductVersion.ToString());
+                                alreadyRunning = Exec.Initialize(Args, new JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging.DefaultLogging(PathManager.GetLogPath()), Application.ProductName, Application.ProductVersion.ToString());
                             }
                             else
                             {
-                                // LoadingFromMemoryDrive is still false here if Exec.Initialize
+                                // alreadyRunning is still false here if Exec.Initialize
                                 // threw on the first attempt.
-                                Exec.PostConfigurationInitialization(Args, LoadingFromMemoryDrive);
+                                Exec.PostConfigurationInitialization(Args, alreadyRunning);
                             }
                             break;
                         }
@@ -222,8 +222,8 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 } // for retries
 
 
-                // A memory-drive start stops once Exec is initialised, and no UI runs.
-                if (LoadingFromMemoryDrive)
+                // If another instance is already running, Main stops once Exec is initialised; no UI runs.
+                if (alreadyRunning)
                 {
                     return;
                 }
