@@ -112,7 +112,7 @@ namespace StatusWindow
             // get Large Icon
             // A file with no icon (gone, or none from the shell) leaves the picture empty.
             Icon icon = GetLargeIcon(path.FullName);
-            this.pictureBox1.Image = icon == null ? null : (Image)GetBitmap(icon);
+            this.pictureBox1.Image = icon == null ? null : GetBitmap(icon);
         }
 
         public StatusItem()

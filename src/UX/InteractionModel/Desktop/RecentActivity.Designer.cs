@@ -72,7 +72,7 @@ namespace UX.InteractionModel.Desktop
         {
             if (progress == 0 || size == 0)
                 return 0;
-            return (int)((((double)progress) / ((double)size)) * 100);
+            return (int)((((double)progress) / size) * 100);
         }
 
         private void HandleFile(FileEntity file)

@@ -62,14 +62,14 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             long currentState = (DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused)
                 ? DomainDirector.MappedDriveManager.RootStatus 
                 : 4L;
-            (Program.SettingsFormInstance).StatusIcon = currentState;
+            Program.SettingsFormInstance.StatusIcon = currentState;
         }
 
         public static void NotificationForOnConnectionLost()
         {
             _connectionlost = true;
-            (Program.SettingsFormInstance).StatusIcon = ErrorIcon;
-            (Program.SettingsFormInstance).SystemTray.Text = System.Windows.Forms.Application.ProductName + StringTable.ConnectionError;
+            Program.SettingsFormInstance.StatusIcon = ErrorIcon;
+            Program.SettingsFormInstance.SystemTray.Text = System.Windows.Forms.Application.ProductName + StringTable.ConnectionError;
         }
 
         public static void NotificationForPausedOnMobileBroadband() 
@@ -220,12 +220,12 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                 status = (DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused)
                     ? status 
                     : 4L;
-                (Program.SettingsFormInstance).StatusIcon = _connectionlost ? ErrorIcon : status;
+                Program.SettingsFormInstance.StatusIcon = _connectionlost ? ErrorIcon : status;
                 // Rewrites the tooltip on every status update while disconnected, so it keeps
                 // showing the connection error.
                 if (_connectionlost)
                 {
-                    (Program.SettingsFormInstance).SystemTray.Text = System.Windows.Forms.Application.ProductName + StringTable.ConnectionError;
+                    Program.SettingsFormInstance.SystemTray.Text = System.Windows.Forms.Application.ProductName + StringTable.ConnectionError;
                 }
             }
         }

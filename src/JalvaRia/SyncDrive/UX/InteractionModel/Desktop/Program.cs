@@ -165,7 +165,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
                             // PostConfigurationInitialization.
                             if (retries == 0)
                             {
-                                alreadyRunning = Exec.Initialize(Args, new JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging.DefaultLogging(PathManager.GetLogPath()), Application.ProductName, Application.ProductVersion.ToString());
+                                alreadyRunning = Exec.Initialize(Args, new JalvaRia.SyncDrive.Infrastructure.SubstrateModel.Logging.DefaultLogging(PathManager.GetLogPath()), Application.ProductName, Application.ProductVersion);
                             }
                             else
                             {
@@ -556,7 +556,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             ApplicationDirector.AuthManager.OnUserCancelledReauthentication += AuthManager_OnUserCancelledReauthentication;
 
             // Login/Autologin
-            if (!Exec.Activate((ICredentialsProvider)provider))
+            if (!Exec.Activate(provider))
             {
                 // When Activate returns false the process ends here, because Environment.Exit(0)
                 // does not return to Main. Main's finally is skipped, so the UI goes here first.

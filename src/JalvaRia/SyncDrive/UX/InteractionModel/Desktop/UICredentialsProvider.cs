@@ -54,7 +54,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
 				// FixMismatchedLCIDs returns and the loop ends either way; declining shows the
 				// login form again.
 				if (loginForm.LoginResult == LoginStates.LOGIN_DISPLAY_LOCALE_MISSING) {
-					InfrastructureDirector.ThreadingManager.SetCulture((InfrastructureDirector.PersistenceManager).Registry.LanguageToUse);
+					InfrastructureDirector.ThreadingManager.SetCulture(InfrastructureDirector.PersistenceManager.Registry.LanguageToUse);
 					DeleteConfirmMessageBox dcmb = new DeleteConfirmMessageBox();
 					dcmb.ShowDialog();
 					if (dcmb.DeleteConfirm) {
