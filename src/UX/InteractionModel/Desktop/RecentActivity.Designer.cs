@@ -59,10 +59,10 @@ namespace UX.InteractionModel.Desktop
         {
             switch(file.Operation)
             {
-                case 1:
-                    return (file.Status == 2) || (file.Status == 3);
-                case 2:
-                    return (file.Status == 2) || (file.Status == 3);
+                case DBConstants.SQLDB_OPERATION_UPLOAD:
+                    return (file.Status == DBConstants.SQLDB_STATUS_PROGRESS) || (file.Status == DBConstants.SQLDB_STATUS_SYNCED);
+                case DBConstants.SQLDB_OPERATION_DOWNLOAD:
+                    return (file.Status == DBConstants.SQLDB_STATUS_PROGRESS) || (file.Status == DBConstants.SQLDB_STATUS_SYNCED);
                 default:return false;
 
             }

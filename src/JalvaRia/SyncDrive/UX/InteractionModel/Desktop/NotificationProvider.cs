@@ -57,11 +57,11 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
         public static void NotificationForOnConnectionRestored()
         {
             _connectionlost = false;
-            // While comms are disabled or paused, the constant 4 replaces the drive's root status,
+            // While comms are disabled or paused, IDLE replaces the drive's root status,
             // the same substitution NotificationForOnRootStatus makes.
             long currentState = (DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused)
                 ? DomainDirector.MappedDriveManager.RootStatus 
-                : 4L;
+                : (long)SyncRootT.IDLE;
             Program.SettingsFormInstance.StatusIcon = currentState;
         }
 
@@ -215,11 +215,11 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             Log.LogDebug2("Root status changed to " + ProviderManager.StatusToString(status));
             if (Program.SettingsFormInstance != null )
             {
-                // Applies the same substitution of 4 as on restore while comms are off or paused;
+                // Applies the same substitution of IDLE as on restore while comms are off or paused;
                 // the lost-connection flag then overrides both.
                 status = (DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused)
                     ? status 
-                    : 4L;
+                    : (long)SyncRootT.IDLE;
                 Program.SettingsFormInstance.StatusIcon = _connectionlost ? ErrorIcon : status;
                 // Rewrites the tooltip on every status update while disconnected, so it keeps
                 // showing the connection error.
