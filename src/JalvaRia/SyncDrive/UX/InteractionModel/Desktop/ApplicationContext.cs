@@ -1,3 +1,0 @@
-namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop 
-{
-}
