@@ -225,7 +225,6 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             {
                 ToggleControls(false);
 
-                VaultFolder folder = e.Node.Tag as VaultFolder;
                 String path= GetPath(e.Node);
                 
                 RetrieveStructure(path, e.Node);
@@ -303,9 +302,6 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
                 e.Effect = DragDropEffects.Copy;
-
-                Point p = PointToClient(new Point(e.X, e.Y));
-                TreeNode node = Structure.GetNodeAt(p);
             }
             else
             {
