@@ -118,7 +118,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             }
         }
 
-        private static void NotificationforLocalStorageNowAvailable(Usage usage, long usageReported) 
+        private static void NotificationForLocalStorageNowAvailable(Usage usage, long usageReported) 
         {
             // Show balloon: Local storage is now available.
        		Program.SettingsFormInstance.ShowSystemTrayBalloon(SettingsForm.balloonType.eBallonLocalStorageNowAvailable);
@@ -257,7 +257,7 @@ namespace JalvaRia.SyncDrive.UX.InteractionModel.Desktop
             DomainDirector.SyncDriveEngine.OnConnectionRestored += NotificationForOnConnectionRestored;
             DomainDirector.SyncDriveEngine.OnOutOfSpaceDetected += NotificationForOutOfSpaceDetected;
             DomainDirector.MinifilterCommsManager.OnLocalStorageLimitReached += NotificationForLocalStorageLimitReached;
-            DomainDirector.MinifilterCommsManager.OnLocalStorageNowAvailable += NotificationforLocalStorageNowAvailable;
+            DomainDirector.MinifilterCommsManager.OnLocalStorageNowAvailable += NotificationForLocalStorageNowAvailable;
             // Falls back to 1 minute when no configuration exists; a configured 5 gives 5 * 60 *
             // 1000 = 300000 ms.
             int popupWarningIntervalMinutes = (InfrastructureDirector.PersistenceManager.Configuration == null) ? 1 : InfrastructureDirector.PersistenceManager.Configuration.GetPopupWarningIntervalMinutes();
