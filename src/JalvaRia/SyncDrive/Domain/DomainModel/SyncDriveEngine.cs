@@ -408,11 +408,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         internal void RenameFolders()
         {
-            FolderEntity file = _db.GetNextFolder(Converters.SQLITEDB_FALSE, Converters.SQLDB_STATUS_RENAME, _origin, Converters.SQLDB_IFOLDER_NOCHECK);
-            while (file != null && !IsExiting)
+            FolderEntity folder = _db.GetNextFolder(Converters.SQLITEDB_FALSE, Converters.SQLDB_STATUS_RENAME, _origin, Converters.SQLDB_IFOLDER_NOCHECK);
+            while (folder != null && !IsExiting)
             {
-                Rename(file);
-                file = _db.GetNextFolder(Converters.SQLITEDB_FALSE, Converters.SQLDB_STATUS_RENAME, _origin, Converters.SQLDB_IFOLDER_NOCHECK);
+                Rename(folder);
+                folder = _db.GetNextFolder(Converters.SQLITEDB_FALSE, Converters.SQLDB_STATUS_RENAME, _origin, Converters.SQLDB_IFOLDER_NOCHECK);
             }
         }
 
@@ -556,10 +556,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     UpdateFileExplorer(folder.LocalPath, true);
 
                     int len = folder.RemotePath.Length - idx - 1;
-                    string @new = folder.RemotePath.Substring(idx + 1, len);
+                    string folderName = folder.RemotePath.Substring(idx + 1, len);
                     string parent = folder.RemotePath.Substring(0, idx + 1);
 
-                    VaultFolder vf = _vault.CreateFolder(_auth.lcid, _workingRepository.name, parent, @new);
+                    VaultFolder vf = _vault.CreateFolder(_auth.lcid, _workingRepository.name, parent, folderName);
                     if (vf == null)
                     {  // CreateFolder returns NULL when a folder with the same name already exists
                         folder.Status = Converters.SQLDB_STATUS_FOLDER_CREATE_ERROR;
@@ -1050,12 +1050,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         internal bool Download()
         {
             bool somedata = false;
-            FileEntity folder = _db.GetNextFile(Converters.SQLITEDB_FALSE, Converters.SQLDB_STATUS_DOWNLOAD, Converters.SQLDB_ORIGIN_SYNC);
-            while (folder != null)
+            FileEntity file = _db.GetNextFile(Converters.SQLITEDB_FALSE, Converters.SQLDB_STATUS_DOWNLOAD, Converters.SQLDB_ORIGIN_SYNC);
+            while (file != null)
             {
-                Download(folder);
+                Download(file);
                 somedata = true;
-                folder = _db.GetNextFile(Converters.SQLITEDB_FALSE, Converters.SQLDB_STATUS_DOWNLOAD, Converters.SQLDB_ORIGIN_SYNC);
+                file = _db.GetNextFile(Converters.SQLITEDB_FALSE, Converters.SQLDB_STATUS_DOWNLOAD, Converters.SQLDB_ORIGIN_SYNC);
             }
             return somedata;
         }
@@ -1073,8 +1073,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 PathResolver resolver = new PathResolver(_db, DomainDirector.MappedDriveManager.SyncRoot);
                 resolver.ResolveRemoteToLocal(file.Parent.RemotePath, file.Remote, out localFilePath, Converters.SQLDB_ORIGIN_SYNC);
-                string str = file.Parent.RemotePath + (file.Parent.RemotePath.Length > 1 ? "/" : "") + file.Remote;
-                Log.LogInformation("Downloading: " + str + " to " + localFilePath);
+                string remoteFilePath = file.Parent.RemotePath + (file.Parent.RemotePath.Length > 1 ? "/" : "") + file.Remote;
+                Log.LogInformation("Downloading: " + remoteFilePath + " to " + localFilePath);
 
                 // check parent for existence
                 FileInfo pathinf = new FileInfo(localFilePath);
@@ -1102,7 +1102,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 FileEntity dbPendingFile = _db.GetNextFile(Converters.SQLITEDB_TRUE, -1, Converters.SQLDB_ORIGIN_SYNC);
                 if (dbPendingFile != null)
                 {
-                    Log.LogError("Download( " + str + " ) called while there is an existing SQLDB_STATUS_PROGRESS file");
+                    Log.LogError("Download( " + remoteFilePath + " ) called while there is an existing SQLDB_STATUS_PROGRESS file");
                 }
 
                 source = _vault.DownloadFile(_auth.lcid, SyncRespository.name, file.Parent.RemotePath, file.Remote, "", false);
