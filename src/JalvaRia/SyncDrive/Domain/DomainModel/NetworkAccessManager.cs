@@ -232,14 +232,14 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 if (_checkadapter_status)
                 {
 	                // just became connected
-			        DomainDirector.SyncDriveEngine.ConnectionRestoredX();                    
+			        DomainDirector.SyncDriveEngine.RaiseConnectionRestored();                    
                 }
              }
             IsConnected = (e.IsAvailable ? _checkadapter_status : false);
             if (!IsConnected)
             {
                 // just lost connection
-                DomainDirector.SyncDriveEngine.ConnectionLostX();
+                DomainDirector.SyncDriveEngine.RaiseConnectionLost();
             }
             UpdateActiveStatus();
         }
@@ -256,7 +256,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     if (_checkadapter_status)
                     {
                         // just became connected
-                        DomainDirector.SyncDriveEngine.ConnectionRestoredX();
+                        DomainDirector.SyncDriveEngine.RaiseConnectionRestored();
                     }
                 }
             }
@@ -264,7 +264,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             if (!IsConnected)
             {
                 // just lost connection
-                DomainDirector.SyncDriveEngine.ConnectionLostX();
+                DomainDirector.SyncDriveEngine.RaiseConnectionLost();
             }
             UpdateActiveStatus();
         }

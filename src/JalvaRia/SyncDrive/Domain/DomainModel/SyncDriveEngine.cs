@@ -1669,7 +1669,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         #endregion
 
         #region Event Handler Triggers
-        public void ConnectionRestoredX()
+        public void RaiseConnectionRestored()
         {
             if (OnConnectionRestored != null)
             {
@@ -1677,7 +1677,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
         }
 
-        public void ConnectionLostX()
+        public void RaiseConnectionLost()
         {
             if (OnConnectionLost != null)
             {
@@ -1685,7 +1685,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
         }
 
-        public void ChangeProcessingStartedEventHandler()
+        public void RaiseChangeProcessingStarted()
         {
             if (OnChangeProcessingStarted != null)
             {
