@@ -226,16 +226,16 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         private void NetworkChange_NetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs e)
         {
             Log.LogInformation("NetworkChange_NetworkAvailabilityChanged - IsAvailable = " + e.IsAvailable.ToString());
-            bool _checkadapter_status = _hardwareCheck.CheckAdapterStatus();
+            bool adapterStatus = _hardwareCheck.CheckAdapterStatus();
             if (!IsConnected && e.IsAvailable)
             {
-                if (_checkadapter_status)
+                if (adapterStatus)
                 {
 	                // just became connected
 			        DomainDirector.SyncDriveEngine.RaiseConnectionRestored();                    
                 }
              }
-            IsConnected = (e.IsAvailable ? _checkadapter_status : false);
+            IsConnected = (e.IsAvailable ? adapterStatus : false);
             if (!IsConnected)
             {
                 // just lost connection
@@ -247,20 +247,20 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         private void NetworkChange_NetworkAddressChanged(object sender, EventArgs e)
         {
             Log.LogInformation("NetworkChange_NetworkAddressChanged");
-            bool _checkadapter_status = _hardwareCheck.CheckAdapterStatus();
-            bool _getisnetworkavailable = NetworkInterface.GetIsNetworkAvailable();
+            bool adapterStatus = _hardwareCheck.CheckAdapterStatus();
+            bool isNetworkAvailable = NetworkInterface.GetIsNetworkAvailable();
             if (!IsConnected)
             {
-                if (_getisnetworkavailable)
+                if (isNetworkAvailable)
                 {
-                    if (_checkadapter_status)
+                    if (adapterStatus)
                     {
                         // just became connected
                         DomainDirector.SyncDriveEngine.RaiseConnectionRestored();
                     }
                 }
             }
-            IsConnected = (_getisnetworkavailable ? _checkadapter_status : false);
+            IsConnected = (isNetworkAvailable ? adapterStatus : false);
             if (!IsConnected)
             {
                 // just lost connection

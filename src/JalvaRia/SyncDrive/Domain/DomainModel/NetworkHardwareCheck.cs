@@ -37,8 +37,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             Log.LogInformation(" ");
 
             // Quick way to test if a network adapter is available on the system.
-            bool _getisnetworkavailable = NetworkInterface.GetIsNetworkAvailable();
-            string msg = string.Format("Network info: Is Network available: {0}", _getisnetworkavailable.ToString());
+            bool isNetworkAvailable = NetworkInterface.GetIsNetworkAvailable();
+            string msg = string.Format("Network info: Is Network available: {0}", isNetworkAvailable.ToString());
             Log.LogInformation(msg);
 
             // Testing code used to examine hardware in more depth.
@@ -226,12 +226,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             IList<ManagementObject> moList = mosCollection.Cast<ManagementObject>().OrderBy(p => Convert.ToUInt32(p.Properties["Index"].Value)).ToList();
 
-            foreach (ManagementObject PersonalObject in moList)
+            foreach (ManagementObject adapterObject in moList)
             {
                 Console.WriteLine("\n======================================================================");
-                foreach (PropertyData PersonalProperty in PersonalObject.Properties)
+                foreach (PropertyData property in adapterObject.Properties)
                 {
-                    Console.WriteLine(PersonalProperty.Name + ": " + (PersonalProperty.Value ?? "N/A"));
+                    Console.WriteLine(property.Name + ": " + (property.Value ?? "N/A"));
                 }
                 Console.WriteLine("======================================================================\n");
             }
