@@ -51,9 +51,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
             if (!Directory.Exists(path))
             {
-                string mdpError;
-                mdpError = "DriveMonitor.Start: Path does not exist - " + Path;
-                Log.LogDebug0(mdpError);
+                Log.LogDebug0("DriveMonitor.Start: Path does not exist - " + Path);
                 return;
             }
 
@@ -616,8 +614,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         private bool IsFolder(string path)
         {
-            bool result = System.IO.Directory.Exists(path);
-            return result;
+            return System.IO.Directory.Exists(path);
         }
 
         private void AddFolderToBackupSet(object path)

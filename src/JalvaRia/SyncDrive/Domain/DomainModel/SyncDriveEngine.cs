@@ -374,20 +374,20 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 Log.LogInformation("Renaming " + folder.Additional1 + " to " + folder.RemotePath);
                 try
                 {
-                    folder.Status = (long) Converters.SQLDB_STATUS_PROGRESS;
+                    folder.Status = Converters.SQLDB_STATUS_PROGRESS;
                     _db.UpdateFolderStatus(folder);
                     VaultFolder r = _vault.RenameFolder(_auth.lcid, _workingRepository.name, folder.Additional1, folder.RemotePath);
-                    folder.Status = (long)Converters.SQLDB_STATUS_FOLDER_SYNCED;
+                    folder.Status = Converters.SQLDB_STATUS_FOLDER_SYNCED;
                     folder.Additional1 = "";
-                    folder.Operation = (long)Converters.SQLDB_OPERATION_NONE;
+                    folder.Operation = Converters.SQLDB_OPERATION_NONE;
                     folder.RemoteUpdate = r.versionCreated;
                 }
                 catch (Exception)
                 {
                     Log.LogDebug0("Failed to rename " + folder.Additional1 + " to " + folder.RemotePath);
                     folder.Additional1 = "";
-                    folder.Operation = (long)Converters.SQLDB_OPERATION_NONE;
-                    folder.Status = (long)Converters.SQLDB_STATUS_FOLDER_SYNCED;
+                    folder.Operation = Converters.SQLDB_OPERATION_NONE;
+                    folder.Status = Converters.SQLDB_STATUS_FOLDER_SYNCED;
                 }
                 if (!_db.UpdateFromRename(folder, new string[] { SQLDBEntityFactory.ENTITY_FOLDER_STATUS, SQLDBEntityFactory.ENTITY_FOLDER_ADDITIONAL1, SQLDBEntityFactory.ENTITY_FOLDER_OPERATION, SQLDBEntityFactory.ENTITY_FOLDER_REMOTEUPDATE }))
                 {
@@ -400,8 +400,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
             else
             {
-                folder.Operation = (long)Converters.SQLDB_OPERATION_NONE;
-                folder.Status = (long)Converters.SQLDB_STATUS_FOLDER_SYNCED;
+                folder.Operation = Converters.SQLDB_OPERATION_NONE;
+                folder.Status = Converters.SQLDB_STATUS_FOLDER_SYNCED;
                 _db.UpdateFromRename(folder, new string[] { SQLDBEntityFactory.ENTITY_FOLDER_STATUS, SQLDBEntityFactory.ENTITY_FOLDER_OPERATION });
             }
         }
@@ -466,19 +466,19 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     {
                         file.Local = fInfo.Name;
                         file.Additional1 = "";
-                        file.Operation = (long)Converters.SQLDB_OPERATION_UPLOAD;
-                        file.Status = (long)Converters.SQLDB_STATUS_UPLOAD;
+                        file.Operation = Converters.SQLDB_OPERATION_UPLOAD;
+                        file.Status = Converters.SQLDB_STATUS_UPLOAD;
                         _db.Update(file, new string[] { SQLDBEntityFactory.ENTITY_FILE_ADDITIONAL, SQLDBEntityFactory.ENTITY_FILE_OPERATION, SQLDBEntityFactory.ENTITY_FILE_STATUS });
                         UpdateFileExplorer(oldName);
                     }
                 }
                 else
                 {
-                    if (oldFile.Status != (long)Converters.SQLDB_STATUS_PROGRESS)
+                    if (oldFile.Status != Converters.SQLDB_STATUS_PROGRESS)
                     {
                         Log.LogDebug0("PreprocessUpload: entry in DB setting for upload.");
-                        oldFile.Operation = (long)Converters.SQLDB_OPERATION_UPLOAD;
-                        oldFile.Status = (long)Converters.SQLDB_STATUS_UPLOAD;
+                        oldFile.Operation = Converters.SQLDB_OPERATION_UPLOAD;
+                        oldFile.Status = Converters.SQLDB_STATUS_UPLOAD;
                         oldFile.Length = file.Length;
                         oldFile.LastUpdate = file.LastUpdate;
                         _db.Update(oldFile, new string[] { SQLDBEntityFactory.ENTITY_FILE_LASTUPDATE, SQLDBEntityFactory.ENTITY_FILE_STATUS, SQLDBEntityFactory.ENTITY_FILE_OPERATION, SQLDBEntityFactory.ENTITY_FILE_SIZE });
@@ -551,7 +551,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         _db.RemoveFolder(folder.RowId);
                     }
 
-                    folder.Status = (long)Converters.SQLDB_STATUS_PROGRESS;
+                    folder.Status = Converters.SQLDB_STATUS_PROGRESS;
                     _db.SetFolderStatus(folder);
                     UpdateFileExplorer(folder.LocalPath, true);
 
@@ -680,8 +680,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                                 _db.RemoveJob(dbParent.RowId);
                                 dbParent.Hash = vaultFileMetadata.checksum;
                                 dbParent.RemoteUpdate = vaultFileMetadata.versionCreated;
-                                dbParent.Status = (long)Converters.SQLDB_STATUS_SYNCED;
-                                dbParent.Operation = (long)Converters.SQLDB_OPERATION_NONE;
+                                dbParent.Status = Converters.SQLDB_STATUS_SYNCED;
+                                dbParent.Operation = Converters.SQLDB_OPERATION_NONE;
                                 _db.Update(dbParent, new string[] { SQLDBEntityFactory.ENTITY_FILE_OPERATION, SQLDBEntityFactory.ENTITY_FILE_STATUS, SQLDBEntityFactory.ENTITY_FILE_HASH, SQLDBEntityFactory.ENTITY_FILE_REMOTEUPDATE });
                                 UpdateFileExplorer(Path.Combine(dbParent.Parent.LocalPath, dbParent.Local));
                             }
@@ -970,9 +970,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 }
             }
             _db.Remove(file);
-            FolderEntity fold =  file.Parent;
             UpdateFileExplorer(fullname);
-            _db.UpdateFolderStatus(fold);
+            _db.UpdateFolderStatus(file.Parent);
         }
 
         // remote delete 
@@ -1004,8 +1003,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 { // need to upload an already assembled file from the Vault side
                     file.Length = temp.Length;
                     file.LastUpdate = temp.LastUpdate;
-                    file.Status = (long)Converters.SQLDB_STATUS_UPLOAD;
-                    file.Operation = (long) Converters.SQLDB_OPERATION_UPLOAD;
+                    file.Status = Converters.SQLDB_STATUS_UPLOAD;
+                    file.Operation = Converters.SQLDB_OPERATION_UPLOAD;
                     _db.Update (file, 
                         new string[] 
                         { 
@@ -1429,7 +1428,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         if (info.Length < (CurrentUsage.total - currentUploadingVaultItemsSize))
                         {
                             currentUploadingVaultItemsSize += info.Length;
-                            file.Status = (long)Converters.SQLDB_STATUS_UPLOAD;
+                            file.Status = Converters.SQLDB_STATUS_UPLOAD;
                             file.Additional1 = "";
                             _db.Update(file, new string[] { SQLDBEntityFactory.ENTITY_FILE_ADDITIONAL, SQLDBEntityFactory.ENTITY_FILE_STATUS });
                             file = _db.GetNextFile(Convert.ToInt64(Converters.SQLITEDB_FOLDERS.SQLITEDB_ANY), Converters.SQLDB_STATUS_UPLOAD);

@@ -62,7 +62,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         }
                         _db.AddFileForUpload(file.FullName, (int)FolderOrigin.Local);
                     }
-                    else if (fileInDb.Status == (long)SyncStatus.added)
+                    else if (fileInDb.Status == SyncStatus.added)
                     {
                         Log.LogDebug2("SyncDriveWalker: pending operation " + fileInDb.Operation + " for " + file.FullName);
                     }
@@ -77,7 +77,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     foreach (FileEntity file in list)
                     {
-                        if (file.Status != (long)SyncStatus.added &&
+                        if (file.Status != SyncStatus.added &&
                             !string.IsNullOrEmpty(file.Local) &&
                             string.IsNullOrEmpty(file.Remote) &&
                             !File.Exists(Path.Combine(parentFolder, file.Local)))

@@ -218,7 +218,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     if (local != null)
                     {
                         // Can't delete files during download or uploading 
-                        if ((local.Status != (long)SyncStatus.inProgress) && (local.Status != (long)SyncStatus.added))
+                        if ((local.Status != SyncStatus.inProgress) && (local.Status != SyncStatus.added))
                         {
                             // If the remote update of the "delete-change'"  is newer than repository snapshot at beginning of syncing we should't mark for delete, because syncing will eventually notice this change.
                             // In case the file has been modified twice before above happens we miss one update, however this will be catched by sycing next time.
@@ -229,7 +229,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             else
                             {
                                 local.Operation = (long)SyncOperation.localDelete;
-                                local.Status = (long)SyncStatus.added;
+                                local.Status = SyncStatus.added;
                                 _db.Update(local, new string[] { "operation", "status" });
                             }
                         }
@@ -288,7 +288,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     if (file.Operation == (long)SyncOperation.upload)
                     {
-                        if ((file.Status == (long)SyncStatus.added) || (file.Status == (long)SyncStatus.inProgress) || (file.Status == (long)SyncStatus.resurrected))
+                        if ((file.Status == SyncStatus.added) || (file.Status == SyncStatus.inProgress) || (file.Status == SyncStatus.resurrected))
                         {
                             Log.LogDebug0("Upload in progress or pending: NOT Synching down...");
                             return;
@@ -303,7 +303,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                 // Local path wasn't found. Create it..
                 GenerateRemoteFolders(f.parentPath, false);
-                file = _db.AddFileRemote(f, SyncStatus.inProgress, (long)SyncDirection.Down);
+                file = _db.AddFileRemote(f, SyncStatus.inProgress, SyncDirection.Down);
                 if (file == null)
                 {
                     Log.LogWarning("Could not mark for download " + f.name + " from " + f.parentPath);
@@ -336,7 +336,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     {
                         file.RemoteUpdate = f.versionCreated;
                         file.Operation = (long)SyncOperation.download;
-                        file.Status = (long)SyncStatus.added;
+                        file.Status = SyncStatus.added;
                         if (!_db.Update(file, new string[] { "status", "operation", "remoteupdate" }))
                         {
                             Log.LogWarning("Could not mark for download " + f.name + " from " + f.parentPath);
