@@ -30,8 +30,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             try
             {
-                // 2 = backup
-                FolderEntity dirInDb = _db.GetFolderByLocalPath(parentFolder, 2);
+                FolderEntity dirInDb = _db.GetFolderByLocalPath(parentFolder, DBConstants.ORIGIN_BACKUP);
 
                 // Folder tracking
                 if (dirInDb == null)
@@ -44,19 +43,19 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     Log.LogDebug0("BackupDriveWalker: Operation = " + dirInDb.Operation);
                     Log.LogDebug0("BackupDriveWalker: Status    = " + dirInDb.Status);
                     // Recursive backup operation (5) still pending (1)
-                    if (dirInDb.Operation == 5 && dirInDb.Status == 1)
+                    if (dirInDb.Operation == 5 && dirInDb.Status == DBConstants.SQLDB_STATUS_PENDING)
                     {
                         return;
                     }
                     // Regression on 09/09/2011 which caused operation to stay to 1 at device creation.
                     // Here checking consistency as well as correcting potentially stucked operations
-                    if ((dirInDb.Operation == 0) == (dirInDb.Status == 1))
+                    if ((dirInDb.Operation == 0) == (dirInDb.Status == DBConstants.SQLDB_STATUS_PENDING))
                     {
                         Log.LogError(
                             "BackupDriveWalker : " + dirInDb.LocalPath +
                             ": A non-zero operation detected without status set to pending");
                         dirInDb.Operation = 0;
-                        dirInDb.Status = 3;
+                        dirInDb.Status = DBConstants.SQLDB_STATUS_SYNCED;
                         _db.Update(dirInDb, new[] { "status", "operation" });
                         Log.LogError(
                             "BackupDriveWalker : " + dirInDb.LocalPath +
@@ -98,13 +97,13 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
                            if ((file.Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
                            {
-                               _db.AddFileForUpload(file.FullName, 2);
+                               _db.AddFileForUpload(file.FullName, DBConstants.ORIGIN_BACKUP);
                            }
                             continue;
                         }
 
                         // Check the status code
-                        if (fileInDb.Status == 1)
+                        if (fileInDb.Status == DBConstants.SQLDB_STATUS_PENDING)
                         {
                             if (string.IsNullOrEmpty(fileInDb.Remote) == true)
                             {
@@ -158,19 +157,19 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         }
                         else if (file.LastWriteTimeUtc > fileInDb.LastUpdate)
                         {
-                            _db.FileChanged(file.FullName, 2);
+                            _db.FileChanged(file.FullName, DBConstants.ORIGIN_BACKUP);
                         }
                     }
                 }
 
                 // Check for deleted items
-                List<FileEntity> list = _db.GetFilesLocal(parentFolder, 2);
+                List<FileEntity> list = _db.GetFilesLocal(parentFolder, DBConstants.ORIGIN_BACKUP);
                 if (list != null)
                 {
                     foreach (FileEntity file in list)
                     {
                         // Pending operations are handled through the db instead of processing on the fly
-                        if (file.Status != 1)
+                        if (file.Status != DBConstants.SQLDB_STATUS_PENDING)
                         {
                             if (!string.IsNullOrEmpty(file.Local) &&
                                 !System.IO.File.Exists(parentFolder +
@@ -184,7 +183,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     }
                 }
 
-                Dictionary<string, FolderEntity> folders = _db.GetFoldersLocal(parentFolder, 2);
+                Dictionary<string, FolderEntity> folders = _db.GetFoldersLocal(parentFolder, DBConstants.ORIGIN_BACKUP);
                 if (folders != null)
                 {
                     foreach (FolderEntity folder in folders.Values)
@@ -192,7 +191,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         if (folder != null && folder.LocalPath.Length > 3)
                         {
                             // Pending operations are handled through the db instead of processing on the fly
-                            if (folder.Status != 1 &&
+                            if (folder.Status != DBConstants.SQLDB_STATUS_PENDING &&
                                 !string.IsNullOrEmpty(folder.LocalPath) &&
                                 !Directory.Exists(folder.LocalPath) &&
                                 string.IsNullOrEmpty(folder.RemotePath))

@@ -47,12 +47,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             switch (todo.Operation)
             {
                 // Backup add
-                case 10:
+                case DBConstants.SQLDB_OPERATION_BACKUP_TODO:
                     Add(todo.Data);
                     break;
 
                 // Backup remove
-                case 11:
+                case DBConstants.SQLDB_OPERATION_REMOVE_BACKUP_TODO:
                     Remove(todo.Data);
                     break;
             }
@@ -109,7 +109,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 if (watcher.Path == path)
                 {
-                    folder = _db.GetFolderByLocalPath(path, 2);
+                    folder = _db.GetFolderByLocalPath(path, DBConstants.ORIGIN_BACKUP);
                     if (folder != null)
                     {
                         _db.RemoveFolder(folder.RowId);

@@ -475,7 +475,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         #endregion
 
         #region members
-        private const uint MAX_FILES_IN_ONE_TURN = 65536u;
+        private const uint MAX_FILES_IN_ONE_TURN = DomainConstants.MaxPendingFiles;
 
         private IVaultProvider _vault;
         private IDBProvider _db;

@@ -173,11 +173,11 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 _folderList.ForEach(
                     (WatchedFolder folder) =>
                     {
-						if(folder.DBOrigin == 1)
+						if(folder.DBOrigin == DBConstants.ORIGIN_SYNC)
 						{
 							folder.Path = DomainDirector.MappedDriveManager.SyncRoot;
 						}
-                        if (!exceptSync || exceptSync && folder.DBOrigin == 2)
+                        if (!exceptSync || exceptSync && folder.DBOrigin == DBConstants.ORIGIN_BACKUP)
                         {
                             folder.Start();
                         }
@@ -316,7 +316,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 DomainDirector.ProviderManager.DB.RemoveWatcher(watcher.Path);
                 return;
             }
-            WatchedFolder watchedFolder = new WatchedFolder(watcher.Path, 2, DomainDirector.ProviderManager.DB, DomainDirector.ProviderManager.RegistryHandler, DomainDirector.ProviderManager.Vault, this._backupRepository, DomainDirector.ProviderManager.Queue);
+            WatchedFolder watchedFolder = new WatchedFolder(watcher.Path, DBConstants.ORIGIN_BACKUP, DomainDirector.ProviderManager.DB, DomainDirector.ProviderManager.RegistryHandler, DomainDirector.ProviderManager.Vault, this._backupRepository, DomainDirector.ProviderManager.Queue);
             _folderList.Add(watchedFolder);
             lock (_queueReconcilliation)
             {
@@ -364,7 +364,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             lock (_folderListLockObj)
             {
                 _folderList.Add(new WatchedFolder(DomainDirector.MappedDriveManager.DriveFolderUnderAppData,
-                    1,
+                    DBConstants.ORIGIN_SYNC,
                     DomainDirector.ProviderManager.DB, DomainDirector.ProviderManager.RegistryHandler, DomainDirector.ProviderManager.Vault, this._vDriveRepository, DomainDirector.ProviderManager.Queue));
 				_folderList[SYNC_FOLDER].Path = DomainDirector.MappedDriveManager.SyncRoot;
             }
@@ -593,9 +593,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     Log.LogDebug1("Before QueryDosDevice");
                     StringBuilder sb = new StringBuilder();
-                    sb.Capacity = 512;
+                    sb.Capacity = DomainConstants.MaxPathLength;
                     //check if already created with us
-                    if (Imports.QueryDosDevice(targetDrive + ":", sb, 512) > 0)
+                    if (Imports.QueryDosDevice(targetDrive + ":", sb, DomainConstants.MaxPathLength) > 0)
                     {
                         // figure out if we are responsible for that drive letter
                         ddded = sb.ToString().ToLower().IndexOf(driveFolderUnderAppData.Substring(1).ToLower()) >= 0;
@@ -695,7 +695,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             if (s != null)
             {
-                status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? status : 4;
+                status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? status : DBConstants.SQLDB_STATUS_PAUSED;
                 s(status);
             }
         }
@@ -725,7 +725,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 return;
             }
             folder.LocalPath = this.DriveLetter + p.Substring(1, p.Length - 1);
-            if (DomainDirector.ProviderManager.DB.GetFolderByLocalPath(folder.LocalPath, 1) == null)
+            if (DomainDirector.ProviderManager.DB.GetFolderByLocalPath(folder.LocalPath, DBConstants.ORIGIN_SYNC) == null)
             {
                 DomainDirector.ProviderManager.DB.Update(folder, new string[] { "localpath" });
             }
@@ -735,7 +735,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             }
 
 
-            Dictionary<string, FolderEntity> childrenFolders = DomainDirector.ProviderManager.DB.GetFoldersLocal(folder.LocalPath, 1);
+            Dictionary<string, FolderEntity> childrenFolders = DomainDirector.ProviderManager.DB.GetFoldersLocal(folder.LocalPath, DBConstants.ORIGIN_SYNC);
             if (childrenFolders != null)
             {
                 foreach (FolderEntity childFolder in childrenFolders.Values)
@@ -749,7 +749,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             try
             {
-                FolderEntity rootFolder = DomainDirector.ProviderManager.DB.GetFolderByRemotePath("/", 1);
+                FolderEntity rootFolder = DomainDirector.ProviderManager.DB.GetFolderByRemotePath("/", DBConstants.ORIGIN_SYNC);
                 if (rootFolder != null)
                 {
                     if (!rootFolder.LocalPath.StartsWith(SyncRoot))
