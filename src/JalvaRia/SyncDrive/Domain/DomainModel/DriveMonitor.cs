@@ -356,7 +356,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                             return;
 
                         if ((fe.Status == (long)EntityStatus.Uploaded)
-                            || (fe.Status == (long)EntityStatus.Synced))
+                            || (fe.Status == (long)EntityStatus.Pending))
                         {
                             if (fe.Operation == (long)SyncOperation.Delete)
                                 return;
@@ -425,14 +425,14 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 FileEntity fe = _db.GetFileLocal(eventArgs.FullPath, _folder.DBOrigin);
                 if (fe != null)
                 {
-                    if (fe.Operation == (long)SyncOperation.Delete && (fe.Status == (long)EntityStatus.Synced))
+                    if (fe.Operation == (long)SyncOperation.Delete && (fe.Status == (long)EntityStatus.Pending))
                         return;
-                    else if (fe.Operation == (long)SyncOperation.Add && (fe.Status == (long)EntityStatus.Synced))
+                    else if (fe.Operation == (long)SyncOperation.Add && (fe.Status == (long)EntityStatus.Pending))
                     {
                         DomainDirector.SyncDriveEngine.ModifyTotalSizeOfFilesOnDisk(eventArgs.FullPath, -FileSize(ref eventArgs));
                         _db.Remove(fe);
                     }
-                    else if (fe.Operation == (long)SyncOperation.Rename && (fe.Status == (long)EntityStatus.Synced))
+                    else if (fe.Operation == (long)SyncOperation.Rename && (fe.Status == (long)EntityStatus.Pending))
                     {
                         var fn = fe.Additional1;
                         if (_db.ChangeLocalAndRemoteFilename(fe, fn))
@@ -525,7 +525,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                                         result = true;
                                     }
                                 }
-                                else if (fe.Status == (long)EntityStatus.Synced)
+                                else if (fe.Status == (long)EntityStatus.Pending)
                                 {
                                     // If it was an add that wasn't uploaded yet, just remove the add and create a new add
                                     if ((fe.Operation == (long)SyncOperation.Add))
@@ -567,7 +567,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         }
                         else
                         {
-                            if (fe.Status == (long)EntityStatus.Synced)
+                            if (fe.Status == (long)EntityStatus.Pending)
                             {
                                 if (fe.Operation == (long)SyncOperation.Add)
                                 {

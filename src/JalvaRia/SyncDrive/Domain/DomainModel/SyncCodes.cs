@@ -38,7 +38,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         /// An operation recorded and not yet sent to the vault (DBConstants.SQLDB_STATUS_PENDING).
         /// The drive monitor undoes or rewrites such an operation in place.
         /// </summary>
-        Synced = DBConstants.SQLDB_STATUS_PENDING,
+        Pending = DBConstants.SQLDB_STATUS_PENDING,
 
         /// <summary>Sent to the vault (DBConstants.SQLDB_STATUS_SYNCED).</summary>
         Uploaded = DBConstants.SQLDB_STATUS_SYNCED
@@ -56,7 +56,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         public const long inProgress = DBConstants.SQLDB_STATUS_PROGRESS;
 
         /// <summary>Uploaded and waiting for the vault to assemble it (DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY).</summary>
-        public const long resurrected = DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY;
+        public const long pendingAssembly = DBConstants.SQLDB_STATUS_PENDING_ASSEMBLY;
     }
 
     /// <summary>

@@ -288,7 +288,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 {
                     if (file.Operation == (long)SyncOperation.upload)
                     {
-                        if ((file.Status == SyncStatus.added) || (file.Status == SyncStatus.inProgress) || (file.Status == SyncStatus.resurrected))
+                        if ((file.Status == SyncStatus.added) || (file.Status == SyncStatus.inProgress) || (file.Status == SyncStatus.pendingAssembly))
                         {
                             Log.LogDebug0("Upload in progress or pending: NOT Synching down...");
                             return;
