@@ -26,7 +26,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             Log.LogDebug0("BackupHelper.BackupHelper");
         }
 
-        #region M-Nnn
+        #region Todo processing
         public void ConsumeTodo()
         {
             bool watchersUpdated = false;
