@@ -1458,8 +1458,8 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
         {
             if (OnUsageChanged != null)
             {
-                TimeSpan uploadelta = new TimeSpan(0, 0, DomainConstants.UsageUpdateInterval);
-                if (force || DateTime.Now - _lastUsageBroadcast > uploadelta)
+                TimeSpan usageInterval = new TimeSpan(0, 0, DomainConstants.UsageUpdateInterval);
+                if (force || DateTime.Now - _lastUsageBroadcast > usageInterval)
                 {
                     Log.LogDebug2("Fetching usage details");
                     try

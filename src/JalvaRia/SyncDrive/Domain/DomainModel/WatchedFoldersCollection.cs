@@ -28,9 +28,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 lock (_folderListLockObj)
                 {
                     _folderList.ForEach(
-                        (WatchedFolder engine) =>
+                        (WatchedFolder folder) =>
                         {
-                            engine.IsExiting = value;
+                            folder.IsExiting = value;
                         }
                     );
                 }
@@ -399,7 +399,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         public delegate void RootStatusHandler(Int64 status);
 
-        private event RootStatusHandler s;
+        private event RootStatusHandler _onRootStatus;
 
         public event RootStatusHandler OnRootStatus
         {
@@ -407,12 +407,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             {
                 RootStatusHandler _p;
                 RootStatusHandler p;
-                _p = s;
+                _p = _onRootStatus;
                 do
                 {
                     p = _p;
                     RootStatusHandler _n = (RootStatusHandler)System.Delegate.Combine(p, value);
-                    _p = System.Threading.Interlocked.CompareExchange<RootStatusHandler>(ref s, _n, p);
+                    _p = System.Threading.Interlocked.CompareExchange<RootStatusHandler>(ref _onRootStatus, _n, p);
                 }while( _p != p );
             }
             remove
@@ -420,12 +420,12 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 RootStatusHandler _p;
                 RootStatusHandler p;
 
-                _p = s;
+                _p = _onRootStatus;
                 do
                 {
                     p = _p;
                     RootStatusHandler _n = (RootStatusHandler)System.Delegate.Remove(p, value);
-                    _p = System.Threading.Interlocked.CompareExchange<RootStatusHandler>(ref s, _n, p);
+                    _p = System.Threading.Interlocked.CompareExchange<RootStatusHandler>(ref _onRootStatus, _n, p);
                 }while( _p != p );
             }
         }
@@ -574,7 +574,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 Log.LogInformation("label is empty");
                 return false;
             }
-            bool ddded;
+            bool driveMapped;
             if (!OSDetails.IsWindows)
             {
                 // No drive letters here: the drive folder itself is the sync root.
@@ -587,7 +587,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             Log.LogInformation("Requested map to drive " + initialDrive);
             for (char targetDrive = initialDrive; targetDrive != 'G'; targetDrive--)
             {
-                ddded = false;
+                driveMapped = false;
 
                 try
                 {
@@ -598,7 +598,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                     if (Imports.QueryDosDevice(targetDrive + ":", sb, DomainConstants.MaxPathLength) > 0)
                     {
                         // figure out if we are responsible for that drive letter
-                        ddded = sb.ToString().ToLower().IndexOf(driveFolderUnderAppData.Substring(1).ToLower()) >= 0;
+                        driveMapped = sb.ToString().ToLower().IndexOf(driveFolderUnderAppData.Substring(1).ToLower()) >= 0;
                     }
                     Log.LogDebug1("After QueryDosDevice");
                 }
@@ -630,7 +630,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                         }
                         else
                         {
-                            ddded = Imports.DefineDosDevice(0, targetDrive + ":", driveFolderUnderAppData);
+                            driveMapped = Imports.DefineDosDevice(0, targetDrive + ":", driveFolderUnderAppData);
                         }
                     }
                 }
@@ -640,7 +640,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 }
                 Log.LogDebug1("After probing");
 
-                if (ddded)
+                if (driveMapped)
                 {
                     try
                     {
@@ -693,10 +693,10 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
 
         public void _db_OnRootStatus(Int64 status)
         {
-            if (s != null)
+            if (_onRootStatus != null)
             {
                 status = DomainDirector.NetworkAccessManager.IsCommsEnabled && DomainDirector.NetworkAccessManager.IsNotPaused ? status : DBConstants.SQLDB_STATUS_PAUSED;
-                s(status);
+                _onRootStatus(status);
             }
         }
 
