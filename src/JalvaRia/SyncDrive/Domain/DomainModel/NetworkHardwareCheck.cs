@@ -46,9 +46,9 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
             GetActiveNetworkInterfaces(ref ActiveInterfaces);
             FilterVirtualEthernetInterfaces(ref ActiveInterfaces);
 
-            bool _lan_pppoe_vpn = false;
-            bool _wireless = false;
-            bool _modem_broadband = false;
+            bool lanPppoeVpn = false;
+            bool wireless = false;
+            bool modemBroadband = false;
 
             foreach (KeyValuePair<string, NetworkInterface> kv in ActiveInterfaces)
             {
@@ -57,24 +57,24 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 switch (type)
                 {
                     case (NetworkInterfaceType.Ethernet):
-                        _lan_pppoe_vpn = true;
+                        lanPppoeVpn = true;
                         break;
                     case (NetworkInterfaceType.Wireless80211):
-                        _wireless = true;
+                        wireless = true;
                         break;
                     default:
                         if ((int)type == USBMODEM_ADAPTER)
-                            _modem_broadband = true;
+                            modemBroadband = true;
                         else
-                            _lan_pppoe_vpn = true;
+                            lanPppoeVpn = true;
                         break;
                 }
             }
 
-            UsingEthernet = _lan_pppoe_vpn;
+            UsingEthernet = lanPppoeVpn;
             Log.LogInformation("UsingEthernet: " + UsingEthernet.ToString());
 
-            UsingWireless = _wireless;
+            UsingWireless = wireless;
             Log.LogInformation("UsingWireless: " + UsingWireless.ToString());
 
             if (_osInfoEx.dwMajorVersion >= 6)  //Windows Vista and higher
@@ -82,7 +82,7 @@ namespace JalvaRia.SyncDrive.Domain.DomainModel
                 if (UsingEthernet || UsingWireless)
                     UsingUSBModem = false;
                 else
-                    UsingUSBModem = _modem_broadband;
+                    UsingUSBModem = modemBroadband;
             }
             else //Windows XP
             {
